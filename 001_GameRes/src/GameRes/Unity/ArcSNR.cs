@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace GameRes.Unity
+{
+    public class EntryInfo
+    {
+        public string src { get; set; }
+        public bool isText { get; set; }
+    }
+
+    internal class ArcSNR
+    {
+        public string FileName = "";
+        public string PtrFileName = "";
+        public string FullFilePath = "";
+
+        public List<EntryInfo> result = new List<EntryInfo>();
+        public byte[] buffer;
+        public int text_count;
+        private string[] scriptLine;
+        private MsgPack.ObjectPacker packer = new MsgPack.ObjectPacker();
+
+        public ArcSNR(string filePath)
+        {
+            buffer = File.ReadAllBytes(filePath);
+        }
+
+        public List<EntryInfo> Export(Encoding code)
+        {
+            result.Clear();
+            string tmp = packer.Unpack<string>(buffer);
+
+            scriptLine = tmp.Split('\n');
+            if (scriptLine.Length == 0)
+            {
+                return result;
+            }
+
+            var isText = false;
+            for (var i = 0; i < scriptLine.Length; i++)
+            {
+                if (scriptLine[i].StartsWith("\\text"))
+                {
+                    isText = true;
+                    var unti = new EntryInfo();
+                    unti.isText = false;
+                    unti.src = scriptLine[i];
+                    result.Add(unti);
+                }
+                else if (scriptLine[i].StartsWith("\\endtext"))
+                {
+                    isText = false;
+                    var unti = new EntryInfo();
+                    unti.isText = false;
+                    unti.src = scriptLine[i];
+                    result.Add(unti);
+                }
+                else
+                {
+                    if (isText)
+                    {
+                        var unti = new EntryInfo();
+                        unti.isText = true;
+                        unti.src = scriptLine[i];
+                        result.Add(unti);
+                    }
+                    else
+                    {
+                        var unti = new EntryInfo();
+                        unti.isText = false;
+                        unti.src = scriptLine[i];
+                        result.Add(unti);
+                    }
+                }
+            }
+
+            return result;
+        }
+
+        public void Import()
+        {
+            if (result.Count == 0) return;
+            StringBuilder stringBuilder = new StringBuilder();
+            foreach (var x in result)
+            {
+                stringBuilder.Append(x.src);
+
+                stringBuilder.Append('\n');
+            }
+
+            var tmp = stringBuilder.ToString();
+            var data = packer.Pack(tmp);
+            buffer = data;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ICSharpCode.SharpZipLib.Core
+	{
+	/// <summary>
+	/// Takes the same ScanFailureEventArgs as FileFailureHandler; only the delegate type differs.
+	/// </summary>
+	public delegate void DirectoryFailureHandler(object sender, ScanFailureEventArgs e);
+	}

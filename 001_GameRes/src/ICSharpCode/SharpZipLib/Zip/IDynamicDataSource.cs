@@ -1,0 +1,13 @@
+using System.IO;
+
+namespace ICSharpCode.SharpZipLib.Zip
+	{
+	/// <summary>
+	/// Unlike IStaticDataSource, the stream is chosen per entry and name.
+	/// </summary>
+	public interface IDynamicDataSource
+		{
+		// Methods
+		Stream GetSource(ZipEntry entry, string name);
+		}
+	}
