@@ -1,4 +1,3 @@
-using CatLib;
 using System.IO;
 
 namespace DalraDor

@@ -11,6 +11,9 @@ namespace NamePipe {
         public String translateText;
     }
 
+    /// <summary>
+    /// Passes the updated text to subscribers through TextArgs.
+    /// </summary>
     public delegate void updateTextEventHandler(object sender, TextArgs args);
 
     class NamePipeClient

@@ -1,5 +1,3 @@
-using DalraDor.DataBase;
-using DalraDor.Helpers;
 using System.IO;
 
 namespace DalraDor.File

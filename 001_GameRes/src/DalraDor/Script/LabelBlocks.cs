@@ -121,7 +121,7 @@ namespace DalraDor.Script
 
 		public LabelBlocks(string filePath)
 		{
-			buffer = File.ReadAllBytes(filePath);
+			buffer = System.IO.File.ReadAllBytes(filePath);
 		}
 
 		// コンストラクタ

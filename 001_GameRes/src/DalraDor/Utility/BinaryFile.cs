@@ -39,7 +39,7 @@ namespace DalraDor.Utility
         {
             try
             {
-                using (var stream = File.OpenRead(filePath))
+                using (var stream = System.IO.File.OpenRead(filePath))
                 {
                     int fileSize = (int)stream.Length;
                     var fileBytes = new byte[fileSize];
@@ -80,7 +80,7 @@ namespace DalraDor.Utility
             {
                 inputStream.Seek(0, SeekOrigin.Begin);
 
-                using (var fileStream = File.Create(filePath))
+                using (var fileStream = System.IO.File.Create(filePath))
                 {
                     inputStream.CopyTo(fileStream);
                     return true;
@@ -106,7 +106,7 @@ namespace DalraDor.Utility
 
                 int hashLength = hash.HashSize / 8;
 
-                using (var stream = File.OpenRead(filePath))
+                using (var stream = System.IO.File.OpenRead(filePath))
                 {
                     int fileSize = (int)stream.Length - hashLength;
                     var fileBytes = new byte[fileSize];
@@ -164,7 +164,7 @@ namespace DalraDor.Utility
                 var hashByte = hash.ComputeHash(inputStream);
                 inputStream.Seek(0, SeekOrigin.Begin);
 
-                using (var fileStream = File.Create(filePath))
+                using (var fileStream = System.IO.File.Create(filePath))
                 {
                     inputStream.CopyTo(fileStream);
                     fileStream.Write(hashByte, 0, hashByte.Length);

@@ -1,5 +1,4 @@
 using GameRes.Compression;
-using GameRes.Script;
 using GameRes.Utility;
 using System;
 using System.Collections.Generic;
@@ -14,7 +13,7 @@ namespace GameRes.AGE_SYSTEM
     internal class ArcPAC
     {
         byte[] buffer;
-        List<Entry> dir = new List<Entry>();
+        List<PackEntry> dir = new List<PackEntry>();
         /// <summary>
         /// Counts bytes up to the first zero, or to the end if there is none, and leaves the stream
         /// position unchanged.
@@ -62,7 +61,7 @@ namespace GameRes.AGE_SYSTEM
             }
             return Encoding.GetEncoding(932).GetString(array, 0, length2);
         }
-        public List<Entry> TryOpen(string filePath)
+        public List<PackEntry> TryOpen(string filePath)
         {
             buffer = File.ReadAllBytes(filePath);
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
@@ -105,7 +104,7 @@ namespace GameRes.AGE_SYSTEM
                 {
                     byte[] name_temp = reader.ReadBytes((int)nameLen);
                     string name = GetCstring(name_temp, 0, name_temp.Length);
-                    Entry entry = new Entry();
+                    PackEntry entry = new PackEntry();
                     if (arcType == 1)
                     {
                         // Stored offsets are relative to the start of the data area.
@@ -127,7 +126,7 @@ namespace GameRes.AGE_SYSTEM
             }
             return dir;
         }
-        public byte[] Export(Entry entry)
+        public byte[] Export(PackEntry entry)
         {
             byte[] Output_buffer;
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
@@ -185,11 +184,11 @@ namespace GameRes.AGE_SYSTEM
         /// </summary>
         public void Pack(string packPath)
         {
-            List<Entry> sourceFiles = new List<Entry>();
+            List<PackEntry> sourceFiles = new List<PackEntry>();
             string[] filesPath = Directory.GetFiles(packPath);
             for (int i = 0; i < filesPath.Length; i++)
             {
-                Entry entry = new Entry();
+                PackEntry entry = new PackEntry();
                 byte[] buffer = File.ReadAllBytes(filesPath[i]);
                 entry.fileBuffer = buffer;
                 entry.Name = Path.GetFileName(filesPath[i]);

@@ -1,5 +1,3 @@
-using GameRes.Cryptography;
-using GameRes.Script;
 using GameRes.Utility;
 using System;
 using System.Collections.Generic;

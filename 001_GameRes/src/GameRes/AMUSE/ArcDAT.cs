@@ -1,4 +1,3 @@
-using GameRes.Script;
 using GameRes.Utility;
 using System;
 using System.Collections.Generic;

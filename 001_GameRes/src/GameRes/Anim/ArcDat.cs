@@ -1,5 +1,4 @@
 using GameRes.Anim;
-using GameRes.Cryptography;
 
 namespace GameRes.Anim
 {

@@ -3,6 +3,17 @@ using System;
 namespace GameRes.NEKOSDK
 {
     /// <summary>
+    /// One editable string: its decoded text, its byte offset in the file, and how many bytes
+    /// Import may overwrite there.
+    /// </summary>
+    public class EntryInfo
+    {
+        public string text { get; set; }
+        public int position { get; set; }
+        public int maxlength { get; set; }
+    }
+
+    /// <summary>
     /// Directory record for one archive entry. Offset stays -1 until a directory read sets it.
     /// </summary>
     public class Entry

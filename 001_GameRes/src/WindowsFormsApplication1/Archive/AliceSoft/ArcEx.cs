@@ -4,7 +4,7 @@ using System.Linq;
 using GameRes.VAAndroid;
 using System.Text;
 using System.IO;
-using WindowsFormsApplication1.Archieve;
+using WindowsFormsApplication1.Archive;
 using GameRes.Compression;
 using Newtonsoft.Json;
 using GameRes;
