@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WPFTranslatorWindow
+{
+    public partial class App : Application
+    {
+    }
+}
