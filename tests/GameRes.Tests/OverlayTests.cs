@@ -30,7 +30,7 @@ namespace GameRes.Tests
             Assert.True(received.TryTake(out var second, 5000));
             Assert.Equal("3:end", second);
             Thread.Sleep(200);
-            Assert.Equal(0, received.Count);
+            Assert.Empty(received);
         }
     }
 }

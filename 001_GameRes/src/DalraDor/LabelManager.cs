@@ -125,7 +125,7 @@ namespace DalraDor
 					return false;
 				}
 
-				return EnumerateLabels(fileGroup);
+				return EnumerateLabels(fileGroup, labelFilePath, labelFilePath);
 			}
 
 			const string labelFilePath = "@Labels.cslb";
@@ -315,6 +315,12 @@ namespace DalraDor
 				// is_ok is never set, so this always returns false even when the data loads; the
 				// result lands in IsLoadOK.
 				bool is_ok = false;
+
+				// No saved label file yet, as on a first run: not loaded.
+				if( !System.IO.File.Exists(filePath) )
+				{
+					return false;
+				}
 
 				var data = System.IO.File.ReadAllBytes(filePath);
                 Load(data);

@@ -8,9 +8,14 @@ namespace DalraDor.Utility
         List<int> intValues;
         Dictionary<int, string> strValues;
 
+        public CsValue()
+        {
+            Initialize();
+        }
+
 		void Initialize()
         {
-            intValues = new List<int>(1024);
+            intValues = new List<int>(new int[1024]);
             strValues = new Dictionary<int, string>();
         }
 
