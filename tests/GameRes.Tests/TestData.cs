@@ -11,5 +11,13 @@ namespace GameRes.Tests
             Directory.CreateDirectory(path);
             return path;
         }
+
+        // Bytes without repeats, the same on every run.
+        public static byte[] Noise(int length)
+        {
+            var data = new byte[length];
+            new Random(7).NextBytes(data);
+            return data;
+        }
     }
 }
