@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 
 namespace GameRes.Tests
 {
@@ -9,6 +10,33 @@ namespace GameRes.Tests
         {
             var path = Path.Combine(Path.GetTempPath(), "gameres-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
+            return path;
+        }
+
+        public static readonly Encoding Gbk = Encoding.GetEncoding(936);
+
+        // Joins ints, shorts and bytes (little-endian), byte arrays and ASCII strings.
+        public static byte[] Bytes(params object[] parts)
+        {
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            foreach (var part in parts)
+            {
+                if (part is int i) writer.Write(i);
+                else if (part is uint u) writer.Write(u);
+                else if (part is short s) writer.Write(s);
+                else if (part is ushort us) writer.Write(us);
+                else if (part is byte b) writer.Write(b);
+                else if (part is byte[] bytes) writer.Write(bytes);
+                else writer.Write(Encoding.ASCII.GetBytes((string)part));
+            }
+            return stream.ToArray();
+        }
+
+        public static string Write(string folder, string name, byte[] data)
+        {
+            var path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, data);
             return path;
         }
 

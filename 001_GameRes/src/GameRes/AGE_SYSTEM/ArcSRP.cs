@@ -109,7 +109,7 @@ namespace GameRes.AGE_SYSTEM
                                         {
                                             byte[] array5 = new byte[num7 - 4];
                                             Buffer.BlockCopy(array4, 0, array5, 0, array5.Length);
-                                            entryInfo.position = entryInfo.position + num7 + 1;
+                                            entryInfo.position = entryInfo.position + num6 + 1;
                                             entryInfo.maxlength = array5.Length;
                                             entryInfo.text = textCode.GetString(array5);
                                         }

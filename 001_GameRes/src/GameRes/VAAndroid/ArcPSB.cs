@@ -213,7 +213,7 @@ namespace GameRes.VAAndroid
                                     {
                                         // A two-byte big-endian text length, with the text bytes
                                         // directly after it.
-                                        int strlen = ((op_buffer.ReadByte() & 597) << 8) | (op_buffer.ReadByte() & 255);
+                                        int strlen = ((op_buffer.ReadByte() & 255) << 8) | (op_buffer.ReadByte() & 255);
                                         EntryInfo info = new EntryInfo();
                                         info.maxlength = strlen;
                                         // The position is recorded after the length field, so
