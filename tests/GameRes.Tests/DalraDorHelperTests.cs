@@ -11,6 +11,7 @@ using File = System.IO.File;
 
 namespace GameRes.Tests
 {
+    [Collection("current folder")]
     public class DalraDorHelperTests : IDisposable
     {
         readonly string dir = TestData.NewFolder();

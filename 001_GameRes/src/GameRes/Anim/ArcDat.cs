@@ -80,7 +80,7 @@ namespace GameRes.Anim
         static public byte[] Decrypt(ref byte[] buffer)
         {
             // Bytes 4 to 19 hold the initial key and the ciphertext starts at byte 20.
-            byte[] target = new byte[buffer.Length];
+            byte[] target = new byte[buffer.Length - 20];
             //密钥初始化使用文件第5位开始的16字节
             byte[] KeyBuffer = new byte[16];
 
@@ -90,7 +90,7 @@ namespace GameRes.Anim
             }
 
             int Ob = 0x00;
-            for (int i = 0; i < target.Length - 20; i++)
+            for (int i = 0; i < target.Length; i++)
             {
                 // This is XOR, since (k|b) & ~(k&b) equals k ^ b, e.g. 0x0F and 0x3C give 0x33.
                 target[i] = (byte)((KeyBuffer[Ob] | buffer[i + 20]) & ~(KeyBuffer[Ob] & buffer[i + 20]));
