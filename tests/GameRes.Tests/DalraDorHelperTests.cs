@@ -52,6 +52,12 @@ namespace GameRes.Tests
             Assert.Equal(new[] { "main", "side" }, loaded.GetLabels().Keys.OrderBy(k => k));
             Assert.Equal(files[0], loaded.FindLabel("main.end").FilePath);
             Assert.False(loaded.Load(Encoding.ASCII.GetBytes("XXXX")));
+
+            // The first enumeration takes the saved file when there is one.
+            var cached = new LabelManager(null);
+            Assert.True(cached.EnumerateLabels(new List<string>(), saved, Path.Combine(dir, "unused.cslb")));
+            Assert.True(cached.IsOK);
+            Assert.NotNull(cached.FindLabel("main.start"));
         }
 
         [Fact]

@@ -312,8 +312,6 @@ namespace DalraDor
 
 			public bool Load(string filePath)
 			{
-				// is_ok is never set, so this always returns false even when the data loads; the
-				// result lands in IsLoadOK.
 				bool is_ok = false;
 
 				// No saved label file yet, as on a first run: not loaded.
@@ -323,7 +321,7 @@ namespace DalraDor
 				}
 
 				var data = System.IO.File.ReadAllBytes(filePath);
-                Load(data);
+                is_ok = Load(data);
 
 				return is_ok;
 			}
