@@ -9,14 +9,8 @@ using Xunit;
 
 namespace GameRes.Tests
 {
-    public class ArchiveTests : IDisposable
+    public class ArchiveTests : FolderTest
     {
-        readonly string dir = TestData.NewFolder();
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         // A folder of files: one with long repeats (packed into references) and one without.
         Dictionary<string, byte[]> MakeFolder(string name, out string folder)

@@ -12,14 +12,8 @@ using File = System.IO.File;
 namespace GameRes.Tests
 {
     [Collection("current folder")]
-    public class DalraDorHelperTests : IDisposable
+    public class DalraDorHelperTests : FolderTest
     {
-        readonly string dir = TestData.NewFolder();
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         List<string> ScriptFiles()
         {

@@ -9,14 +9,8 @@ using Xunit;
 
 namespace GameRes.Tests
 {
-    public class DalraDorScriptTests : IDisposable
+    public class DalraDorScriptTests : FolderTest
     {
-        readonly string dir = TestData.NewFolder();
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         static MacroExpandedText Expanded(params string[] lines)
         {

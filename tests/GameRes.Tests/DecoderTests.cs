@@ -5,21 +5,14 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Xunit;
 using static GameRes.Tests.TestData;
 
 namespace GameRes.Tests
 {
     [Collection("current folder")]
-    public class DecoderTests : IDisposable
+    public class DecoderTests : FolderTest
     {
-        readonly string dir = NewFolder();
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         [Fact]
         public void AnimDatDecryptUndoesEncryptAcrossKeyChanges()
@@ -75,14 +68,6 @@ namespace GameRes.Tests
                 Assert.Equal(10, stream.Read(plain, 0, 16));
                 Assert.Equal(new byte[] { 0x78, 0x56, 0x34, 0x12, 2, 1, 9, 7, 8, 9 }, plain.Take(10));
             }
-        }
-
-        static byte[] Zlib(byte[] data)
-        {
-            var packed = new MemoryStream();
-            using (var zlib = new DeflaterOutputStream(packed))
-                zlib.Write(data, 0, data.Length);
-            return packed.ToArray();
         }
 
         [Fact]

@@ -2,21 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Xunit;
 using static GameRes.Tests.TestData;
 
 namespace GameRes.Tests
 {
-    public class ScriptTests : IDisposable
+    public class ScriptTests : FolderTest
     {
-        readonly string dir = NewFolder();
         static readonly Encoding Sjis = Encoding.GetEncoding(932);
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         static byte[] SrpRecord(ushort kind, ushort form, byte[] payload)
         {
@@ -301,11 +294,8 @@ namespace GameRes.Tests
             var body = Bytes(Pascal("テーブル"), fields, table);
             var data = Bytes(4, body.Length, body);
 
-            var packed = new MemoryStream();
-            using (var zlib = new DeflaterOutputStream(packed))
-                zlib.Write(data, 0, data.Length);
             var ex = new WindowsFormsApplication1.Archive.AliceSoft.ArcEx();
-            var coded = packed.ToArray().Select(b => ex.ex_decode_table_inv[b]).ToArray();
+            var coded = Zlib(data).Select(b => ex.ex_decode_table_inv[b]).ToArray();
             var path = Write(dir, "a.ex", Bytes("HEAD", 32, "EXTF", 0, 1, "DATA", coded.Length, data.Length, coded));
 
             Assert.Equal(data, ex.TryOpen(path));

@@ -1,9 +1,21 @@
 using System;
 using System.IO;
 using System.Text;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 
 namespace GameRes.Tests
 {
+    // A test class that works in a temporary folder of its own.
+    public abstract class FolderTest : IDisposable
+    {
+        protected readonly string dir = TestData.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
     static class TestData
     {
         public static string NewFolder()
@@ -38,6 +50,15 @@ namespace GameRes.Tests
             var path = Path.Combine(folder, name);
             File.WriteAllBytes(path, data);
             return path;
+        }
+
+        // zlib data: a 2-byte header, deflate, Adler-32.
+        public static byte[] Zlib(byte[] data)
+        {
+            var packed = new MemoryStream();
+            using (var zlib = new DeflaterOutputStream(packed))
+                zlib.Write(data, 0, data.Length);
+            return packed.ToArray();
         }
 
         // Bytes without repeats, the same on every run.
