@@ -83,6 +83,13 @@ namespace GameRes.Tests
         public void XflRoundTripAndRefusals()
         {
             var files = MakeFolder("pack", out var folder);
+            // Names that fill the 32-byte field; at least one is not the first entry, so its
+            // offset field is not zero.
+            foreach (var last in "12")
+            {
+                var name = new string('y', 27) + last + ".txt";
+                File.WriteAllBytes(Path.Combine(folder, name), files[name] = new byte[3]);
+            }
             var arc = new GameRes.LiosGame.ArcXFL();
             arc.Pack(folder);
             var path = Path.Combine(dir, "pack.xfl");
@@ -122,6 +129,8 @@ namespace GameRes.Tests
         public void CdtPacksEveryEntryWithLzss()
         {
             var files = MakeFolder("pack", out var folder);
+            // A name that fills the 16-byte field.
+            File.WriteAllBytes(Path.Combine(folder, "sixteen-byte.txt"), files["sixteen-byte.txt"] = new byte[3]);
             var arc = new GameRes.Nejii.ArcCDT();
             arc.Pack(folder);
             var path = Path.Combine(dir, "pack.dat");
@@ -146,6 +155,8 @@ namespace GameRes.Tests
         public void Ai6WinPacksCodedNamesAndLayerFolderUnpacked()
         {
             var files = MakeFolder("pack", out var folder);
+            // Its LZSS form is as long as the file, so the file itself is stored.
+            File.WriteAllBytes(Path.Combine(folder, "even.txt"), files["even.txt"] = Encoding.ASCII.GetBytes("abcdefabc"));
             var arc = new GameRes.Silky.ArcAI6Win();
             arc.Pack(folder);
             var path = Path.Combine(dir, "pack.arc");
@@ -154,7 +165,7 @@ namespace GameRes.Tests
             Assert.Equal(files.Keys.OrderBy(n => n), entries.Select(e => e.Name).OrderBy(n => n));
             foreach (var entry in entries)
             {
-                Assert.True(entry.IsPacked);
+                Assert.Equal(entry.Name != "even.txt", entry.IsPacked);
                 Assert.Equal(files[entry.Name], arc.Export(entry));
             }
 

@@ -191,7 +191,8 @@ namespace GameRes.Tests
             Assert.Equal(new[] { "NAME", "TEXT", "RNAME", "CHOICEA", "CHOICEB" }, sdt.Export(Gbk).Select(t => t.text));
         }
 
-        // Header: one offset and one value; the bytecode starts at 16.
+        // Header: one offset and one value; the bytecode starts at 16. The Skip (0x32) has a
+        // 16-bit offset to the last text and a second 16-bit operand.
         static byte[] MesFile()
         {
             return Bytes(1, 1, 0, 0,
@@ -201,7 +202,9 @@ namespace GameRes.Tests
                 (byte)0x0B, Gbk.GetBytes("名前"), (byte)0,
                 (byte)0x33, Gbk.GetBytes("原文"), (byte)0,
                 (byte)0x19, 0,
-                (byte)0x36, (byte)0);
+                (byte)0x36, (byte)0,
+                (byte)0x32, new byte[] { 0, 39, 0, 5 },
+                (byte)0x0A, Gbk.GetBytes("你"), (byte)0);
         }
 
         [Fact]
@@ -209,16 +212,17 @@ namespace GameRes.Tests
         {
             var mes = new GameRes.Silky.ArcMes(Write(dir, "a.mes", MesFile()));
             var texts = mes.Export(Gbk);
-            Assert.Equal(new[] { Gbk.GetString(new byte[] { 0x82, 0x67, 0xC4, 0xE3 }) }, texts.Select(t => t.text));
+            Assert.Equal(new[] { Gbk.GetString(new byte[] { 0x82, 0x67, 0xC4, 0xE3 }), "你" }, texts.Select(t => t.text));
             Assert.Equal(new[] { "名前" }, mes.str_uncrypt_group.Select(t => t.text));
             Assert.Equal(new[] { "原文" }, mes.str_raw_group.Select(t => t.text));
 
             texts[0].text = "很长的新文本";
             mes.str_raw_group[0].text = "新";
             mes.Import();
-            Assert.Equal(new[] { "很长的新文本" }, mes.Export(Gbk).Select(t => t.text));
+            Assert.Equal(new[] { "很长的新文本", "你" }, mes.Export(Gbk).Select(t => t.text));
             Assert.Equal(new[] { "新  " }, mes.str_raw_group.Select(t => t.text));
-            Assert.Equal(new byte[] { 0x19, 0x0A }, mes.offeset_group.Select(o => mes.buffer[o.value]));
+            Assert.Equal(new byte[] { 0x19, 0x0A, 0x0A }, mes.offeset_group.Select(o => mes.buffer[o.value]));
+            Assert.Equal(new byte[] { 0x32, 0, 39 + 9, 0, 5 }, mes.buffer.Skip(mes.buffer.Length - 9).Take(5));
         }
 
         [Fact]
@@ -250,6 +254,7 @@ namespace GameRes.Tests
             Assert.Equal(new[] { 3, 7 }, texts.Select(t => t.messageID));
             texts[1].text = "Welt, größer";
             txd.Import();
+            Assert.Equal("HelloWelt, größer", Encoding.UTF8.GetString(txd.buffer));
             texts = txd.Export();
             Assert.Equal(new[] { "Hello", "Welt, größer" }, texts.Select(t => t.text));
             Assert.Equal(new[] { 3, 7 }, texts.Select(t => t.messageID));
@@ -292,16 +297,20 @@ namespace GameRes.Tests
                 3, Pascal("r1"), 3, Pascal("台詞一"), 1, 5,
                 3, Pascal("r2"), 3, Pascal("台詞二"), 1, 6);
             var body = Bytes(Pascal("テーブル"), fields, table);
-            var data = Bytes(4, body.Length, body);
+            // A tree block whose root is a leaf named "text" holding a string.
+            var leaf = Bytes(Pascal("text"), Pascal("葉の台詞"));
+            var tree = Bytes(Pascal("ツリー"), Pascal("root"), 1, 3, leaf.Length, leaf, 0);
+            var data = Bytes(4, body.Length, body, 6, tree.Length, tree);
 
             var ex = new WindowsFormsApplication1.Archive.AliceSoft.ArcEx();
             var coded = Zlib(data).Select(b => ex.ex_decode_table_inv[b]).ToArray();
-            var path = Write(dir, "a.ex", Bytes("HEAD", 32, "EXTF", 0, 1, "DATA", coded.Length, data.Length, coded));
+            var path = Write(dir, "a.ex", Bytes("HEAD", 32, "EXTF", 0, 2, "DATA", coded.Length, data.Length, coded));
 
             Assert.Equal(data, ex.TryOpen(path));
             var parsed = ex.ex_read(ex.decompressBuffer);
             Assert.Equal("テーブル", parsed.blocks[0].name);
-            Assert.Equal(new[] { "台詞一", "台詞二" }, ex.cloumnString);
+            Assert.Equal(new[] { "台詞一", "台詞二", "葉の台詞" }, ex.cloumnString);
+            Assert.Equal("ツリー", ex.extraInformation[2].MasterNode);
             var extra = ex.extraInformation[1];
             Assert.Equal("台詞二", Sjis.GetString(data, (int)extra.Address, extra.MaxLength));
             Assert.Equal("テーブル", extra.MasterNode);

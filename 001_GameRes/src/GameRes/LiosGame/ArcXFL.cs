@@ -71,7 +71,7 @@ namespace GameRes.LiosGame
                         throw new Exception("不支持的文件格式");
                     }
                     reader.BaseStream.Position = index;
-                    var length = strlen(reader);
+                    var length = Math.Min(strlen(reader), 32);
                     var name_bytes = reader.ReadBytes(length);
                     var file_name = Encoding.GetEncoding(932).GetString(name_bytes);
                     reader.BaseStream.Position = index + 32;

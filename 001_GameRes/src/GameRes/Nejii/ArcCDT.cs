@@ -77,11 +77,8 @@ namespace GameRes.Nejii
 
                 for (int i = 0; i < count; i++)
                 {
-                    // Measured from the start of the record, so a name without a \0 inside its 16
-                    // bytes gives a length over 16 and is rejected.
-                    int length = strlen(reader);
-                    if (length > 16)
-                    { throw new Exception("文件名过长"); }
+                    // The name is read within its 16-byte field; Pack refuses a longer one.
+                    int length = Math.Min(strlen(reader), 16);
                     var nameByte = reader.ReadBytes(16);
                     var name = Encoding.GetEncoding(932).GetString(nameByte, 0, length);
                     Entry file = new Entry { Name = name };

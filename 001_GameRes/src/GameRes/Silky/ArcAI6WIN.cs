@@ -133,9 +133,10 @@ namespace GameRes.Silky
                         writeCount = lzss.LastCodeLength;
                     }
                     Buffer.BlockCopy(dst_tmp, 0, dst, 0, writeCount);
-                    compresFile.fileBuffer = dst;
+                    // TryOpen takes an entry as packed only when its sizes differ.
+                    compresFile.IsPacked = dst.Length != compresData.Length;
+                    compresFile.fileBuffer = compresFile.IsPacked ? dst : compresData;
                     compresFile.UnpackedSize = compresData.Length;
-                    compresFile.IsPacked = true;
                     compresFile.Name = Path.GetFileName(compresFileNames[i]);
                     output.Add(compresFile);
                 }

@@ -178,8 +178,8 @@ namespace GameRes.Silky
                                 info.position = (int)reader.BaseStream.Position;
                                 uint value =  Binary.BigEndian (reader.ReadUInt32()) + (uint)data_pos;
                                 info.value = value;
-                                // Labelled Select, but Import repairs every offeset_group entry
-                                // the same way whatever its type.
+                                // Labelled Select; Import repairs it as a 4-byte operand like
+                                // every other type but Skip.
                                 info.type = SilkyOpCode.Select;
                                 offeset_group.Add (info);
                                 break;
@@ -190,15 +190,10 @@ namespace GameRes.Silky
                                 info.position = (int)reader.BaseStream.Position;
                                 uint value = (uint)(Binary.BigEndian (reader.ReadUInt16()) + data_pos);
                                 info.value = value;
-                                info.type = SilkyOpCode.Select;
+                                info.type = SilkyOpCode.Skip;
                                 offeset_group.Add (info);
-                                
-                                EntryInfo info2 = new EntryInfo ();
-                                info.position = (int)reader.BaseStream.Position;
-                                uint value2 = Binary.BigEndian (reader.ReadUInt16());
-                                info2.value = value2;
-                                info2.type = SilkyOpCode.Select;
-                                offeset_group.Add (info);
+                                // The second 16-bit operand is kept as it is.
+                                reader.ReadUInt16();
                                 break;
                             }
                         case SilkyOpCode.TO_NEW_STRING:
@@ -598,7 +593,11 @@ namespace GameRes.Silky
                     // Converts back to the relative big-endian form that Export read. For example,
                     // newValut 0x170 with data_pos 0x40 is written as 00 00 01 30.
                     uint tosmallEndian = Binary.ToBigEndian (offeset_group[i].newValut-(uint)data_pos);
-                    writer.Write (tosmallEndian);
+                    // A Skip operand is 16 bits wide.
+                    if (offeset_group[i].type == SilkyOpCode.Skip)
+                        writer.Write (Binary.BigEndian ((ushort)(offeset_group[i].newValut-(uint)data_pos)));
+                    else
+                        writer.Write (tosmallEndian);
                     writer.Flush ();
                 }
             }

@@ -103,9 +103,6 @@ namespace GameRes.SystemC
                 result[i].position = newOffset;
                 result[i].maxlength = System.Text.Encoding.UTF8.GetBytes(result[i].text).Length;
 
-                //更新长度方便生成最后文本
-                newTxtBufferLength += result[i].maxlength;
-
                 newOffset += result[i].maxlength;
             }
 

@@ -321,17 +321,17 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                       //有些值在叶子节点有，但是长度为0
                       if (nameSize != 0 && isMatchTreeString == true)
                         {       
-                       // This entry is built but added to neither list, so tree leaves never reach
-                       // the output.
                        AliceSoftExExtra extra = new AliceSoftExExtra();
                             extra.Address = seek;
                             extra.MaxLength = nameSize;
                             extra.MasterNode = masterString;
+                            extraInformation.Add(extra);
 
                             if (sjconvert.Contains("\0"))
                             {
                                 sjconvert = sjconvert.Replace("\0", "");
                 }
+                            cloumnString.Add(sjconvert);
                         }
                     break;
             }
