@@ -35,11 +35,8 @@ namespace GameRes.Tests
 
             blocks.result[1] = "zwei";
             blocks.Import();
-            Assert.Equal("CSTX", Encoding.ASCII.GetString(blocks.buffer, 0, 4));
-            var body = LabelBlocks.DecompressBytes(blocks.buffer.Skip(4).ToArray());
-            // Version 1, the line count, then each line's length and UTF-8 bytes.
-            Assert.Equal(new byte[] { 1, 0, 0, 0, 3, 0, 0, 0, 3 }, body.Take(9));
-            Assert.Equal("one", Encoding.UTF8.GetString(body, 9, 3));
+            var imported = new LabelBlocks(path) { buffer = blocks.buffer };
+            Assert.Equal(new[] { "one", "zwei", "three" }, imported.Export());
 
             var saved = Path.Combine(dir, "saved.cstx");
             Assert.True(blocks.Save(saved));
@@ -133,6 +130,18 @@ namespace GameRes.Tests
             Assert.Equal(1, line);
             Assert.Equal(3, text.FindSourceLine(main, 2));
             Assert.Equal(-1, text.FindSourceLine(main, 1));
+            // Stepping back enters the block before on its last line.
+            Assert.True(text.Seek(3));
+            Assert.True(text.StepLine(-1));
+            Assert.Equal("s2", text.GetLine());
+            Assert.False(text.StepLine(-3));
+
+            // An include on the block's last line goes after it.
+            var last = new IncludedSourceText(new TextFile("last", "c\n#include sub"));
+            Assert.True(last.Seek(1));
+            last.IncludeText(sub);
+            Assert.Equal(new[] { "c", "s1", "s2" }, last.GetLines(0, 3));
+            Assert.Equal("s1", last.GetLine());
 
             var compiler = new Compiler(text);
             Assert.True(text.Seek(2));
@@ -202,6 +211,9 @@ namespace GameRes.Tests
 
             Assert.Equal(TagString.OpenTypes.Close, new TagString("</name>").OpenType);
             Assert.Equal(TagString.OpenTypes.OpenAndClose, new TagString("<br/>").OpenType);
+            // A bare attribute right before the end of the tag.
+            Assert.Null(new TagString("<name a=\"1\" b>").Attributes["b"]);
+            Assert.Equal(TagString.OpenTypes.OpenAndClose, new TagString("<br b/>").OpenType);
 
             foreach (var bad in new[] { "name>", "<name", "</name a>", "<a/b>", "<a x=\"open>", "<a x=", "<a x!>" })
             {

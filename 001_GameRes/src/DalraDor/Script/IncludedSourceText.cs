@@ -88,15 +88,14 @@ namespace DalraDor.Script
 			{
 				while (CurrentBlockLine < 0)
 				{
-					// Moving backward adds the length of the block already left rather than of the
-					// block being entered.
-					CurrentBlockLine += CurrentBlock.TextCount;
 					if (--CurrentBlockIndex < 0)
 					{
 						CurrentBlockIndex = textBlocks.Count;
 						CurrentBlockLine = 0;
 						return false;
 					}
+					// Moving backward adds the length of the block being entered.
+					CurrentBlockLine += CurrentBlock.TextCount;
 				}
 
 				return true;
@@ -144,12 +143,11 @@ namespace DalraDor.Script
 					// goes in front of the current block and becomes current.
 					textBlocks.Insert(CurrentBlockIndex, includeTextBlock);
 				}
-				// 最終行でない場合
-				else if (CurrentBlockLine < textBlocks[CurrentBlockIndex].TextCount - 1)
+				// 最終行の場合
+				else
 				{
-					// The post-increment inserts the include at the current index, and the cursor
-					// ends on the old block, which now follows it.
-					textBlocks.Insert(CurrentBlockIndex++, includeTextBlock);
+					// The include goes after the current block and becomes current.
+					textBlocks.Insert(++CurrentBlockIndex, includeTextBlock);
 				}
 			}
 			// 読込み中のテキストブロックが分割できた場合

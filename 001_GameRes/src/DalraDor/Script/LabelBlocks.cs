@@ -638,34 +638,13 @@ namespace DalraDor.Script
 				return;
 			}
 
-			List<byte> scriptData = new List<byte>();
-
-			// Ver情報
-			int ver = 0x0001;
-			// Layout before compression: version, line count, then a variable-length byte count
-			// and UTF-8 bytes for each line.
-			WriteInt(scriptData, ver);
-
-			// さて最初はテキスト行数だ
-			int numText = result.Count;
-			WriteInt(scriptData, numText);
-
-			// 次は行数分行った文字列を列挙する
-			for (int i = 0; i < result.Count; i++)
+			// The same CSTX layout that Save writes and Export reads.
+			BinaryBuffer buf = new BinaryBuffer();
+			if (!BinaryPack(buf))
 			{
-				byte[] src = Encoding.UTF8.GetBytes(result[i]);
-				WriteLengthArarry(scriptData, src.Length);
-				scriptData.AddRange(src);
+				throw new Exception("封包时出错！");
 			}
-
-			List<byte> data = new List<byte>();
-			byte[] chunk = Encoding.ASCII.GetBytes(fileHeaderChunk);
-			// The CSTX tag stays outside the compressed data and is followed directly by the raw
-			// deflate output.
-			data.AddRange(chunk);
-			byte[] buff = CompressBytes(scriptData.ToArray());
-			data.AddRange(buff);
-			buffer = data.ToArray();
+			buffer = buf.writeBuffer.ToArray();
 		}
 
 		public bool Load(string path)

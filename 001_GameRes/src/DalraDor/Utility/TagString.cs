@@ -195,7 +195,8 @@ namespace DalraDor.Utility
 
             if (str.CurrentChar != '=') // 属性値無し
             {
-                if (!str.IsSpace)
+                // '>' and "/>" end the tag; Parse checks the '/' through IsEndTag.
+                if (!str.IsSpace && str.CurrentChar != '>' && str.CurrentChar != '/')
                 {
                     AddError(str, "属性の中に不正な文字があります");
                     return false;
