@@ -52,6 +52,14 @@ namespace GameRes.Tests
             Assert.True(cached.EnumerateLabels(new List<string>(), saved, Path.Combine(dir, "unused.cslb")));
             Assert.True(cached.IsOK);
             Assert.NotNull(cached.FindLabel("main.start"));
+
+            // A missing script is reported, and the scan still ends.
+            var failing = new LabelManager(null);
+            failing.EnumerateLabels(new List<string> { Path.Combine(dir, "none.txt"), files[0] }, Path.Combine(dir, "missing.cslb"), Path.Combine(dir, "failing.cslb"));
+            Assert.NotNull(failing.FindLabel("side"));
+            Assert.False(failing.IsLoading);
+            Assert.False(failing.IsOK);
+            Assert.True(failing.IsError);
         }
 
         [Fact]

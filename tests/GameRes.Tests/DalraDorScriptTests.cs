@@ -148,6 +148,10 @@ namespace GameRes.Tests
             compiler.AddError("bad");
             Assert.Equal(new[] { "sub.txt(2) : bad" }, compiler.Errors);
             Assert.True(compiler.IsError);
+            // At the end position there is no file to name.
+            Assert.False(text.Seek(9));
+            compiler.AddError("end");
+            Assert.Equal("end", compiler.Errors[1]);
             compiler.ClearError();
             Assert.False(compiler.IsError);
         }
@@ -195,6 +199,12 @@ namespace GameRes.Tests
             var path = Path.Combine(dir, "out.txt");
             data.WriteFile(path);
             Assert.Equal(new[] { "l0", "l1", "l3" }, File.ReadAllLines(path));
+
+            // With no blocks there is no line to reach, and no file is written.
+            data.textBlocks.Clear();
+            Assert.False(data.Seek(0));
+            data.WriteFile(Path.Combine(dir, "empty.txt"));
+            Assert.False(File.Exists(Path.Combine(dir, "empty.txt")));
         }
 
         [Fact]

@@ -166,7 +166,7 @@ namespace DalraDor
 				loadingFlag = true;
 
 				LoadingTask = EnumerateLabelsTask(files, () => {
-					IsOK = true;
+					IsOK = !IsError;
 					loadingFlag = false;
 					LoadingTask = null;
 					loadingEndCallback?.Invoke();
@@ -184,9 +184,11 @@ namespace DalraDor
 
 			public void LoadingWait()
 			{
-				if( LoadingTask != null )
+				// The task clears LoadingTask when it ends, so it is read once.
+				var task = LoadingTask;
+				if( task != null )
 				{
-					LoadingTask.Wait();
+					task.Wait();
 				}
 			}
 
@@ -197,7 +199,11 @@ namespace DalraDor
 					{
 						if( CheckScriptPath(filePath) )
 						{
-							var fileMem = new FileMem(filePath, System.IO.File.ReadAllBytes(filePath));
+							// A script that cannot be read is reported, and the scan goes on.
+							byte[] bytes;
+							try { bytes = System.IO.File.ReadAllBytes(filePath); }
+							catch( Exception e ) { AddError(e.Message); continue; }
+							var fileMem = new FileMem(filePath, bytes);
 							var data = fileMem.ReadString();
 							if( data != null )
 							{

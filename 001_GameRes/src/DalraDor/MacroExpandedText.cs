@@ -47,9 +47,7 @@ namespace DalraDor
 				}
 
 				IsLoadOK = false;
-				// Retries with the same buffer after a failure, so the result matches the first
-				// attempt.
-				return Load(buffer);
+				return false;
 			}
 
 			public bool Load(byte[] data)

@@ -37,9 +37,9 @@ namespace DalraDor.File
 		}
 		private CacheFileInfo Find(string path)
 		{
-			// Lookups are case-insensitive only because keys are lowered here; entries must be
-			// stored under lower-cased keys too.
-			path = path.ToLower();
+			// Entries are keyed as CacheFileInfo.Key: the lower-cased name without folder and
+			// extension.
+			path = CacheFileInfo.FilenameToKey(path);
 			return Files.TryGetValue(path, out var val) ? val : null;
 		}
 		private void ToFirst(CacheFileInfo info)

@@ -209,13 +209,13 @@ namespace DalraDor.Script
             blockIndex = textBlocks.Count;
             blockLine = 0;
 
-            if (line < 0)
+            // With no blocks there is no line to reach.
+            if (line < 0 || textBlocks.Count == 0)
             {
                 return false;
             }
 
             blockIndex = 0;
-            // Needs at least one block: with an empty list this indexes element 0 and throws.
             // Blocks with zero lines are skipped.
             while (line >= textBlocks[blockIndex].TextCount)
             {

@@ -25,7 +25,8 @@ namespace DalraDor.Script
 
 			if (SourceText != null)
 			{
-				fileName = SourceText.CurrentTextFile.FileName;
+				// At the end position there is no current file, and the message stands alone.
+				fileName = SourceText.CurrentTextFile?.FileName;
 				// The stored line is zero-based; messages show it one-based.
 				lineNumber = SourceText.CurrentSourceTextLine + 1;
 			}

@@ -661,16 +661,14 @@ namespace DalraDor.Script
 		public List<string> Load(byte[] data)
 		{
 			var fileBuffer = new BinaryBuffer(data);
-			// The success flag is ignored, so a failed load still returns whatever is in result.
-			Load(fileBuffer);
-			return result;
+			// null when the data is not CSTX text.
+			return Load(fileBuffer) ? result : null;
 		}
 
 		public List<string> Export()
 		{
 			var fileBuffer = new BinaryBuffer(this.buffer);
-			Load(fileBuffer);
-			return result;
+			return Load(fileBuffer) ? result : null;
 		}
 
 		private bool Load(BinaryBuffer buffer)
@@ -716,22 +714,18 @@ namespace DalraDor.Script
 			// 既にロード済みならクリア
 			Clear();
 
-			// Clear does not empty result, so loading twice into the same object appends.
+			result.Clear();
 			int numText = buffer.ReadInt();
 
 			// numText 回分文章ロード
 			for (int i = 0; i < numText; i++)
 			{
 				int len = buffer.ReadLength();
-				// The inner count is read and used as a string count for each outer entry. Empty
-				// or null strings are dropped, so line positions can shift.
+				// Each entry holds len lines; blank lines are kept, so line positions stay.
 				for (int j = 0; j < len; j++)
 				{
 					string str = buffer.ReadString();
-					if (!string.IsNullOrEmpty(str))
-					{
-						result.Add(str);
-					}
+					result.Add(str);
 				}
 
 			}

@@ -187,7 +187,7 @@ namespace DalraDor.Utility
         {
             var name = str.GetLetterOrDigit();
 
-            if (name == null)
+            if (string.IsNullOrEmpty(name))
             {
                 AddError(str, "属性として不正な文字があります");
                 return false;
