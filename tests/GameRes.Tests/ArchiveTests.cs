@@ -191,6 +191,7 @@ namespace GameRes.Tests
             var text = Encoding.ASCII.GetBytes("zlc2 packed text, 29 bytes..");
             File.WriteAllBytes(Path.Combine(folder, "b.bin"), plain);
             File.WriteAllBytes(Path.Combine(folder, "a.zlc"), GameRes.SystemC.ArcFPK.ZLC2_Compress(text));
+            Assert.Equal(TestData.Bytes("ZLC2", 3, (byte)0, "abc"), GameRes.SystemC.ArcFPK.ZLC2_Compress(Encoding.ASCII.GetBytes("abc")));
             Assert.Throws<Exception>(() => new GameRes.SystemC.ArcFPK().Pack(folder));
 
             var names = new[] { "b.bin", "a.zlc" };

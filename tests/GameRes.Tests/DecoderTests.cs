@@ -133,6 +133,11 @@ namespace GameRes.Tests
                 Assert.Equal(Color.FromArgb(255, 255, 255).ToArgb(), image.GetPixel(3, 0).ToArgb());
                 Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), image.GetPixel(3, 1).ToArgb());
             }
+            // One colour only: the threshold is that value.
+            using (var blank = new Bitmap(2, 2))
+            {
+                Assert.Equal(0, GameRes.ImageProcess.ImageProcess.Value1(blank));
+            }
         }
 
         static byte[] Bmp(int width, int height, byte[] pixels, int compression = 0)
@@ -168,6 +173,13 @@ namespace GameRes.Tests
                 expected[i] = (byte)(bottom[i] - top[i]);
             }
             Assert.Equal(expected, body);
+
+            // One-pixel rows, each padded to four bytes in the BMP and stored without padding.
+            new GameRes.Silky.ArcAKB(Write(dir, "narrow.bmp", Bmp(1, 2, new byte[] { 9, 8, 7, 0, 1, 2, 3, 0 })));
+            akb = File.ReadAllBytes(Path.Combine(dir, "narrow.akb"));
+            using (var lzss = new GameRes.LzssStream(new MemoryStream(akb, 32, akb.Length - 32), System.IO.Compression.CompressionMode.Decompress))
+                Assert.Equal(6, lzss.Read(body, 0, 24));
+            Assert.Equal(new byte[] { 8, 6, 4, 1, 2, 3 }, body.Take(6));
 
             var rle = Write(dir, "rle.bmp", Bmp(4, 2, pixels, 1));
             Assert.Throws<Exception>(() => new GameRes.Silky.ArcAKB(rle));

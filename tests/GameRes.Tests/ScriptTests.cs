@@ -48,8 +48,8 @@ namespace GameRes.Tests
             var path = Write(dir, "a.dat", Bytes((byte)0x24, new byte[15], 1, "first", (byte)0, 2, (byte)0, 3, "second", (byte)0));
             var dat = new GameRes.AMUSE.ArcDAT(path);
             var texts = dat.Export(Gbk);
-            Assert.Equal(new[] { "first", "second" }, texts.Select(t => t.text));
-            Assert.Equal(new[] { 1, 3 }, texts.Select(t => t.messageID));
+            Assert.Equal(new[] { "first", "", "second" }, texts.Select(t => t.text));
+            Assert.Equal(new[] { 1, 2, 3 }, texts.Select(t => t.messageID));
             texts[0].text = "1st";
             dat.Import();
             Assert.Equal("1st  ", dat.Export(Gbk)[0].text);
@@ -57,15 +57,15 @@ namespace GameRes.Tests
             dat = new GameRes.AMUSE.ArcDAT(path);
             dat.Export(Gbk)[0].text = "1st";
             dat.Import2();
-            Assert.Equal(new[] { "1st", "second" }, dat.Export(Gbk).Select(t => t.text));
-            Assert.Equal(16 + 8 + 11, dat.buffer.Length);
+            Assert.Equal(new[] { "1st", "", "second" }, dat.Export(Gbk).Select(t => t.text));
+            Assert.Equal(16 + 8 + 5 + 11, dat.buffer.Length);
 
             dat = new GameRes.AMUSE.ArcDAT(path);
             texts = dat.Export(Gbk);
             texts[0].text = "1st";
-            texts[1].text = "a much longer text";
+            texts[2].text = "a much longer text";
             dat.Import3();
-            Assert.Equal(new[] { "1st\n\n", "a much" }, dat.Export(Gbk).Select(t => t.text));
+            Assert.Equal(new[] { "1st\n\n", "", "a much" }, dat.Export(Gbk).Select(t => t.text));
         }
 
         [Fact]
@@ -274,8 +274,8 @@ namespace GameRes.Tests
 
             lines[2].src = "Bonjour";
             snr.Import();
-            Assert.Equal(0xA0 | 27, snr.buffer[0]);
-            Assert.Equal(new[] { "a", "\\text", "Bonjour", "\\endtext", "b", "" }, snr.Export(Encoding.UTF8).Select(l => l.src));
+            Assert.Equal(0xA0 | 26, snr.buffer[0]);
+            Assert.Equal(new[] { "a", "\\text", "Bonjour", "\\endtext", "b" }, snr.Export(Encoding.UTF8).Select(l => l.src));
         }
 
         static byte[] Pascal(string text)

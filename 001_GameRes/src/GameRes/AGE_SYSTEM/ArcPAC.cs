@@ -64,6 +64,7 @@ namespace GameRes.AGE_SYSTEM
         public List<PackEntry> TryOpen(string filePath)
         {
             buffer = File.ReadAllBytes(filePath);
+            dir = new List<PackEntry>();
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
             {
                 int count = reader.ReadInt16();
@@ -132,10 +133,15 @@ namespace GameRes.AGE_SYSTEM
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
             {
                 // Message data is recognised by an int16 of 6 at offset 4 and a uint32 of 1310800
-                // at offset 6.
-                reader.BaseStream.Position = entry.Offset+4;
-                short imgType = reader.ReadInt16();
-                uint magic = reader.ReadUInt32();
+                // at offset 6; an entry shorter than 10 bytes is not message data.
+                short imgType = 0;
+                uint magic = 0;
+                if (entry.Size >= 10)
+                {
+                    reader.BaseStream.Position = entry.Offset+4;
+                    imgType = reader.ReadInt16();
+                    magic = reader.ReadUInt32();
+                }
                 if (imgType == 6 && magic == 1310800)
                 {
                     reader.BaseStream.Position = entry.Offset;
@@ -234,10 +240,15 @@ namespace GameRes.AGE_SYSTEM
                     byte[] Output_buffer;
                     using (BinaryReader reader = new BinaryReader(new MemoryStream(sourceFiles[i].fileBuffer)))
                     {
-                        // Files shorter than 10 bytes make these reads throw.
-                        reader.BaseStream.Position += 4;
-                        short imgType = reader.ReadInt16();
-                        uint magic = reader.ReadUInt32();
+                        // Files shorter than 10 bytes are not message data and are stored as they are.
+                        short imgType = 0;
+                        uint magic = 0;
+                        if (reader.BaseStream.Length >= 10)
+                        {
+                            reader.BaseStream.Position += 4;
+                            imgType = reader.ReadInt16();
+                            magic = reader.ReadUInt32();
+                        }
                         if (imgType == 6 && magic == 1310800)
                         {
                             reader.BaseStream.Position = 0;

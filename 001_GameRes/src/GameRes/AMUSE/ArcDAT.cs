@@ -53,10 +53,8 @@ namespace GameRes.AMUSE
             entryInfo.position = position;
             entryInfo.maxlength = array.Length - 1;
             entryInfo.messageID = messageID;
-            if (!text.Equals("") && entryInfo.maxlength != 0)
-            {
-                result.Add(entryInfo);
-            }
+            // Empty records are kept too, so Import2 and Import3 write every record back.
+            result.Add(entryInfo);
             return result;
         }
         /// <summary>

@@ -87,8 +87,9 @@ namespace GameRes.ImageProcess
                         maxC += *pHis--;
                     }
                     // The new threshold is the mean of the two group averages, in integer
-                    // division, e.g. averages 60 and 180 give 120.
-                    bestThreshold = (int)(minA / minC + maxA / maxC) / 2;
+                    // division, e.g. averages 60 and 180 give 120. An empty group counts as the
+                    // threshold itself, so a single-valued image keeps its value.
+                    bestThreshold = (int)((minC == 0 ? Threshold : minA / minC) + (maxC == 0 ? Threshold : maxA / maxC)) / 2;
 
                     //遍历完为止计算出全部结果 
                 }

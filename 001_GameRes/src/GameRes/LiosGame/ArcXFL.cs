@@ -45,6 +45,7 @@ namespace GameRes.LiosGame
         {
 
             buffer = File.ReadAllBytes(filePath);
+            dir = new List<Entry>();
             using (var reader = new BinaryReader(new MemoryStream(buffer)))
             {
                 if (reader.ReadInt32() != 0x1424C)

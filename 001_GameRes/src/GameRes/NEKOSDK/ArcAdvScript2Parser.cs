@@ -92,7 +92,14 @@ namespace GameRes.NEKOSDK
                 {
                     writer.BaseStream.Position = result[i].position;
                     int filePosition;
-                    var bytes = Encoding.GetEncoding(936).GetBytes(result[i].text);
+                    var text = result[i].text;
+                    var bytes = Encoding.GetEncoding(936).GetBytes(text);
+                    // A text too long for its slot is cut at a character boundary, then padded.
+                    while (bytes.Length > result[i].maxlength)
+                    {
+                        text = text.Substring(0, text.Length - 1);
+                        bytes = Encoding.GetEncoding(936).GetBytes(text);
+                    }
                     var byteLen = bytes.Length;
                     /*如果长度够，则直接写入。否则写入截断文本，并使用空格补全文本至当前长度*/
                     if (byteLen >= result[i].maxlength)

@@ -50,6 +50,7 @@ namespace GameRes.Nejii
         {
             fileFullPath = filePath;
             buffer = File.ReadAllBytes(filePath);
+            dir = new List<Entry>();
             long fileLen = buffer.Length;
             if (fileLen <= 12)
             {

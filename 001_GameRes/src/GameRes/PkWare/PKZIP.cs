@@ -30,7 +30,7 @@ namespace GameRes.PkWare
             IsPacked    = true;
             // SharpZipLib reports -1 for an unknown size. Under the default unchecked cast, that
             // wraps to 0xFFFFFFFF.
-            Size        = (uint)Math.Min (entry.Size, 0xffffffffU);
+            Size        = (uint)Math.Min (entry.CompressedSize, 0xffffffffU);
             UnpackedSize = (uint)Math.Min (entry.Size, 0xffffffffU);
             Offeset = (long)entry.Offset;
         }

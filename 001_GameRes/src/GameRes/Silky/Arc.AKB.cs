@@ -90,6 +90,7 @@ namespace GameRes.Silky
             {
                 file += ".icon";
             }
+            image.Dispose();
             FileInfo fi = new FileInfo(file);
             // The folder is created first so WriteAllBytes does not fail on a missing directory.
             Directory.CreateDirectory(fi.Directory.FullName);
@@ -188,15 +189,17 @@ namespace GameRes.Silky
         }
 
         /// <summary>
-        /// Reverses row order for height rows only. Any bytes past those rows stay zero.
+        /// Reverses row order for height rows only, and drops the BMP's padding, which fills each
+        /// row to a multiple of four bytes.
         /// </summary>
         private byte[] AdjustImage(byte[] pixels, int inner_stride, int height)
         {
-            var tmp = new byte[pixels.Length];
+            var tmp = new byte[inner_stride * height];
+            int bmp_stride = (inner_stride + 3) & ~3;
             int p = 0;
             for (int src = height - 1; src >= 0; --src)
             {
-                Buffer.BlockCopy(pixels, src * inner_stride, tmp, p, inner_stride);
+                Buffer.BlockCopy(pixels, src * bmp_stride, tmp, p, inner_stride);
                 p += inner_stride;
             }
             return tmp;
@@ -251,8 +254,7 @@ namespace GameRes.Silky
                 writer.Write(info.infoHeader.biHeight);
                 writer.Flush();
                 int PixelSize = 3;//bgr byte[0:3]
-                // Assumes 3 bytes per pixel and no row padding, e.g. width 640 gives 1920 bytes
-                // per row.
+                // 3 bytes per pixel, rows without padding, e.g. width 640 gives 1920 bytes per row.
                 int inner_stride = info.infoHeader.biWidth * PixelSize;
                 // y is unsigned, so only a zero height skips the flip. BMP rows are stored
                 // bottom-up, so flipping first makes the delta's row above the visual row above.

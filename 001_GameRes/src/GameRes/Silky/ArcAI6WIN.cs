@@ -22,6 +22,7 @@ namespace GameRes.Silky
         public List<Entry> TryOpen(string filePath)
         {
             buffer = File.ReadAllBytes(filePath);
+            dir = new List<Entry>();
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
             {
                 var count = reader.ReadInt32();

@@ -140,6 +140,7 @@ namespace GameRes.SystemC
         public List<Entry> TryOpen(string filePath)
         {
             buffer = File.ReadAllBytes(filePath);
+            dir = new List<Entry>();
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
             {
                 var num = reader.ReadInt32();
@@ -246,7 +247,8 @@ namespace GameRes.SystemC
 
         public static Byte[] ZLC2_Compress(Byte[] buffer)
         {
-            Byte[] dst_buffer = new Byte[(int)(buffer.Length * 2)];
+            // Room for the 8-byte header and a control byte per 8 bytes, even for a tiny file.
+            Byte[] dst_buffer = new Byte[(int)(buffer.Length * 2) + 9];
             using (BinaryWriter writer = new BinaryWriter(new MemoryStream(dst_buffer)))
             {
                 int tag = 0x32434C5A; //ZLC2

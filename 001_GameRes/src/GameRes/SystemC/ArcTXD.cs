@@ -116,7 +116,7 @@ namespace GameRes.SystemC
                     var zero = 0;
                     headerWriter.Write(type);
                     headerWriter.Flush();
-                    headerWriter.Write(messageCount);
+                    headerWriter.Write(result.Count);
                     headerWriter.Flush();
                     headerWriter.Write(zero);
                     headerWriter.Flush();

@@ -90,6 +90,8 @@ namespace GameRes.Unity
 
                 stringBuilder.Append('\n');
             }
+            // Export split the text at each '\n', so the last entry gets none.
+            stringBuilder.Length--;
 
             var tmp = stringBuilder.ToString();
             var data = packer.Pack(tmp);

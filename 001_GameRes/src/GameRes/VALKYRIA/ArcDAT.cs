@@ -36,6 +36,7 @@ namespace GameRes.VALKYRIA
         public List<Entry> TryOpen(string filePath)
         {
             buffer = File.ReadAllBytes(filePath);
+            dir = new List<Entry>();
             using (var reader = new BinaryReader(new MemoryStream(buffer)))
             { 
                 uint index_length = reader.ReadUInt32();

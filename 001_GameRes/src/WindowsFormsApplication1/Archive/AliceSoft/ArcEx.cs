@@ -370,8 +370,11 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                         // table reads its own fields before its rows.
                         if (nr_fields == 0)
                         {
+                            // The enclosing table's skip list comes back once this table is read.
+                            var outerIndexTable = new List<uint>(IDListIndexTable);
                             ex_read_fields(ref reader, ref value.t);
                             ex_read_table(ref reader, ref value.t, ref value.t.fields, value.t.nr_fileds);
+                            IDListIndexTable = outerIndexTable;
                         }
                         else
                         {
