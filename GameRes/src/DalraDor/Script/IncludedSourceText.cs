@@ -327,11 +327,11 @@ namespace DalraDor.Script
 				}
 
 				// インクルードを行ったかを示すフラグから次のブロックの行数
-				int num2 = overwriteFlag ? 1 : 0;
+				int overwrittenLines = overwriteFlag ? 1 : 0;
 
 				// それ以外の場合は、
 				// 現在のテキストブロックを指定行の手前までとし、残りを次のブロックとする。
-				var nextBlock = new TextBlock(SourceText, SourceTextLine + line + num2, TextCount - line - num2);
+				var nextBlock = new TextBlock(SourceText, SourceTextLine + line + overwrittenLines, TextCount - line - overwrittenLines);
 				nextBlock.IncludeTextObject = IncludeTextObject;
 				nextBlock.IncludeTextIndex = IncludeTextIndex;
 

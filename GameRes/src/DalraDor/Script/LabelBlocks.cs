@@ -8,14 +8,14 @@ using DalraDor.Utility;
 
 namespace DalraDor.Script
 {
+	/// <summary>
+	/// Named flow blocks over macro-expanded script text, plus reading and writing compiled
+	/// script text in the CSTX format.
+	/// </summary>
 	public partial class LabelBlocks
 	{
 		//ファイル名
 		public string FileName = "";
-		/// <summary>
-		/// Named flow blocks over macro-expanded script text, plus reading and writing compiled
-		/// script text in the CSTX format.
-		/// </summary>
 		public string PtrFileName = "";
 		public string FullFilePath = "";
 
@@ -564,17 +564,17 @@ namespace DalraDor.Script
 			return true;
 		}
 
-		public void WriteInt(List<byte> arrary, int data)
+		public void WriteInt(List<byte> array, int data)
 		{
 			// Little-endian 32-bit integer.
-			arrary.Add((byte)data);
-			arrary.Add((byte)(data >>= 8));
-			arrary.Add((byte)(data >>= 8));
-			arrary.Add((byte)(data >> 8));
+			array.Add((byte)data);
+			array.Add((byte)(data >>= 8));
+			array.Add((byte)(data >>= 8));
+			array.Add((byte)(data >> 8));
 		}
 
 		// 整数値を可変長エンコードして書き出す
-		public void WriteLengthArarry(List<byte> arrary, int len)
+		public void WriteLengthArarry(List<byte> array, int len)
 		{
 			// Unsigned 7-bit groups, low group first, with the high bit set when more groups
 			// follow. Example: 300 is written as 0xAC 0x02, and a negative length takes 5 bytes.
@@ -584,7 +584,7 @@ namespace DalraDor.Script
 				byte data = (byte)(work & 0x7f);
 				work >>= 7;
 				data |= (byte)((work != 0) ? 0x80 : 0x00);
-				arrary.Add(data);
+				array.Add(data);
 
 				// 続きが無ければ終了
 				if (data < 0x80)
@@ -595,29 +595,29 @@ namespace DalraDor.Script
 
 		}
 
-		public static byte[] CompressBytes(byte[] str)
+		public static byte[] CompressBytes(byte[] data)
 		{
-			MemoryStream reader = new MemoryStream(str);
+			MemoryStream reader = new MemoryStream(data);
 			reader.Position = 0;
 			MemoryStream writer = new MemoryStream();
 			// leaveOpen keeps the writer usable, and disposing the deflate stream flushes its last
 			// block before ToArray is called.
-			using (DeflateStream stream1 = new DeflateStream(writer, CompressionMode.Compress, true))
+			using (DeflateStream stream = new DeflateStream(writer, CompressionMode.Compress, true))
 			{
 				byte[] buffer = new byte[1024];
 				int count;
 				while ((count = reader.Read(buffer, 0, buffer.Length)) > 0)
 				{
-					stream1.Write(buffer, 0, count);
+					stream.Write(buffer, 0, count);
 				}
 			}
 
 			return writer.ToArray();
 		}
 
-		public static byte[] DecompressBytes(byte[] str)
+		public static byte[] DecompressBytes(byte[] data)
 		{
-			MemoryStream reader = new MemoryStream(str);
+			MemoryStream reader = new MemoryStream(data);
 			reader.Position = 0;
 			MemoryStream writer = new MemoryStream();
 			using (DeflateStream dstream = new DeflateStream(reader, CompressionMode.Decompress, true))

@@ -318,8 +318,6 @@ namespace DalraDor
 
 			public bool Load(string filePath)
 			{
-				bool is_ok = false;
-
 				// No saved label file yet, as on a first run: not loaded.
 				if( !System.IO.File.Exists(filePath) )
 				{
@@ -327,9 +325,7 @@ namespace DalraDor
 				}
 
 				var data = System.IO.File.ReadAllBytes(filePath);
-                is_ok = Load(data);
-
-				return is_ok;
+				return Load(data);
 			}
 
 			public bool Save(string path)

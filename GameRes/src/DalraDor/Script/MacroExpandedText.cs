@@ -143,9 +143,9 @@ namespace DalraDor
 				int i = 0;
 				for (int blockIndex = 0; blockIndex < textBlocks.Count; blockIndex++)
 				{
-					for(int jj=0;jj< (textBlocks[blockIndex].ExpandedText.Count);jj++)
+					for(int line=0;line< (textBlocks[blockIndex].ExpandedText.Count);line++)
 					{
-						textBlocks[blockIndex].ExpandedText[jj] = result[i];
+						textBlocks[blockIndex].ExpandedText[line] = result[i];
 						i++; 
 					}
 				}
@@ -351,12 +351,12 @@ namespace DalraDor
 					// numbering, but their length still counts toward the output position.
 					if( block.Type != BlockType.ExpandedMacro )
 					{
-						var endLine = block.SourceStartLine;
-						var startLine = endLine + block.TextCount;
+						var startLine = block.SourceStartLine;
+						var endLine = startLine + block.TextCount;
 
-						if( (endLine <= sourceLine) && (sourceLine < startLine) )
+						if( (startLine <= sourceLine) && (sourceLine < endLine) )
 						{
-							return line + (sourceLine - endLine);
+							return line + (sourceLine - startLine);
 						}
 					}
 

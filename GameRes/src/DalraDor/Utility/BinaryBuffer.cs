@@ -248,12 +248,12 @@ namespace DalraDor.Utility
             writeBuffer.Add(unchecked((byte)(data >> 24)));
         }
 
-        public void WriteInt(List<byte> arrary, int data)
+        public void WriteInt(List<byte> array, int data)
         {
-            arrary.Add(unchecked((byte)data));
-            arrary.Add(unchecked((byte)(data >> 8)));
-            arrary.Add(unchecked((byte)(data >> 16)));
-            arrary.Add(unchecked((byte)(data >> 24)));
+            array.Add(unchecked((byte)data));
+            array.Add(unchecked((byte)(data >> 8)));
+            array.Add(unchecked((byte)(data >> 16)));
+            array.Add(unchecked((byte)(data >> 24)));
         }
 
         /// <summary>
@@ -295,7 +295,7 @@ namespace DalraDor.Utility
             } while (t >= 0x80);
         }
 
-        public void WriteLengthArarry(List<byte> arrary, int len)
+        public void WriteLengthArarry(List<byte> array, int len)
         {
             uint x = unchecked((uint)len);
             byte t;
@@ -304,7 +304,7 @@ namespace DalraDor.Utility
                 t = (byte)(x & 0x7f);
                 x >>= 7;
                 t |= (x != 0) ? (byte)0x80 : (byte)0x00;
-                arrary.Add(t);
+                array.Add(t);
             } while (t >= 0x80);
         }
 
@@ -493,10 +493,10 @@ namespace DalraDor.Utility
         {
             // Reverses WriteEncode. A compressed length of 0 means the raw bytes follow in place
             // and are read directly from here.
-            var oringinalLength = ReadInt();
+            var originalLength = ReadInt();
             var compressedLength = ReadInt();
 
-            if (oringinalLength <= 0)
+            if (originalLength <= 0)
             {
                 return false;
             }
@@ -526,7 +526,7 @@ namespace DalraDor.Utility
                 Array.Copy(readBuffer, CurrentPosition + compressedLength, remainingBuffer, 0, remainingLength);
             }
 
-            if (!Decode((CompressionType)type, oringinalLength, compressedLength))
+            if (!Decode((CompressionType)type, originalLength, compressedLength))
             {
                 return false;
             }
@@ -673,10 +673,10 @@ namespace DalraDor.Utility
         /// </summary>
         public void WriteDictionaryBuffer(Dictionary<string, byte[]> buffers)
         {
-            foreach (var temp in buffers)
+            foreach (var pair in buffers)
             {
-                var key = temp.Key;
-                var buf = temp.Value;
+                var key = pair.Key;
+                var buf = pair.Value;
                 Write(key);
                 Write(buf);
             }
@@ -688,7 +688,7 @@ namespace DalraDor.Utility
         /// </summary>
         public Dictionary<string, byte[]> ReadDictionaryBuffer()
         {
-            var xdict = new Dictionary<string, byte[]>();
+            var dictionary = new Dictionary<string, byte[]>();
             while (true)
             {
                 var key = ReadString();
@@ -697,9 +697,9 @@ namespace DalraDor.Utility
                     break;
                 }
                 var value = ReadBytes();
-                xdict[key] = value;
+                dictionary[key] = value;
             }
-            return xdict;
+            return dictionary;
         }
     }
 }

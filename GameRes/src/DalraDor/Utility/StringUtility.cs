@@ -139,7 +139,7 @@ namespace DalraDor.Utility
         /// escapes the next closing bracket, and two backslashes cancel each other. Unterminated
         /// text restores the cursor and returns null. Example: for 'a\'b' x it returns 'a\'b'.
         /// </summary>
-        public string GetBracketString(char bracketStartChar, char bracketEndChar, bool canEsccape = true)
+        public string GetBracketString(char bracketStartChar, char bracketEndChar, bool canEscape = true)
         {
             if (IsEnd)
             {
@@ -170,7 +170,7 @@ namespace DalraDor.Utility
                 }
                 else
                 {
-                    escape = canEsccape && !escape && ch == '\\';
+                    escape = canEscape && !escape && ch == '\\';
                 }
 
                 ++CurrentIndex;

@@ -211,7 +211,7 @@ namespace DalraDor.Utility
             str.Skip();
 
             var ch = str.CurrentChar;
-            switch ((int)ch)
+            switch (ch)
             {
                 case '"':
                 case '\'':
@@ -228,7 +228,7 @@ namespace DalraDor.Utility
                         break;
                     }
                 // '\0' comes from reading past the end of the text.
-                case 0:
+                case '\0':
                     {
                         AddError(str, "属性値の途中で終端を検出しました");
                         return false;
