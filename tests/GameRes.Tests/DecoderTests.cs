@@ -127,7 +127,7 @@ namespace GameRes.Tests
                 }
                 GameRes.ImageProcess.ImageProcess.ToGrey(image);
                 Assert.Equal(124, image.GetPixel(0, 0).G);
-                int threshold = GameRes.ImageProcess.ImageProcess.Value1(image);
+                int threshold = GameRes.ImageProcess.ImageProcess.IterativeThreshold(image);
                 Assert.Equal(72, threshold);
                 GameRes.ImageProcess.ImageProcess.Thresholding(threshold, image);
                 Assert.Equal(Color.FromArgb(255, 255, 255).ToArgb(), image.GetPixel(3, 0).ToArgb());
@@ -136,7 +136,7 @@ namespace GameRes.Tests
             // One colour only: the threshold is that value.
             using (var blank = new Bitmap(2, 2))
             {
-                Assert.Equal(0, GameRes.ImageProcess.ImageProcess.Value1(blank));
+                Assert.Equal(0, GameRes.ImageProcess.ImageProcess.IterativeThreshold(blank));
             }
         }
 

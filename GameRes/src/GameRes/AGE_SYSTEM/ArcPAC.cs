@@ -20,27 +20,27 @@ namespace GameRes.AGE_SYSTEM
         /// </summary>
         public int strlen(BinaryReader reader)
         {
-            int num = 0;
-            bool flag = false;
+            int length = 0;
+            bool foundZero = false;
             long position = reader.BaseStream.Position;
             while (reader.BaseStream.Position != reader.BaseStream.Length)
             {
                 if (reader.ReadByte() == 0)
                 {
-                    flag = true;
+                    foundZero = true;
                     break;
                 }
             }
-            if (flag)
+            if (foundZero)
             {
-                num = (int)(reader.BaseStream.Position - position - 1L);
+                length = (int)(reader.BaseStream.Position - position - 1L);
             }
             else
             {
-                num = (int)(reader.BaseStream.Position - position);
+                length = (int)(reader.BaseStream.Position - position);
             }
             reader.BaseStream.Position = position;
-            return num;
+            return length;
         }
         /// <summary>
         /// Names sit in zero-padded fields, so decoding stops at the first zero and uses code page
@@ -52,14 +52,14 @@ namespace GameRes.AGE_SYSTEM
             {
                 throw new Exception("不支持的文件格式!");
             }
-            byte[] array = new byte[length];
-            Buffer.BlockCopy(buffer, index, array, 0, length);
-            int length2 = 0;
-            using (BinaryReader reader = new BinaryReader(new MemoryStream(array)))
+            byte[] field = new byte[length];
+            Buffer.BlockCopy(buffer, index, field, 0, length);
+            int nameLength = 0;
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(field)))
             {
-                length2 = strlen(reader);
+                nameLength = strlen(reader);
             }
-            return Encoding.GetEncoding(932).GetString(array, 0, length2);
+            return Encoding.GetEncoding(932).GetString(field, 0, nameLength);
         }
         public List<PackEntry> TryOpen(string filePath)
         {
@@ -103,8 +103,8 @@ namespace GameRes.AGE_SYSTEM
                 reader.BaseStream.Position = 7;
                 for (int i = 0; i < count; i++)
                 {
-                    byte[] name_temp = reader.ReadBytes((int)nameLen);
-                    string name = GetCstring(name_temp, 0, name_temp.Length);
+                    byte[] nameField = reader.ReadBytes((int)nameLen);
+                    string name = GetCstring(nameField, 0, nameField.Length);
                     PackEntry entry = new PackEntry();
                     if (arcType == 1)
                     {
@@ -129,7 +129,7 @@ namespace GameRes.AGE_SYSTEM
         }
         public byte[] Export(PackEntry entry)
         {
-            byte[] Output_buffer;
+            byte[] output;
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
             {
                 // Message data is recognised by an int16 of 6 at offset 4 and a uint32 of 1310800
@@ -152,7 +152,7 @@ namespace GameRes.AGE_SYSTEM
                     int message_count = reader.ReadInt32();
                     reader.BaseStream.Position = entry.Offset;
                     byte[] data = reader.ReadBytes((int)entry.Size);
-                    Output_buffer = data;
+                    output = data;
                     int idx = 4;
                     for (int j = 0; j < message_count; j++)
                     {
@@ -178,10 +178,10 @@ namespace GameRes.AGE_SYSTEM
                 else
                 {
                     reader.BaseStream.Position = entry.Offset;
-                    Output_buffer = reader.ReadBytes((int)entry.Size);
+                    output = reader.ReadBytes((int)entry.Size);
                 }
             }
-            return Output_buffer;
+            return output;
         }
         /// <summary>
         /// Packs every file directly in packPath into "&lt;packPath&gt;.pac" beside it, in
@@ -202,42 +202,42 @@ namespace GameRes.AGE_SYSTEM
             }
             string folderPath = Path.GetDirectoryName(packPath);
             string fileName = Path.GetFileNameWithoutExtension(packPath);
-            using (BinaryWriter write = new BinaryWriter(new FileStream(Path.Combine(folderPath, fileName + ".pac"), FileMode.Create)))
+            using (BinaryWriter writer = new BinaryWriter(new FileStream(Path.Combine(folderPath, fileName + ".pac"), FileMode.Create)))
             {
-                short cnt = (short)sourceFiles.Count;
-                write.Write(cnt);
-                write.Flush();
+                short count = (short)sourceFiles.Count;
+                writer.Write(count);
+                writer.Flush();
                 byte nameLen = 48;
-                write.Write(nameLen);
-                write.Flush();
-                uint firstOffset = (uint)(7 + (nameLen + 12) * cnt);
-                write.Write(firstOffset);
-                write.Flush();
+                writer.Write(nameLen);
+                writer.Flush();
+                uint firstOffset = (uint)(7 + (nameLen + 12) * count);
+                writer.Write(firstOffset);
+                writer.Flush();
                 long packInfoPos = 0;
                 for (int i = 0; i < sourceFiles.Count; i++)
                 {
-                    byte[] filesName = Encoding.GetEncoding(932).GetBytes(sourceFiles[i].Name);
+                    byte[] nameBytes = Encoding.GetEncoding(932).GetBytes(sourceFiles[i].Name);
                     // Names over 48 bytes in code page 932 are rejected. A 48-byte name has no
                     // terminator, and GetCstring still reads it to the end of the field.
-                    if (filesName.Length > 48)
+                    if (nameBytes.Length > nameLen)
                     {
                         throw new Exception("文件名过长!");
                     }
                     byte[] name = new byte[nameLen];
-                    Buffer.BlockCopy(filesName, 0, name, 0, filesName.Length);
-                    write.Write(name);
-                    write.Flush();
+                    Buffer.BlockCopy(nameBytes, 0, name, 0, nameBytes.Length);
+                    writer.Write(name);
+                    writer.Flush();
                     // Offsets are written as 8 bytes relative to the data area and sizes as 4
                     // bytes, so sizes 100 and 50 give offsets 0 and 100.
-                    write.Write(packInfoPos);
-                    write.Flush();
+                    writer.Write(packInfoPos);
+                    writer.Flush();
                     packInfoPos += sourceFiles[i].fileBuffer.Length;
-                    write.Write(sourceFiles[i].fileBuffer.Length);
-                    write.Flush();
+                    writer.Write(sourceFiles[i].fileBuffer.Length);
+                    writer.Flush();
                 }
                 for (int i = 0; i < sourceFiles.Count; i++)
                 {
-                    byte[] Output_buffer;
+                    byte[] output;
                     using (BinaryReader reader = new BinaryReader(new MemoryStream(sourceFiles[i].fileBuffer)))
                     {
                         // Files shorter than 10 bytes are not message data and are stored as they are.
@@ -255,7 +255,7 @@ namespace GameRes.AGE_SYSTEM
                             int message_count = reader.ReadInt32();
                             reader.BaseStream.Position = 0;
                             byte[] data = reader.ReadBytes((int)reader.BaseStream.Length);
-                            Output_buffer = data;
+                            output = data;
                             int idx = 4;
                             for (int j = 0; j < message_count; j++)
                             {
@@ -278,11 +278,11 @@ namespace GameRes.AGE_SYSTEM
                         }
                         else
                         {
-                            Output_buffer = sourceFiles[i].fileBuffer;
+                            output = sourceFiles[i].fileBuffer;
                         }
                     }
-                    write.Write(Output_buffer);
-                    write.Flush();
+                    writer.Write(output);
+                    writer.Flush();
                 }
             }
         }

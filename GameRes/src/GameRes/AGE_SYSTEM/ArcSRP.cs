@@ -24,7 +24,7 @@ namespace GameRes.AGE_SYSTEM
     {
         public byte[] buffer;
         public List<EntryInfo> result = new List<EntryInfo>();
-        public int stringSectionOffeset;
+        public int stringSectionOffset;
         public string FileName = "";
         public string FullFilePath = "";
         public ArcSRP(string filePath)
@@ -32,13 +32,13 @@ namespace GameRes.AGE_SYSTEM
             buffer = File.ReadAllBytes(filePath);
         }
         /// <summary>
-        /// Returns the index of the first byte equal to flage, or -1 if there is none.
+        /// Returns the index of the first byte equal to flag, or -1 if there is none.
         /// </summary>
-        public int findFlag(byte[] tempBuffer, byte flage)
+        public int findFlag(byte[] data, byte flag)
         {
-            for (int i = 0; i < tempBuffer.Length; i++)
+            for (int i = 0; i < data.Length; i++)
             {
-                if (tempBuffer[i] == flage)
+                if (data[i] == flag)
                 {
                     return i;
                 }
@@ -58,102 +58,102 @@ namespace GameRes.AGE_SYSTEM
             {
                 using (BinaryReader reader = new BinaryReader(input))
                 {
-                    int num = reader.ReadInt32();
-                    if (num > 262144)
+                    int count = reader.ReadInt32();
+                    if (count > 262144)
                     {
                         throw new Exception("不支持的文件格式!");
                     }
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < count; i++)
                     {
-                        ushort num3 = reader.ReadUInt16();
-                        if (num3 < 4)
+                        ushort recordLength = reader.ReadUInt16();
+                        if (recordLength < 4)
                         {
                             throw new Exception("不支持的文件格式!");
                         }
-                        ushort num4 = reader.ReadUInt16();
-                        ushort num5 = reader.ReadUInt16();
-                        if (num3 - 4 != 0)
+                        ushort kind = reader.ReadUInt16();
+                        ushort form = reader.ReadUInt16();
+                        if (recordLength - 4 != 0)
                         {
                             EntryInfo entryInfo = new EntryInfo();
                             // This is the payload offset in the file, where Import writes back.
                             entryInfo.position = (int)reader.BaseStream.Position;
-                            byte[] array = reader.ReadBytes(num3 - 4);
-                            entryInfo.maxlength = num3 - 4;
-                            if (num4 == 0)
+                            byte[] payload = reader.ReadBytes(recordLength - 4);
+                            entryInfo.maxlength = recordLength - 4;
+                            if (kind == 0)
                             {
                                 // When the second field is 0, the whole payload is text.
-                                if (num5 == 0)
+                                if (form == 0)
                                 {
-                                    string text = textCode.GetString(array);
+                                    string text = textCode.GetString(payload);
                                     entryInfo.text = text;
                                     result.Add(entryInfo);
                                     continue;
                                 }
                                 // Only the values 1 to 7 go on, since 0 is handled above.
-                                if ((uint)(num5 - 1) > 6u)
+                                if ((uint)(form - 1) > 6u)
                                 {
                                     continue;
                                 }
                                 // 44 is a comma, which separates the speaker name from the text.
-                                int num6 = findFlag(array, 44);
-                                if (num6 != -1 && num6 != 0)
+                                int comma = findFlag(payload, 44);
+                                if (comma != -1 && comma != 0)
                                 {
                                     // A fixed four-byte lead before the comma is not a name, so
                                     // only the text after the comma is taken.
-                                    if (num6 == 4 && array[0] == 129 && array[1] == 144 && array[2] == 131 && array[3] == 191)
+                                    if (comma == 4 && payload[0] == 129 && payload[1] == 144 && payload[2] == 131 && payload[3] == 191)
                                     {
-                                        byte[] array4 = new byte[array.Length - (num6 + 1)];
-                                        Buffer.BlockCopy(array, num6 + 1, array4, 0, array.Length - (num6 + 1));
-                                        int num7 = findFlag(array4, 44);
-                                        if (num7 != -1 && num7 > 5)
+                                        byte[] afterLead = new byte[payload.Length - (comma + 1)];
+                                        Buffer.BlockCopy(payload, comma + 1, afterLead, 0, payload.Length - (comma + 1));
+                                        int secondComma = findFlag(afterLead, 44);
+                                        if (secondComma != -1 && secondComma > 5)
                                         {
-                                            byte[] array5 = new byte[num7 - 4];
-                                            Buffer.BlockCopy(array4, 0, array5, 0, array5.Length);
-                                            entryInfo.position = entryInfo.position + num6 + 1;
-                                            entryInfo.maxlength = array5.Length;
-                                            entryInfo.text = textCode.GetString(array5);
+                                            byte[] textBytes = new byte[secondComma - 4];
+                                            Buffer.BlockCopy(afterLead, 0, textBytes, 0, textBytes.Length);
+                                            entryInfo.position = entryInfo.position + comma + 1;
+                                            entryInfo.maxlength = textBytes.Length;
+                                            entryInfo.text = textCode.GetString(textBytes);
                                         }
                                         else
                                         {
                                             entryInfo.position += 5;
-                                            entryInfo.maxlength = array4.Length;
-                                            entryInfo.text = textCode.GetString(array4);
+                                            entryInfo.maxlength = afterLead.Length;
+                                            entryInfo.text = textCode.GetString(afterLead);
                                         }
                                     }
                                     else
                                     {
                                         // Bytes before the first comma become the speaker name,
                                         // and the text slot starts right after the comma.
-                                        byte[] array2 = new byte[num6];
-                                        Buffer.BlockCopy(array, 0, array2, 0, num6);
-                                        string text2 = textCode.GetString(array2);
-                                        byte[] array3 = new byte[array.Length - (num6 + 1)];
-                                        Buffer.BlockCopy(array, num6 + 1, array3, 0, array3.Length);
-                                        int num8 = findFlag(array3, 44);
+                                        byte[] nameBytes = new byte[comma];
+                                        Buffer.BlockCopy(payload, 0, nameBytes, 0, comma);
+                                        string name = textCode.GetString(nameBytes);
+                                        byte[] afterComma = new byte[payload.Length - (comma + 1)];
+                                        Buffer.BlockCopy(payload, comma + 1, afterComma, 0, afterComma.Length);
+                                        int secondComma = findFlag(afterComma, 44);
                                         // A second comma past index 5 ends the text 4 bytes before
                                         // it, leaving those bytes and the rest unchanged. E.g. a
                                         // comma at index 10 gives 6 bytes of text.
-                                        if (num8 != -1 && num8 > 5)
+                                        if (secondComma != -1 && secondComma > 5)
                                         {
-                                            byte[] array6 = new byte[num8 - 4];
-                                            Buffer.BlockCopy(array3, 0, array6, 0, array6.Length);
+                                            byte[] textBytes = new byte[secondComma - 4];
+                                            Buffer.BlockCopy(afterComma, 0, textBytes, 0, textBytes.Length);
                                             entryInfo.hasCharactor = true;
                                             entryInfo.Charactor_position = entryInfo.position;
-                                            entryInfo.Charactor_Name = text2;
-                                            entryInfo.Charactor_Name_Size = array2.Length;
-                                            entryInfo.position = entryInfo.position + num6 + 1;
-                                            entryInfo.maxlength = array6.Length;
-                                            entryInfo.text = textCode.GetString(array6);
+                                            entryInfo.Charactor_Name = name;
+                                            entryInfo.Charactor_Name_Size = nameBytes.Length;
+                                            entryInfo.position = entryInfo.position + comma + 1;
+                                            entryInfo.maxlength = textBytes.Length;
+                                            entryInfo.text = textCode.GetString(textBytes);
                                         }
                                         else
                                         {
                                             entryInfo.hasCharactor = true;
                                             entryInfo.Charactor_position = entryInfo.position;
-                                            entryInfo.Charactor_Name = text2;
-                                            entryInfo.Charactor_Name_Size = array2.Length;
-                                            entryInfo.position = entryInfo.position + num6 + 1;
-                                            entryInfo.maxlength = array3.Length;
-                                            entryInfo.text = textCode.GetString(array3);
+                                            entryInfo.Charactor_Name = name;
+                                            entryInfo.Charactor_Name_Size = nameBytes.Length;
+                                            entryInfo.position = entryInfo.position + comma + 1;
+                                            entryInfo.maxlength = afterComma.Length;
+                                            entryInfo.text = textCode.GetString(afterComma);
                                         }
                                     }
                                 }
@@ -161,8 +161,8 @@ namespace GameRes.AGE_SYSTEM
                                 {
                                     // With no comma, or a comma at index 0, the whole payload is
                                     // text.
-                                    string text3 = textCode.GetString(array);
-                                    entryInfo.text = text3;
+                                    string text = textCode.GetString(payload);
+                                    entryInfo.text = text;
                                 }
                                 result.Add(entryInfo);
                             }
@@ -179,67 +179,67 @@ namespace GameRes.AGE_SYSTEM
         /// </summary>
         public void Import()
         {
-            using (BinaryWriter write = new BinaryWriter(new MemoryStream(buffer)))
+            using (BinaryWriter writer = new BinaryWriter(new MemoryStream(buffer)))
             {
                 for (int i = 0; i < result.Count; i++)
                 {
-                    write.BaseStream.Position = result[i].position;
-                    byte[] byteArr = Encoding.GetEncoding(936).GetBytes(result[i].text);
-                    int byteArrLen = byteArr.Length;
+                    writer.BaseStream.Position = result[i].position;
+                    byte[] textBytes = Encoding.GetEncoding(936).GetBytes(result[i].text);
+                    int textLength = textBytes.Length;
                     int len;
-                    if (byteArrLen >= result[i].maxlength)
+                    if (textLength >= result[i].maxlength)
                     {
                         len = result[i].maxlength;
-                        write.Write(byteArr, 0, len);
-                        write.Flush();
+                        writer.Write(textBytes, 0, len);
+                        writer.Flush();
                         if (result[i].hasCharactor)
                         {
                             //替换人名                        
-                            byte[] Charactor_NameArr = new byte[result[i].Charactor_Name_Size];
+                            byte[] nameSlot = new byte[result[i].Charactor_Name_Size];
                             // The name slot keeps its original size, with a longer name cut and a
                             // shorter one zero-filled, so the comma after it does not move.
-                            byte[] temp = Encoding.GetEncoding(936).GetBytes(result[i].Charactor_Name);
-                            if (temp.Length > Charactor_NameArr.Length)
+                            byte[] nameBytes = Encoding.GetEncoding(936).GetBytes(result[i].Charactor_Name);
+                            if (nameBytes.Length > nameSlot.Length)
                             {
-                                Buffer.BlockCopy(temp, 0, Charactor_NameArr, 0, Charactor_NameArr.Length);
+                                Buffer.BlockCopy(nameBytes, 0, nameSlot, 0, nameSlot.Length);
                             }
                             else
                             {
-                                Buffer.BlockCopy(temp, 0, Charactor_NameArr, 0, temp.Length);
+                                Buffer.BlockCopy(nameBytes, 0, nameSlot, 0, nameBytes.Length);
                             }
-                            write.BaseStream.Position = result[i].Charactor_position;
-                            write.Write(Charactor_NameArr);
-                            write.Flush();
+                            writer.BaseStream.Position = result[i].Charactor_position;
+                            writer.Write(nameSlot);
+                            writer.Flush();
                         }
                     }
                     else
                     {
-                        len = byteArrLen;
-                        write.Write(byteArr, 0, len);
-                        write.Flush();
-                        byte[] tempByteArr = new byte[result[i].maxlength - len];
-                        for (int j = 0; j < tempByteArr.Length; j++)
+                        len = textLength;
+                        writer.Write(textBytes, 0, len);
+                        writer.Flush();
+                        byte[] padding = new byte[result[i].maxlength - len];
+                        for (int j = 0; j < padding.Length; j++)
                         {
-                            tempByteArr[j] = 0x20;
+                            padding[j] = 0x20;
                         }
-                        write.Write(tempByteArr, 0, tempByteArr.Length);
-                        write.Flush();
+                        writer.Write(padding, 0, padding.Length);
+                        writer.Flush();
                         if (result[i].hasCharactor)
                         {
                             //替换人名
-                            byte[] Charactor_NameArr = new byte[result[i].Charactor_Name_Size];
-                            byte[] temp = Encoding.GetEncoding(936).GetBytes(result[i].Charactor_Name);
-                            if (temp.Length > Charactor_NameArr.Length)
+                            byte[] nameSlot = new byte[result[i].Charactor_Name_Size];
+                            byte[] nameBytes = Encoding.GetEncoding(936).GetBytes(result[i].Charactor_Name);
+                            if (nameBytes.Length > nameSlot.Length)
                             {
-                                Buffer.BlockCopy(temp, 0, Charactor_NameArr, 0, Charactor_NameArr.Length);
+                                Buffer.BlockCopy(nameBytes, 0, nameSlot, 0, nameSlot.Length);
                             }
                             else
                             {
-                                Buffer.BlockCopy(temp, 0, Charactor_NameArr, 0, temp.Length);
+                                Buffer.BlockCopy(nameBytes, 0, nameSlot, 0, nameBytes.Length);
                             }
-                            write.BaseStream.Position = result[i].Charactor_position;
-                            write.Write(Charactor_NameArr);
-                            write.Flush();
+                            writer.BaseStream.Position = result[i].Charactor_position;
+                            writer.Write(nameSlot);
+                            writer.Flush();
                         }
                     }
                 }

@@ -36,7 +36,7 @@ namespace GameRes.AMUSE
         /// </summary>
         private List<EntryInfo> GetStringLiteral(BinaryReader reader, Encoding textCode)
         {
-            List<byte> list = new List<byte>();
+            List<byte> bytes = new List<byte>();
             int messageID = reader.ReadInt32();
 
             int position = (int)reader.BaseStream.Position;
@@ -44,14 +44,14 @@ namespace GameRes.AMUSE
             do
             {
                 b = reader.ReadByte();
-                list.Add(b);
+                bytes.Add(b);
             } while (b != 0);
-            byte[] array = list.ToArray();
-            string text = textCode.GetString(array, 0, array.Length - 1);
+            byte[] data = bytes.ToArray();
+            string text = textCode.GetString(data, 0, data.Length - 1);
             EntryInfo entryInfo = new EntryInfo();
             entryInfo.text = text;
             entryInfo.position = position;
-            entryInfo.maxlength = array.Length - 1;
+            entryInfo.maxlength = data.Length - 1;
             entryInfo.messageID = messageID;
             // Empty records are kept too, so Import2 and Import3 write every record back.
             result.Add(entryInfo);
@@ -85,32 +85,32 @@ namespace GameRes.AMUSE
         /// </summary>
         public void Import()
         {
-            using (BinaryWriter write = new BinaryWriter(new MemoryStream(buffer)))
+            using (BinaryWriter writer = new BinaryWriter(new MemoryStream(buffer)))
             {
                 for (int i = 0; i < result.Count; i++)
                 {
-                    write.BaseStream.Position = result[i].position;
-                    byte[] byteArr = Encoding.GetEncoding(936).GetBytes(result[i].text);
-                    int byteArrLen = byteArr.Length;
+                    writer.BaseStream.Position = result[i].position;
+                    byte[] textBytes = Encoding.GetEncoding(936).GetBytes(result[i].text);
+                    int textLength = textBytes.Length;
                     int len;
-                    if (byteArrLen >= result[i].maxlength)
+                    if (textLength >= result[i].maxlength)
                     {
                         len = result[i].maxlength;
-                        write.Write(byteArr, 0, len);
-                        write.Flush();
+                        writer.Write(textBytes, 0, len);
+                        writer.Flush();
                     }
                     else
                     {
-                        len = byteArrLen;
-                        write.Write(byteArr, 0, len);
-                        write.Flush();
-                        byte[] tempByteArr = new byte[result[i].maxlength - len];
-                        for (int j = 0; j < tempByteArr.Length; j++)
+                        len = textLength;
+                        writer.Write(textBytes, 0, len);
+                        writer.Flush();
+                        byte[] padding = new byte[result[i].maxlength - len];
+                        for (int j = 0; j < padding.Length; j++)
                         {
-                            tempByteArr[j] = 0x20;
+                            padding[j] = 0x20;
                         }
-                        write.Write(tempByteArr, 0, tempByteArr.Length);
-                        write.Flush();
+                        writer.Write(padding, 0, padding.Length);
+                        writer.Flush();
                     }
                 }
             }
@@ -139,29 +139,27 @@ namespace GameRes.AMUSE
                 tempBuffer.Add((byte)(value >> 8));
                 tempBuffer.Add((byte)(value >> 16));
                 tempBuffer.Add((byte)(value >> 24));
-                byte[] byteArr = Encoding.GetEncoding(936).GetBytes(result[j].text);
-                if (result[j].maxlength > byteArr.Length)
+                byte[] textBytes = Encoding.GetEncoding(936).GetBytes(result[j].text);
+                if (result[j].maxlength > textBytes.Length)
                 {
-                    int len = result[j].maxlength - byteArr.Length;
-                    byte b = 0x0A;
-                    for (int i = 0; i < byteArr.Length; i++)
+                    int len = result[j].maxlength - textBytes.Length;
+                    for (int i = 0; i < textBytes.Length; i++)
                     {
-                        tempBuffer.Add(byteArr[i]);
+                        tempBuffer.Add(textBytes[i]);
                     }
                     for (int i = 0; i < len; i++)
                     {
-                        tempBuffer.Add(b);
+                        tempBuffer.Add(0x0A);
                     }
                 }
                 else
                 {
                     for (int i = 0; i < result[j].maxlength; i++)
                     {
-                        tempBuffer.Add(byteArr[i]);
+                        tempBuffer.Add(textBytes[i]);
                     }
                 }
-                byte b1 = 0x00;
-                tempBuffer.Add(b1);
+                tempBuffer.Add(0x00);
             }
             buffer = tempBuffer.ToArray();
         }
@@ -187,13 +185,12 @@ namespace GameRes.AMUSE
                 tempBuffer.Add((byte)(value >> 8));
                 tempBuffer.Add((byte)(value >> 16));
                 tempBuffer.Add((byte)(value >> 24));
-                byte[] byteArr = Encoding.GetEncoding(936).GetBytes(result[j].text);
-                for (int i = 0; i < byteArr.Length; i++)
+                byte[] textBytes = Encoding.GetEncoding(936).GetBytes(result[j].text);
+                for (int i = 0; i < textBytes.Length; i++)
                 {
-                    tempBuffer.Add(byteArr[i]);
+                    tempBuffer.Add(textBytes[i]);
                 }
-                byte b1 = 0x00;
-                tempBuffer.Add(b1);
+                tempBuffer.Add(0x00);
             }
             buffer = tempBuffer.ToArray();
         }

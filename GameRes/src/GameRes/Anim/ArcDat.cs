@@ -1,5 +1,3 @@
-using GameRes.Anim;
-
 namespace GameRes.Anim
 {
     /// <summary>
@@ -9,17 +7,17 @@ namespace GameRes.Anim
     internal class ArcDat
     {
         /// <summary>
-        /// Changes keyBuffer in place and returns the same array. Only the low 3 bits of a2 pick
-        /// the update, and byte sums wrap mod 256, e.g. 200 + 100 gives 44.
+        /// Changes keyBuffer in place and returns the same array. Only the low 3 bits of plainByte
+        /// pick the update, and byte sums wrap mod 256, e.g. 200 + 100 gives 44.
         /// </summary>
-        static public byte[] ChangeKey(ref byte[] keyBuffer, byte a2)
+        static public byte[] ChangeKey(ref byte[] keyBuffer, byte plainByte)
         {
-            switch (a2 & 7)
+            switch (plainByte & 7)
             {
                 case 0:
-                    keyBuffer[0] += a2;
-                    keyBuffer[3] += (byte)(a2 + 2);
-                    keyBuffer[4] = (byte)(keyBuffer[2] + a2 + 11);
+                    keyBuffer[0] += plainByte;
+                    keyBuffer[3] += (byte)(plainByte + 2);
+                    keyBuffer[4] = (byte)(keyBuffer[2] + plainByte + 11);
                     keyBuffer[8] = (byte)(keyBuffer[6] + 7);
                     break;
                 case 1:
@@ -82,25 +80,25 @@ namespace GameRes.Anim
             // Bytes 4 to 19 hold the initial key and the ciphertext starts at byte 20.
             byte[] target = new byte[buffer.Length - 20];
             //密钥初始化使用文件第5位开始的16字节
-            byte[] KeyBuffer = new byte[16];
+            byte[] keyBuffer = new byte[16];
 
-            for (int i = 0; i < KeyBuffer.Length; i++)
+            for (int i = 0; i < keyBuffer.Length; i++)
             {
-                KeyBuffer[i] = buffer[i + 4];
+                keyBuffer[i] = buffer[i + 4];
             }
 
-            int Ob = 0x00;
+            int keyIndex = 0x00;
             for (int i = 0; i < target.Length; i++)
             {
                 // This is XOR, since (k|b) & ~(k&b) equals k ^ b, e.g. 0x0F and 0x3C give 0x33.
-                target[i] = (byte)((KeyBuffer[Ob] | buffer[i + 20]) & ~(KeyBuffer[Ob] & buffer[i + 20]));
+                target[i] = (byte)((keyBuffer[keyIndex] | buffer[i + 20]) & ~(keyBuffer[keyIndex] & buffer[i + 20]));
 
-                if (++Ob == 16)
+                if (++keyIndex == 16)
                 {
-                    Ob = 0;
+                    keyIndex = 0;
                     // The key update uses the 15th decrypted byte of the finished block (index
                     // i-1), the same plaintext byte Encrypt uses.
-                    ChangeKey(ref KeyBuffer, target[i - 1]);
+                    ChangeKey(ref keyBuffer, target[i - 1]);
                 }
 
             }
@@ -110,17 +108,17 @@ namespace GameRes.Anim
         /// <summary>
         /// 加密
         /// </summary>
-        static public byte[] Encrypt(ref byte[] buffer, ref byte[] KeyBuffer)
+        static public byte[] Encrypt(ref byte[] buffer, ref byte[] keyBuffer)
         {
             byte[] target = new byte[buffer.Length];
-            int Ob = 0;
+            int keyIndex = 0;
             for (int i = 0; i < target.Length; i++)
             {
-                target[i] = (byte)((KeyBuffer[Ob] | buffer[i]) & ~(KeyBuffer[Ob] & buffer[i]));
-                if (++Ob == 16)
+                target[i] = (byte)((keyBuffer[keyIndex] | buffer[i]) & ~(keyBuffer[keyIndex] & buffer[i]));
+                if (++keyIndex == 16)
                 {
-                    Ob = 0;
-                    ChangeKey(ref KeyBuffer, buffer[i - 1]);
+                    keyIndex = 0;
+                    ChangeKey(ref keyBuffer, buffer[i - 1]);
                 }
             }
             return target;

@@ -19,7 +19,7 @@ namespace GameRes.ExHIBIT
 	class ArcRLD
 	{
 		public byte[] buffer;
-		public int stringSectionOffeset;
+		public int stringSectionOffset;
 		public List<EntryInfo> result = new List<EntryInfo>();
 		public string FileName = "";
 		public string FullFilePath = "";
@@ -61,15 +61,15 @@ namespace GameRes.ExHIBIT
 			return buffer;
 		}
 
-		bool ArraryCmp(byte[] buffer, byte[] buffer2)
+		bool ArrayEquals(byte[] left, byte[] right)
 		{
-			if (buffer.Length != buffer2.Length)
+			if (left.Length != right.Length)
 			{
 				return false;
 			}
-			for (int i = 0; i < buffer.Length; i++)
+			for (int i = 0; i < left.Length; i++)
 			{
-				if (buffer[i] != buffer2[i])
+				if (left[i] != right[i])
 				{
 					return false;
 				}
@@ -132,35 +132,35 @@ namespace GameRes.ExHIBIT
 				// The last 28 bytes are never scanned.
 				while (br.BaseStream.Position < br.BaseStream.Length - 28)
 				{
-					byte[] temp = br.ReadBytes(9);
-					if (ArraryCmp(temp, strTag))
+					byte[] tag = br.ReadBytes(9);
+					if (ArrayEquals(tag, strTag))
 					{
-						byte flag = 0;
+						byte lead = 0;
 						while (br.BaseStream.Position < br.BaseStream.Length - 28)
 						{
-							flag = br.ReadByte();
-							if (flag != 0xFF && flag != 0x00)
+							lead = br.ReadByte();
+							if (lead != 0xFF && lead != 0x00)
 							{
 								break;
 							}
 						}
 						// On 0x2A this byte and the next are skipped and one string is read.
 						// Otherwise the byte is text, and two strings are read.
-						if (flag != 0x2A)
+						if (lead != 0x2A)
 						{
 							br.BaseStream.Position -= 1;
-							int length = strlen(br);
-							EntryInfo entry1 = new EntryInfo();
-							entry1.position = (int)br.BaseStream.Position;
-							entry1.maxlength = length;
-							byte[] buffer1 = br.ReadBytes(length);
-							string text1 = textCode.GetString(buffer1);
-							entry1.text = text1;
+							int firstLength = strlen(br);
+							EntryInfo firstEntry = new EntryInfo();
+							firstEntry.position = (int)br.BaseStream.Position;
+							firstEntry.maxlength = firstLength;
+							byte[] firstBytes = br.ReadBytes(firstLength);
+							string firstText = textCode.GetString(firstBytes);
+							firstEntry.text = firstText;
 							// Empty strings are not recorded, but the reader still moves past
 							// them.
-							if (!text1.Equals(""))
+							if (!firstText.Equals(""))
 							{
-								result.Add(entry1);
+								result.Add(firstEntry);
 							}
 
 							// Skips the terminating zero.
@@ -171,13 +171,13 @@ namespace GameRes.ExHIBIT
 							br.BaseStream.Position += 1;
 						}
 						
-						int length2 = strlen(br); 
+						int length = strlen(br); 
 						EntryInfo entry = new EntryInfo(); 
 						entry.position = (int)br.BaseStream.Position; 
-						entry.maxlength = length2; 
-						byte[] buffer = br.ReadBytes(length2); 
+						entry.maxlength = length; 
+						byte[] textBytes = br.ReadBytes(length); 
 
-						string text = textCode.GetString(buffer);						
+						string text = textCode.GetString(textBytes);						
 						entry.text = text;		
 
 						if (!text.Equals(""))		
@@ -222,12 +222,12 @@ namespace GameRes.ExHIBIT
 					{
 						wr.Write(textBytes, 0, length);
 						wr.Flush();
-						byte[] buffer2 = new byte[result[i].maxlength - length];
-						for (int k = 0; k < buffer2.Length; k++)
+						byte[] padding = new byte[result[i].maxlength - length];
+						for (int k = 0; k < padding.Length; k++)
 						{
-							buffer2[k] = (byte)' ';
+							padding[k] = (byte)' ';
 						}
-						wr.Write(buffer2, 0, buffer2.Length);
+						wr.Write(padding, 0, padding.Length);
 						wr.Flush();
 					}
 

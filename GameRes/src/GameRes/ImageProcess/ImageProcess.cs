@@ -16,8 +16,8 @@ namespace GameRes.ImageProcess
                 for (int k = 0; k < image.Height; k++)
                 {
                     photoCol = image.GetPixel(i, k);
-                    int P = (int)(0.299 * photoCol.R + 0.587 * photoCol.G + 0.114 * photoCol.B);
-                    image.SetPixel(i, k, Color.FromArgb(P, P, P));
+                    int grey = (int)(0.299 * photoCol.R + 0.587 * photoCol.G + 0.114 * photoCol.B);
+                    image.SetPixel(i, k, Color.FromArgb(grey, grey, grey));
                 }
             }
         }
@@ -26,14 +26,14 @@ namespace GameRes.ImageProcess
         /// 迭代法计算二值化阈值
         /// </summary>
         /// <returns>阈值</returns>
-        public static unsafe int Value1(Bitmap image)
+        public static unsafe int IterativeThreshold(Bitmap image)
         {
             // Only the red channel is counted, so the image should go through ToGrey first for the
             // histogram to reflect brightness.
             int[] histogram = new int[256];
             int minValue = 255, maxValue = 0;
             Color photoCol;
-            int Threshold = -1;//阈值
+            int threshold = -1;//阈值
 
             //构建灰度直方图 
             fixed (int* histo = &histogram[0])
@@ -63,9 +63,9 @@ namespace GameRes.ImageProcess
 
                 // Stops once a round leaves the threshold unchanged, or after 100 rounds. In that
                 // case the last threshold tried is returned.
-                for (int i = 0; Threshold != bestThreshold && i < 100; ++i)
+                for (int i = 0; threshold != bestThreshold && i < 100; ++i)
                 {
-                    Threshold = bestThreshold;
+                    threshold = bestThreshold;
                     //开始用阈值计算前景与背景色平均值 
                     int minA = 0; int minC = 0;
                     int maxA = 0; int maxC = 0;
@@ -73,7 +73,7 @@ namespace GameRes.ImageProcess
                     int* pHis = histo + minValue;
 
                     // Values equal to the threshold belong to neither group.
-                    for (int k = minValue; k < Threshold; ++k)
+                    for (int k = minValue; k < threshold; ++k)
                     {
 
                         minA += *pHis * k;
@@ -81,7 +81,7 @@ namespace GameRes.ImageProcess
                     }
                     pHis = histo + maxValue;
 
-                    for (int k = maxValue; k > Threshold; --k)
+                    for (int k = maxValue; k > threshold; --k)
                     {
                         maxA += *pHis * k;
                         maxC += *pHis--;
@@ -89,12 +89,12 @@ namespace GameRes.ImageProcess
                     // The new threshold is the mean of the two group averages, in integer
                     // division, e.g. averages 60 and 180 give 120. An empty group counts as the
                     // threshold itself, so a single-valued image keeps its value.
-                    bestThreshold = (int)((minC == 0 ? Threshold : minA / minC) + (maxC == 0 ? Threshold : maxA / maxC)) / 2;
+                    bestThreshold = ((minC == 0 ? threshold : minA / minC) + (maxC == 0 ? threshold : maxA / maxC)) / 2;
 
                     //遍历完为止计算出全部结果 
                 }
             }
-            return Threshold;
+            return threshold;
         }
 
         //阈值区分目标和背景并给出结果 
@@ -102,9 +102,9 @@ namespace GameRes.ImageProcess
         /// <summary>
         /// 图像二值化
         /// </summary>
-        /// <param name="p">阈值</param>
+        /// <param name="threshold">阈值</param>
         /// <param name="image">Bitmap</param>
-        public static void Thresholding(int p, Bitmap image)
+        public static void Thresholding(int threshold, Bitmap image)
         {
             Color photoCol;
             for (int i = 0; i < image.Width; ++i)
@@ -112,8 +112,8 @@ namespace GameRes.ImageProcess
                 for (int k = 0; k < image.Height; ++k)
                 {
                     photoCol = image.GetPixel(i, k);
-                    // A value equal to p becomes black.
-                    if (photoCol.R > p)
+                    // A value equal to threshold becomes black.
+                    if (photoCol.R > threshold)
                         //如果大于阈值，设为白    
                         image.SetPixel(i, k, Color.FromArgb(255, 255, 255));
                     else

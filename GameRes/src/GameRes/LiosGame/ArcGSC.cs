@@ -11,7 +11,7 @@ namespace GameRes.LiosGame
     {
 
         public byte[] buffer;
-        public int stringSectionOffeset;
+        public int stringSectionOffset;
         public List<EntryInfo> result = new List<EntryInfo>();
         public string FileName = "";
         public string FullFilePath = "";
@@ -41,7 +41,7 @@ namespace GameRes.LiosGame
                         stringReader.BaseStream.Position = beginPosition;
                         // Offset within the string section plus the section's start gives an
                         // absolute file position for Import.
-                        int position = (int)(stringReader.BaseStream.Position + stringSectionOffeset);
+                        int position = (int)(stringReader.BaseStream.Position + stringSectionOffset);
                         var textBytes = stringReader.ReadBytes(textLen);
                         var str = textCode.GetString(textBytes);
                         EntryInfo info = new EntryInfo();
@@ -87,7 +87,7 @@ namespace GameRes.LiosGame
                     {
                         currentPosition = stringReader.BaseStream.Position;
                         stringReader.BaseStream.Position = beginPosition;
-                        int position = (int)(stringReader.BaseStream.Position + stringSectionOffeset);
+                        int position = (int)(stringReader.BaseStream.Position + stringSectionOffset);
                         var textBytes = stringReader.ReadBytes(textLen);
                         var str = textCode.GetString(textBytes);
                         EntryInfo info = new EntryInfo();
@@ -151,7 +151,7 @@ namespace GameRes.LiosGame
                 reader.ReadBytes(siglusHeadSectionLen);
 
                 // Recorded before the string section is read, so entry positions are file offsets.
-                stringSectionOffeset = (int)reader.BaseStream.Position;
+                stringSectionOffset = (int)reader.BaseStream.Position;
                 // 重要的区段位置
 
                 byte[] stringSection = reader.ReadBytes(stringSectionLen);
@@ -176,22 +176,22 @@ namespace GameRes.LiosGame
                 for (var i = 0; i < result.Count; i++)
                 {
                     writer.BaseStream.Position = result[i].position;
-                    int filePosition;
+                    int writeLength;
                     var bytes = Encoding.GetEncoding(936).GetBytes(result[i].text);
                     var byteLen = bytes.Length;
                     /*如果长度够，则直接写入。否则写入截断文本，并使用空格补全文本至当前长度*/
                     if (byteLen >= result[i].maxlength)
                     {
-                        filePosition = result[i].maxlength;
-                        writer.Write(bytes, 0, filePosition);
+                        writeLength = result[i].maxlength;
+                        writer.Write(bytes, 0, writeLength);
                         writer.Flush();
                     }
                     else
                     {
-                        filePosition = byteLen;
-                        writer.Write(bytes, 0, filePosition);
+                        writeLength = byteLen;
+                        writer.Write(bytes, 0, writeLength);
                         writer.Flush();
-                        var lastBytes = new byte[result[i].maxlength - filePosition];
+                        var lastBytes = new byte[result[i].maxlength - writeLength];
                         for (var j = 0; j < lastBytes.Length; j++)
                         {
                             lastBytes[j] = 0x20;

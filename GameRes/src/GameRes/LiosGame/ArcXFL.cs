@@ -120,8 +120,8 @@ namespace GameRes.LiosGame
             for (var i = 0; i < dir.Length; i++)
             {
                 Entry file = new Entry();
-                var bytess = File.ReadAllBytes(dir[i]);
-                file.fileBuffer = bytess;
+                var bytes = File.ReadAllBytes(dir[i]);
+                file.fileBuffer = bytes;
                 file.Name = Path.GetFileName(dir[i]);
                 files.Add(file);
             }
@@ -129,8 +129,8 @@ namespace GameRes.LiosGame
             var packName = Path.GetFileNameWithoutExtension(packPath);
             using (var writer = new BinaryWriter(new FileStream(Path.Combine(packroot, packName + ".xfl"), FileMode.Create)))
             {
-                var flag = 0x1424C;
-                writer.Write(flag);
+                var signature = 0x1424C;
+                writer.Write(signature);
                 writer.Flush();
                 // The directory length is count × 40, so TryOpen finds the data at this value plus
                 // 12.

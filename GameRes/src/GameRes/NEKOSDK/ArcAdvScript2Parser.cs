@@ -62,7 +62,7 @@ namespace GameRes.NEKOSDK
                         info.position = (int)reader.BaseStream.Position;
                         var textBytes = reader.ReadBytes(textLen - 1);
                         /*跳过\0*/
-                        var blank = reader.ReadByte();
+                        reader.ReadByte();
                         var text = textCode.GetString(textBytes);
                         info.text = text;
                         result.Add(info);
@@ -91,7 +91,7 @@ namespace GameRes.NEKOSDK
                 for (var i = 0; i < result.Count; i++)
                 {
                     writer.BaseStream.Position = result[i].position;
-                    int filePosition;
+                    int writeLength;
                     var text = result[i].text;
                     var bytes = Encoding.GetEncoding(936).GetBytes(text);
                     // A text too long for its slot is cut at a character boundary, then padded.
@@ -104,16 +104,16 @@ namespace GameRes.NEKOSDK
                     /*如果长度够，则直接写入。否则写入截断文本，并使用空格补全文本至当前长度*/
                     if (byteLen >= result[i].maxlength)
                     {
-                        filePosition = result[i].maxlength;
-                        writer.Write(bytes, 0, filePosition);
+                        writeLength = result[i].maxlength;
+                        writer.Write(bytes, 0, writeLength);
                         writer.Flush();
                     }
                     else
                     {
-                        filePosition = byteLen;
-                        writer.Write(bytes, 0, filePosition);
+                        writeLength = byteLen;
+                        writer.Write(bytes, 0, writeLength);
                         writer.Flush();
-                        var lastBytes = new byte[result[i].maxlength - filePosition];
+                        var lastBytes = new byte[result[i].maxlength - writeLength];
                         for (var j = 0; j < lastBytes.Length; j++)
                         {
                             lastBytes[j] = 0x20;

@@ -10,7 +10,7 @@ namespace GameRes.Nejii
     {
 
         public byte[] buffer;
-        public int stringSectionOffeset;
+        public int stringSectionOffset;
         public List<EntryInfo> result = new List<EntryInfo>();
         public string FileName = "";
         public string FullFilePath = "";
@@ -105,22 +105,22 @@ namespace GameRes.Nejii
                 for (var i = 0; i < result.Count; i++)
                 {
                     writer.BaseStream.Position = result[i].position;
-                    int filePosition;
+                    int writeLength;
                     var bytes = Encoding.GetEncoding(936).GetBytes(result[i].text);
                     var byteLen = bytes.Length;
                     /*如果长度够，则直接写入。否则写入截断文本，并使用\0补全文本至当前长度*/
                     if (byteLen >= result[i].maxlength)
                     {
-                        filePosition = result[i].maxlength;
-                        writer.Write(bytes, 0, filePosition);
+                        writeLength = result[i].maxlength;
+                        writer.Write(bytes, 0, writeLength);
                         writer.Flush();
                     }
                     else
                     {
-                        filePosition = byteLen;
-                        writer.Write(bytes, 0, filePosition);
+                        writeLength = byteLen;
+                        writer.Write(bytes, 0, writeLength);
                         writer.Flush();
-                        var lastBytes = new byte[result[i].maxlength - filePosition];
+                        var lastBytes = new byte[result[i].maxlength - writeLength];
                         for (var j = 0; j < lastBytes.Length; j++)
                         {
                             lastBytes[j] = 0x0;
