@@ -221,7 +221,7 @@ namespace GameRes.Tests
             mes.Import();
             Assert.Equal(new[] { "很长的新文本", "你" }, mes.Export(Gbk).Select(t => t.text));
             Assert.Equal(new[] { "新  " }, mes.str_raw_group.Select(t => t.text));
-            Assert.Equal(new byte[] { 0x19, 0x0A, 0x0A }, mes.offeset_group.Select(o => mes.buffer[o.value]));
+            Assert.Equal(new byte[] { 0x19, 0x0A, 0x0A }, mes.offset_group.Select(o => mes.buffer[o.value]));
             Assert.Equal(new byte[] { 0x32, 0, 39 + 9, 0, 5 }, mes.buffer.Skip(mes.buffer.Length - 9).Take(5));
         }
 
@@ -240,7 +240,7 @@ namespace GameRes.Tests
 
             var old = new GameRes.Silky.ArcMes(Write(dir, "b.mes", Bytes(1, 5, 0, (byte)0x1A, new byte[] { 0, 0, 0, 0 }, (byte)0x0A, Gbk.GetBytes("旧文"), (byte)0, (byte)0x32, 0)));
             Assert.Equal(new[] { "旧文" }, old.ExportOLD(Gbk).Select(t => t.text));
-            Assert.Equal(12u, old.offeset_group.Single().value);
+            Assert.Equal(12u, old.offset_group.Single().value);
         }
 
         [Fact]

@@ -97,19 +97,19 @@ namespace GameRes.Nejii
         }
 
         /// <summary>
-        /// Expands an LZSS stream into m_output through a 4096-byte ring window whose write
-        /// position starts at 4078. It returns true as soon as unpakedSize bytes are written, and
+        /// Expands an LZSS stream into output through a 4096-byte ring window whose write
+        /// position starts at 4078. It returns true as soon as unpackedSize bytes are written, and
         /// false if the input runs out first.
         /// </summary>
-        public static Boolean LzssCompress(byte[] m_input, byte[] m_output, int unpakedSize)
+        public static Boolean LzssDecompress(byte[] input, byte[] output, int unpackedSize)
         {
             var frame = new byte[4096 + 16];
-            var rb = (int)(4096 - 18);
+            var framePos = 4096 - 18;
             ushort flags = 0;
-            var m_outputIndex = 0;
+            var outputIndex = 0;
 
 
-            for (var m_inputIndex = 0; m_inputIndex < m_input.Length;)
+            for (var inputIndex = 0; inputIndex < input.Length;)
             {
 
 
@@ -118,7 +118,7 @@ namespace GameRes.Nejii
                 // low bit first. Flags starts at 0, so the first item always loads one.
                 if (((flags = (ushort)(flags >> 1)) & 0x100) == 0)
                 {
-                    flags = m_input[m_inputIndex++];
+                    flags = input[inputIndex++];
                     flags |= 0xFF00;
                 }
 
@@ -128,44 +128,44 @@ namespace GameRes.Nejii
                 {
                     /*found same*/
                     byte lo
-                         = m_input[m_inputIndex++];
+                         = input[inputIndex++];
                     byte hi
-                        = m_input[m_inputIndex++];
-                    int lt = (int)(hi & 0xF);
-                    lt = lt + 2;
-                    int off = lo | (hi & 0xF0) << 4;
-                    for (var i = 0; i < lt; i++)
+                        = input[inputIndex++];
+                    int length = hi & 0xF;
+                    length = length + 2;
+                    int offset = lo | (hi & 0xF0) << 4;
+                    for (var i = 0; i < length; i++)
                     {
 
                         // Copied bytes are written back into the window as well, so a reference
                         // may overlap the bytes it is producing.
-                        var ib = frame[(off + i) & (int)(4096 - 1)];
-                        m_output[m_outputIndex++] = ib;
-                        unpakedSize -= 1;
-                        if (unpakedSize == 0)
+                        var b = frame[(offset + i) & (4096 - 1)];
+                        output[outputIndex++] = b;
+                        unpackedSize -= 1;
+                        if (unpackedSize == 0)
                         {
                             return true;
                         }
-                        frame[rb++] = ib;
-                        rb &= (int)(4096 - 1);
+                        frame[framePos++] = b;
+                        framePos &= 4096 - 1;
                     }
                 }
                 else
                 {
                     /*not found*/
-                    byte ii
-                         = m_input[m_inputIndex++];
-                    m_output[m_outputIndex++] = ii;
-                    unpakedSize -= 1;
-                    if (unpakedSize == 0)
+                    byte b
+                         = input[inputIndex++];
+                    output[outputIndex++] = b;
+                    unpackedSize -= 1;
+                    if (unpackedSize == 0)
                     {
                         return true;
                     }
-                    frame[rb++] = ii;
-                    rb &= (int)(4096 - 1);
+                    frame[framePos++] = b;
+                    framePos &= 4096 - 1;
                 }
             }
-            if (unpakedSize == 0)
+            if (unpackedSize == 0)
             {
                 return true;
             }
@@ -214,26 +214,26 @@ namespace GameRes.Nejii
             for (var i = 0; i < dir.Length; i++)
             {
                 Entry file = new Entry();
-                var bytess = File.ReadAllBytes(dir[i]);
+                var bytes = File.ReadAllBytes(dir[i]);
                 // The output buffer is twice the input size to leave room for data that does not
                 // shrink.
-                byte[] buff = new byte[bytess.Length * 2];
+                byte[] packBuffer = new byte[bytes.Length * 2];
 
-                byte[] bufff;
+                byte[] packed;
                 int bufferSize;
-                using (var stream = new LzssStream(new MemoryStream(buff), CompressionMode.Compress))
+                using (var stream = new LzssStream(new MemoryStream(packBuffer), CompressionMode.Compress))
                 {
-                    stream.Write(bytess, 0, bytess.Length);
+                    stream.Write(bytes, 0, bytes.Length);
 
                     // LastCodeLength is the compressed byte count, and zero is treated as failure.
                     if (stream.LastCodeLength == 0)
                         throw new Exception("压缩失败!");
-                    bufff = new byte[stream.LastCodeLength];
+                    packed = new byte[stream.LastCodeLength];
                     bufferSize = stream.LastCodeLength;
                 }
-                Buffer.BlockCopy(buff, 0, bufff, 0, bufferSize);
-                file.fileBuffer = bufff;
-                file.UnpackedSize = bytess.Length;
+                Buffer.BlockCopy(packBuffer, 0, packed, 0, bufferSize);
+                file.fileBuffer = packed;
+                file.UnpackedSize = bytes.Length;
                 file.IsPacked = true;
                 file.Name = Path.GetFileName(dir[i]);
                 files.Add(file);
@@ -245,7 +245,7 @@ namespace GameRes.Nejii
             {
                 // Data begins right after the directory. For example, 3 files put the first file
                 // at 96.
-                uint file_offset = (uint)(files.Count * 32);
+                uint fileOffset = (uint)(files.Count * 32);
                 for (int i = 0; i < files.Count; i++)
                 {
                     var nameBytes = Encoding.GetEncoding(932).GetBytes(files[i].Name);
@@ -266,17 +266,17 @@ namespace GameRes.Nejii
                     int isPack = 1;
                     writer.Write(isPack);
                     writer.Flush();
-                    writer.Write(file_offset);
+                    writer.Write(fileOffset);
                     writer.Flush();
-                    file_offset += (uint)files[i].fileBuffer.Length;
+                    fileOffset += (uint)files[i].fileBuffer.Length;
                 }
                 for (int i = 0; i < files.Count; i++)
                 {
                     writer.Write(files[i].fileBuffer);
                     writer.Flush();
                 }
-                int flag = 0x00314B52;
-                writer.Write(flag);
+                int signature = 0x00314B52;
+                writer.Write(signature);
                 writer.Flush();
                 writer.Write(files.Count);
                 writer.Flush();

@@ -22,7 +22,7 @@ namespace GameRes.PkWare
         public          bool IsPacked;
         uint    Size;
         public uint UnpackedSize;
-        long    Offeset;
+        long    Offset;
         public PKZIP (ZipEntry entry)
         {
             NativeEntry    = entry;
@@ -32,7 +32,7 @@ namespace GameRes.PkWare
             // wraps to 0xFFFFFFFF.
             Size        = (uint)Math.Min (entry.CompressedSize, 0xffffffffU);
             UnpackedSize = (uint)Math.Min (entry.Size, 0xffffffffU);
-            Offeset = (long)entry.Offset;
+            Offset = entry.Offset;
         }
     }
 }

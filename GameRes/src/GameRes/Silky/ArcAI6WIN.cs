@@ -38,20 +38,20 @@ namespace GameRes.Silky
 
                 for (int i = 0; i < count; i++)
                 {
-                    byte[] nbuf = reader.ReadBytes(260);
-                    int name_length = Array.IndexOf(nbuf, (byte)0);//获取lpFileName的长度
+                    byte[] nameField = reader.ReadBytes(260);
+                    int name_length = Array.IndexOf(nameField, (byte)0);//获取lpFileName的长度
                     if (name_length == 0) // 文件名为空
                     {
                         throw new Exception("不支持的文件格式!");
                     }
                     if (-1 == name_length)
                     {
-                        name_length = nbuf.Length;
+                        name_length = nameField.Length;
                     }
-                    Byte n_CryptConst = (Byte)(name_length + 1);
+                    Byte nameKey = (Byte)(name_length + 1);
                     for (int j = 0; j < name_length; ++j)
-                        nbuf[j] -= n_CryptConst--;
-                    string name = Encoding.GetEncoding(932).GetString(nbuf, 0, name_length);
+                        nameField[j] -= nameKey--;
+                    string name = Encoding.GetEncoding(932).GetString(nameField, 0, name_length);
 
                     var entry = new Entry();
 
@@ -110,53 +110,53 @@ namespace GameRes.Silky
         {
             List<Entry> output = new List<Entry>();
             bool needLzss = true;
-            var compresFileNames = Directory.GetFiles(packPath);
+            var fileNames = Directory.GetFiles(packPath);
             if (Path.GetFileName(packPath).Equals("layer"))
                 needLzss = false;
-            for (int i = 0; i < compresFileNames.Length; i++)
+            for (int i = 0; i < fileNames.Length; i++)
             {
-                var compresFile = new Entry();
-                byte[] compresData = File.ReadAllBytes(compresFileNames[i]);
+                var entry = new Entry();
+                byte[] data = File.ReadAllBytes(fileNames[i]);
                 if (needLzss)
                 {
 
-                    byte[] dst_tmp = new byte[compresData.Length * 2];
+                    byte[] packBuffer = new byte[data.Length * 2];
                     int writeCount = 0;
-                    byte[] dst;
-                    using (LzssStream lzss = new LzssStream(new MemoryStream(dst_tmp), CompressionMode.Compress))
+                    byte[] packed;
+                    using (LzssStream lzss = new LzssStream(new MemoryStream(packBuffer), CompressionMode.Compress))
                     {
-                        lzss.Write(compresData, 0, compresData.Length);
+                        lzss.Write(data, 0, data.Length);
                         if (lzss.LastCodeLength == 0)
                         {
                             throw new Exception("压缩失败!");
                         }
-                        dst = new Byte[lzss.LastCodeLength];
+                        packed = new Byte[lzss.LastCodeLength];
                         writeCount = lzss.LastCodeLength;
                     }
-                    Buffer.BlockCopy(dst_tmp, 0, dst, 0, writeCount);
+                    Buffer.BlockCopy(packBuffer, 0, packed, 0, writeCount);
                     // TryOpen takes an entry as packed only when its sizes differ.
-                    compresFile.IsPacked = dst.Length != compresData.Length;
-                    compresFile.fileBuffer = compresFile.IsPacked ? dst : compresData;
-                    compresFile.UnpackedSize = compresData.Length;
-                    compresFile.Name = Path.GetFileName(compresFileNames[i]);
-                    output.Add(compresFile);
+                    entry.IsPacked = packed.Length != data.Length;
+                    entry.fileBuffer = entry.IsPacked ? packed : data;
+                    entry.UnpackedSize = data.Length;
+                    entry.Name = Path.GetFileName(fileNames[i]);
+                    output.Add(entry);
                 }
                 else
                 {
-                    compresFile.fileBuffer = compresData;
-                    compresFile.UnpackedSize = compresData.Length;
-                    compresFile.IsPacked = false;
-                    compresFile.Name = Path.GetFileName(compresFileNames[i]);
-                    output.Add(compresFile);
+                    entry.fileBuffer = data;
+                    entry.UnpackedSize = data.Length;
+                    entry.IsPacked = false;
+                    entry.Name = Path.GetFileName(fileNames[i]);
+                    output.Add(entry);
                 }
             }
-            string outFileName = Path.GetDirectoryName(packPath); //倒出来到上级目录
+            string outFolder = Path.GetDirectoryName(packPath); //倒出来到上级目录
             string outName = Path.GetFileNameWithoutExtension(packPath);//文件名
 
 
 
             uint writeOffset = (uint)(output.Count * 260 + output.Count * 12 + 4);
-            using (BinaryWriter writer = new BinaryWriter(new FileStream(Path.Combine(outFileName, outName + ".arc"), FileMode.Create)))
+            using (BinaryWriter writer = new BinaryWriter(new FileStream(Path.Combine(outFolder, outName + ".arc"), FileMode.Create)))
             {
                 var count = output.Count;
                 writer.Write(count);
@@ -170,30 +170,30 @@ namespace GameRes.Silky
                     {
                         throw new Exception("文件名过长!");
                     }
-                    Byte magic = (Byte)(name.Length + 1);
+                    Byte nameKey = (Byte)(name.Length + 1);
                     for (int j = 0; j < name.Length; ++j)
-                        name[j] += magic--;
-                    byte[] enName = new byte[260];
-                    System.Buffer.BlockCopy(name, 0, enName, 0, name.Length);
-                    writer.Write(enName);
+                        name[j] += nameKey--;
+                    byte[] nameField = new byte[260];
+                    System.Buffer.BlockCopy(name, 0, nameField, 0, name.Length);
+                    writer.Write(nameField);
                     writer.Flush();//写文件名和mask
 
                     uint compressSize = Binary.ToBigEndian((uint)output[i].fileBuffer.Length);
 
-                    uint orginSize = Binary.ToBigEndian((uint)output[i].UnpackedSize);
+                    uint originalSize = Binary.ToBigEndian((uint)output[i].UnpackedSize);
 
-                    uint tmp_writeOffset = Binary.ToBigEndian(writeOffset);
+                    uint bigEndianOffset = Binary.ToBigEndian(writeOffset);
                     writeOffset += (uint)(output[i].fileBuffer.Length);
                     //压缩后大小
                     writer.Write(compressSize);
                     writer.Flush();
 
                     //原始大小
-                    writer.Write(orginSize);
+                    writer.Write(originalSize);
                     writer.Flush();
 
                     //偏移
-                    writer.Write(tmp_writeOffset);
+                    writer.Write(bigEndianOffset);
                     writer.Flush();
 
                 }

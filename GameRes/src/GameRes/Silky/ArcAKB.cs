@@ -138,12 +138,12 @@ namespace GameRes.Silky
         /// 10,20,30,13,22,35 becomes 10,20,30,3,2,5. In later rows each byte loses the byte one row
         /// up.
         /// </summary>
-        private void DesDelta(int m_pixel_size, byte[] pixels, int stride)
+        private void EncodeDelta(int pixelSize, byte[] pixels, int stride)
         {
             int prev_row = 0;
             var tmp = (byte[])pixels.Clone();
 
-            for (int i = m_pixel_size; i < stride; ++i)
+            for (int i = pixelSize; i < stride; ++i)
             {
                 pixels[i] -= tmp[prev_row++];
             }
@@ -155,13 +155,13 @@ namespace GameRes.Silky
         }
 
         /// <summary>
-        /// Inverse of DesDelta. It must run front to back in place, since each byte adds a
+        /// Inverse of EncodeDelta. It must run front to back in place, since each byte adds a
         /// neighbour that is already restored.
         /// </summary>
-        private void RestoreDelta2(int m_pixel_size, byte[] pixels, int stride)
+        private void RestoreDelta(int pixelSize, byte[] pixels, int stride)
         {
             int prev_row = 0;
-            for (int i = m_pixel_size; i < stride; ++i)
+            for (int i = pixelSize; i < stride; ++i)
             {
                 pixels[i] += pixels[prev_row++];
             }
@@ -231,11 +231,11 @@ namespace GameRes.Silky
                 writer.Flush();
                 // Width and height are cut to 16 bits here and written again as full 32-bit values
                 // below, giving a 32-byte header before the body.
-                ushort x = (ushort)info.infoHeader.biWidth;
-                writer.Write(x);
+                ushort width = (ushort)info.infoHeader.biWidth;
+                writer.Write(width);
                 writer.Flush();
-                ushort y = (ushort)info.infoHeader.biHeight;
-                writer.Write(y);
+                ushort height = (ushort)info.infoHeader.biHeight;
+                writer.Write(height);
                 writer.Flush();
                 uint flag = 0x400000FF;
                 writer.Write(flag);
@@ -253,29 +253,29 @@ namespace GameRes.Silky
                 writer.Flush();
                 writer.Write(info.infoHeader.biHeight);
                 writer.Flush();
-                int PixelSize = 3;//bgr byte[0:3]
+                int pixelSize = 3;//bgr byte[0:3]
                 // 3 bytes per pixel, rows without padding, e.g. width 640 gives 1920 bytes per row.
-                int inner_stride = info.infoHeader.biWidth * PixelSize;
-                // y is unsigned, so only a zero height skips the flip. BMP rows are stored
+                int inner_stride = info.infoHeader.biWidth * pixelSize;
+                // height is unsigned, so only a zero height skips the flip. BMP rows are stored
                 // bottom-up, so flipping first makes the delta's row above the visual row above.
                 // MovePixels flips them back afterwards.
-                if (y > 0)
+                if (height > 0)
                 {
-                    pixels = AdjustImage(pixels, inner_stride, y);
+                    pixels = AdjustImage(pixels, inner_stride, height);
                 }
-                DesDelta(PixelSize, pixels, inner_stride);
+                EncodeDelta(pixelSize, pixels, inner_stride);
                 var newPixels = MovePixels(pixels, inner_stride);
                 // Twice the input size leaves room for compressed output larger than the input.
                 buffer = new byte[pixels.Length * 2];
-                using (var ms = new LzssStream(new MemoryStream(buffer), System.IO.Compression.CompressionMode.Compress))
+                using (var lzss = new LzssStream(new MemoryStream(buffer), System.IO.Compression.CompressionMode.Compress))
                 {
-                    ms.Write(newPixels, 0, newPixels.Length);
-                    if (ms.LastCodeLength == 0)
+                    lzss.Write(newPixels, 0, newPixels.Length);
+                    if (lzss.LastCodeLength == 0)
                     {
                         throw new Exception("压缩失败!");
                     }
-                    body = new byte[ms.LastCodeLength];
-                    actualLength = ms.LastCodeLength;
+                    body = new byte[lzss.LastCodeLength];
+                    actualLength = lzss.LastCodeLength;
                 }
                 Buffer.BlockCopy(buffer, 0, body, 0, actualLength);
                 writer.Write(body);

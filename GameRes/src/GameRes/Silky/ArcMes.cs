@@ -18,7 +18,7 @@ namespace GameRes.Silky
         public byte[] buffer;
         public List<EntryInfo> str_uncrypt_group = new List<EntryInfo>();
         public List<EntryInfo> str_raw_group     = new List<EntryInfo>();
-        public List<EntryInfo> offeset_group     = new List<EntryInfo>();
+        public List<EntryInfo> offset_group      = new List<EntryInfo>();
         public List<EntryInfo> result            = new List<EntryInfo>();
         public string          FileName          = "";
         public string          FullFilePath      = "";
@@ -36,7 +36,7 @@ namespace GameRes.Silky
         /// form.
         /// </summary>
         private int data_pos;
-        public bool isExsitSelect=false;
+        public bool isExistSelect=false;
 
         /// <summary>
         /// Each byte below 0x81 becomes two output bytes. A byte of 0x81 or more is a lead byte and
@@ -101,23 +101,23 @@ namespace GameRes.Silky
             result.Clear ();
             str_uncrypt_group.Clear ();
             str_raw_group.Clear ();
-            offeset_group.Clear ();
-            List<int> ints = new List<int> ();
+            offset_group.Clear ();
+            List<int> positions = new List<int> ();
             using (BinaryReader reader = new BinaryReader (new MemoryStream (buffer)))
             {
                 // The header is little-endian: a count, a second count, then that many Int32
                 // values for each count. For example, 3 and 2 give data_pos = 8 + 12 + 8 = 28.
-                int sum = reader.ReadInt32();
-                int exsit = reader.ReadInt32();
-                for (int i = 0; i < sum; i++)
+                int count = reader.ReadInt32();
+                int extraCount = reader.ReadInt32();
+                for (int i = 0; i < count; i++)
                 {
                     int position = reader.ReadInt32();
-                    ints.Add (position);      
+                    positions.Add (position);      
                 }
                
-                if (exsit!=0)
+                if (extraCount!=0)
                 {
-                    for (int i = 0; i < exsit; i++)
+                    for (int i = 0; i < extraCount; i++)
                     {
                         reader.ReadInt32();
                     }
@@ -146,7 +146,7 @@ namespace GameRes.Silky
                                 uint value = Binary.BigEndian (reader.ReadUInt32()) + (uint)data_pos;
                                 info.value = value;
                                 info.type = SilkyOpCode.JUMP;
-                                offeset_group.Add (info);
+                                offset_group.Add (info);
                                 break;
                             }
                         case SilkyOpCode.MSG_OFSETTER:
@@ -156,7 +156,7 @@ namespace GameRes.Silky
                                 uint value = Binary.BigEndian (reader.ReadUInt32()) + (uint)data_pos;
                                 info.value = value;
                                 info.type = SilkyOpCode.MSG_OFSETTER;
-                                offeset_group.Add (info);
+                                offset_group.Add (info);
                                 break;
                             }
                         case SilkyOpCode.MESSAGE:
@@ -169,7 +169,7 @@ namespace GameRes.Silky
                             reader.ReadUInt32();
                             break;
                         case SilkyOpCode.Select:
-                            isExsitSelect = true;
+                            isExistSelect = true;
                             reader.ReadUInt32();
                             break;
                         case SilkyOpCode.u2:
@@ -181,7 +181,7 @@ namespace GameRes.Silky
                                 // Labelled Select; Import repairs it as a 4-byte operand like
                                 // every other type but Skip.
                                 info.type = SilkyOpCode.Select;
-                                offeset_group.Add (info);
+                                offset_group.Add (info);
                                 break;
                             }
                         case SilkyOpCode.Skip:
@@ -191,7 +191,7 @@ namespace GameRes.Silky
                                 uint value = (uint)(Binary.BigEndian (reader.ReadUInt16()) + data_pos);
                                 info.value = value;
                                 info.type = SilkyOpCode.Skip;
-                                offeset_group.Add (info);
+                                offset_group.Add (info);
                                 // The second 16-bit operand is kept as it is.
                                 reader.ReadUInt16();
                                 break;
@@ -221,8 +221,8 @@ namespace GameRes.Silky
                                 Buffer.BlockCopy (bytes, 0, destinationArray, 0, length);
                                 // The text is decrypted before decoding, so entry.text holds the
                                 // readable form while the file keeps the encrypted bytes.
-                                byte[] cryptedString = DecryptString(destinationArray);
-                                string gbString = textCode.GetString (cryptedString);
+                                byte[] decrypted = DecryptString(destinationArray);
+                                string gbString = textCode.GetString (decrypted);
                                 
                                 // Empty strings and a lone "・" are left out of the result.
                                 if (length != 0 && !gbString.Equals ("・"))
@@ -300,19 +300,19 @@ namespace GameRes.Silky
             result.Clear ();
             str_uncrypt_group.Clear ();
             str_raw_group.Clear ();
-            offeset_group.Clear ();
-            List<int> ints = new List<int> ();
+            offset_group.Clear ();
+            List<int> positions = new List<int> ();
             using (BinaryReader reader = new BinaryReader (new MemoryStream (buffer)))
             {
-                int sum = reader.ReadInt32();
+                int count = reader.ReadInt32();
                 // Unlike Export, no Int32 values are skipped for this count, so data_pos lands
                 // right after the first table.
                 reader.ReadInt32();
                
-                for (int i = 0; i < sum; i++)
+                for (int i = 0; i < count; i++)
                 {
                     int position = reader.ReadInt32();
-                    ints.Add (position);      
+                    positions.Add (position);      
                 }
                
               
@@ -332,7 +332,7 @@ namespace GameRes.Silky
                                 uint value = Binary.BigEndian (reader.ReadUInt32()) + (uint)data_pos;
                                 info.value = value;
                                 info.type = SilkyOpCode.JUMP;
-                                offeset_group.Add (info);
+                                offset_group.Add (info);
                                 break;
                             }
                         case SilkyOpCode.MSG_OFSETTER:
@@ -342,7 +342,7 @@ namespace GameRes.Silky
                                 uint value = Binary.BigEndian (reader.ReadUInt32()) + (uint)data_pos;
                                 info.value = value;
                                 info.type = SilkyOpCode.MSG_OFSETTER;
-                                offeset_group.Add (info);
+                                offset_group.Add (info);
                                 break;
                             }
         
@@ -360,7 +360,7 @@ namespace GameRes.Silky
                                 uint value = Binary.BigEndian (reader.ReadUInt32()) + (uint)data_pos;
                                 info.value = value;
                                 info.type = SilkyOpCode.Select;
-                                offeset_group.Add (info);
+                                offset_group.Add (info);
 
                                 break;
                             }
@@ -495,31 +495,31 @@ namespace GameRes.Silky
 
                     writer.BaseStream.Position = str_raw_group[i].position;
                     int size;
-                    byte[] cryptBytes = Encoding.GetEncoding (936).GetBytes (str_raw_group[i].text);
-                    int realCryptSize = cryptBytes.Length;
+                    byte[] textBytes = Encoding.GetEncoding (936).GetBytes (str_raw_group[i].text);
+                    int textLength = textBytes.Length;
                     
                     // Encoded in code page 936 (GBK). Text longer than the slot is cut to
                     // maxlength bytes.
-                    if (realCryptSize >= str_raw_group[i].maxlength)
+                    if (textLength >= str_raw_group[i].maxlength)
                     {
 
                         size = str_raw_group[i].maxlength;
                         
-                        writer.Write (cryptBytes, 0, size);
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
                     }
                     else
                     {
-                        size = realCryptSize;                
-                        writer.Write (cryptBytes, 0, size);
+                        size = textLength;                
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
                           
                         // Shorter text is padded with 0x20 up to maxlength, so the following bytes
                         // keep their offsets.
                         byte[] pad = new byte[str_raw_group[i].maxlength - size];
-                        for (int key = 0; key < pad.Length; key++)
+                        for (int j = 0; j < pad.Length; j++)
                         {
-                            pad[key] = 0x20;
+                            pad[j] = 0x20;
                         }
                         writer.Write (pad, 0, pad.Length);
                         writer.Flush ();
@@ -536,7 +536,7 @@ namespace GameRes.Silky
                 // Keyed by string start. Dictionary.Add throws on a duplicate position.
                 dictionary.Add (result[i].position, i);
             }
-            int BufferLength = 0;
+            int bufferLength = 0;
             using (BinaryWriter writer = new BinaryWriter (new MemoryStream (bytes)))
             {
                 for (int i = 0; i < buffer.Length; i++)
@@ -544,16 +544,16 @@ namespace GameRes.Silky
                     // This runs before byte i is written, so both new values are the output offset
                     // where old byte i lands. Every byte checks every offset entry, so the cost is
                     // bytes × operands.
-                    for (int x = 0; x < offeset_group.Count; x++)
+                    for (int x = 0; x < offset_group.Count; x++)
                     {
-                        if (i==offeset_group[x].position)
+                        if (i==offset_group[x].position)
                         {
-                            offeset_group[x].newPosition = (int) writer.BaseStream.Position;
+                            offset_group[x].newPosition = (int) writer.BaseStream.Position;
                         }
 
-                        if (i== offeset_group[x].value)
+                        if (i== offset_group[x].value)
                         {
-                            offeset_group[x].newValut = (uint)writer.BaseStream.Position;
+                            offset_group[x].newValut = (uint)writer.BaseStream.Position;
                         }
                         
                     }
@@ -583,29 +583,29 @@ namespace GameRes.Silky
                         writer.Flush ();                       
                     }
                 }
-                BufferLength = (int)writer.BaseStream.Position;
+                bufferLength = (int)writer.BaseStream.Position;
 
                 // Runs after all bytes are copied, because a target can come after the operand
                 // that points to it.
-                for (int i = 0; i < offeset_group.Count; i++)
+                for (int i = 0; i < offset_group.Count; i++)
                 {
-                    writer.BaseStream.Position = offeset_group[i].newPosition;
+                    writer.BaseStream.Position = offset_group[i].newPosition;
                     // Converts back to the relative big-endian form that Export read. For example,
                     // newValut 0x170 with data_pos 0x40 is written as 00 00 01 30.
-                    uint tosmallEndian = Binary.ToBigEndian (offeset_group[i].newValut-(uint)data_pos);
+                    uint bigEndianValue = Binary.ToBigEndian (offset_group[i].newValut-(uint)data_pos);
                     // A Skip operand is 16 bits wide.
-                    if (offeset_group[i].type == SilkyOpCode.Skip)
-                        writer.Write (Binary.BigEndian ((ushort)(offeset_group[i].newValut-(uint)data_pos)));
+                    if (offset_group[i].type == SilkyOpCode.Skip)
+                        writer.Write (Binary.BigEndian ((ushort)(offset_group[i].newValut-(uint)data_pos)));
                     else
-                        writer.Write (tosmallEndian);
+                        writer.Write (bigEndianValue);
                     writer.Flush ();
                 }
             }
             
             // Trims the unused tail of the double-size work array. buffer then holds only the
             // rebuilt file.
-            byte[] newBuffer = new byte[BufferLength];
-            Buffer.BlockCopy (bytes, 0, newBuffer, 0, BufferLength);
+            byte[] newBuffer = new byte[bufferLength];
+            Buffer.BlockCopy (bytes, 0, newBuffer, 0, bufferLength);
 
             buffer = newBuffer;
 
@@ -625,27 +625,27 @@ namespace GameRes.Silky
 
                     writer.BaseStream.Position = str_raw_group[i].position;
                     int size;
-                    byte[] cryptBytes = Encoding.GetEncoding (936).GetBytes (str_raw_group[i].text);
-                    int realCryptSize = cryptBytes.Length;
+                    byte[] textBytes = Encoding.GetEncoding (936).GetBytes (str_raw_group[i].text);
+                    int textLength = textBytes.Length;
 
-                    if (realCryptSize >= str_raw_group[i].maxlength)
+                    if (textLength >= str_raw_group[i].maxlength)
                     {
 
                         size = str_raw_group[i].maxlength;
 
-                        writer.Write (cryptBytes, 0, size);
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
                     }
                     else
                     {
-                        size = realCryptSize;
-                        writer.Write (cryptBytes, 0, size);
+                        size = textLength;
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
 
                         byte[] pad = new byte[str_raw_group[i].maxlength - size];
-                        for (int key = 0; key < pad.Length; key++)
+                        for (int j = 0; j < pad.Length; j++)
                         {
-                            pad[key] = 0x20;
+                            pad[j] = 0x20;
                         }
                         writer.Write (pad, 0, pad.Length);
                         writer.Flush ();
@@ -660,27 +660,27 @@ namespace GameRes.Silky
 
                     writer.BaseStream.Position = result[i].position;
                     int size;
-                    byte[] cryptBytes = Encoding.GetEncoding (936).GetBytes (result[i].text);
-                    int realCryptSize = cryptBytes.Length;
+                    byte[] textBytes = Encoding.GetEncoding (936).GetBytes (result[i].text);
+                    int textLength = textBytes.Length;
 
-                    if (realCryptSize >= result[i].maxlength)
+                    if (textLength >= result[i].maxlength)
                     {
 
                         size = result[i].maxlength;
 
-                        writer.Write (cryptBytes, 0, size);
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
                     }
                     else
                     {
-                        size = realCryptSize;
-                        writer.Write (cryptBytes, 0, size);
+                        size = textLength;
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
 
                         byte[] pad = new byte[result[i].maxlength - size];
-                        for (int key = 0; key < pad.Length; key++)
+                        for (int j = 0; j < pad.Length; j++)
                         {
-                            pad[key] = 0x20;
+                            pad[j] = 0x20;
                         }
                         writer.Write (pad, 0, pad.Length);
                         writer.Flush ();
@@ -706,27 +706,27 @@ namespace GameRes.Silky
 
                     writer.BaseStream.Position = str_raw_group[i].position;
                     int size;
-                    byte[] cryptBytes = Encoding.GetEncoding (936).GetBytes (str_raw_group[i].text);
-                    int realCryptSize = cryptBytes.Length;
+                    byte[] textBytes = Encoding.GetEncoding (936).GetBytes (str_raw_group[i].text);
+                    int textLength = textBytes.Length;
 
-                    if (realCryptSize >= str_raw_group[i].maxlength)
+                    if (textLength >= str_raw_group[i].maxlength)
                     {
 
                         size = str_raw_group[i].maxlength;
 
-                        writer.Write (cryptBytes, 0, size);
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
                     }
                     else
                     {
-                        size = realCryptSize;
-                        writer.Write (cryptBytes, 0, size);
+                        size = textLength;
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
 
                         byte[] pad = new byte[str_raw_group[i].maxlength - size];
-                        for (int key = 0; key < pad.Length; key++)
+                        for (int j = 0; j < pad.Length; j++)
                         {
-                            pad[key] = 0x20;
+                            pad[j] = 0x20;
                         }
                         writer.Write (pad, 0, pad.Length);
                         writer.Flush ();
@@ -743,12 +743,12 @@ namespace GameRes.Silky
                     writer.BaseStream.Position = result[i].position;
                     int size;
                     string sbcString = ToSBC (result[i].text);
-                    byte[] cryptBytes = Encoding.GetEncoding (936).GetBytes (sbcString);
-                    int realCryptSize = cryptBytes.Length;
+                    byte[] textBytes = Encoding.GetEncoding (936).GetBytes (sbcString);
+                    int textLength = textBytes.Length;
 
-                    if (realCryptSize >= result[i].maxlength)
+                    if (textLength >= result[i].maxlength)
                     {
-                        int off = realCryptSize - result[i].maxlength;
+                        int off = textLength - result[i].maxlength;
                         if (off!=0)
                         {
 
@@ -759,14 +759,14 @@ namespace GameRes.Silky
                             if (off % 2 != 0)
                             {
                                 size = result[i].maxlength;
-                                cryptBytes[size-1]= 0x00;
-                                writer.Write (cryptBytes, 0, size);
+                                textBytes[size-1]= 0x00;
+                                writer.Write (textBytes, 0, size);
                                 writer.Flush ();
                             }
                             else
                             {
                                 size = result[i].maxlength;             
-                                writer.Write (cryptBytes, 0, size);
+                                writer.Write (textBytes, 0, size);
                                 writer.Flush ();  
                             }
 
@@ -776,7 +776,7 @@ namespace GameRes.Silky
                         {
                             size = result[i].maxlength;
 
-                            writer.Write (cryptBytes, 0, size);
+                            writer.Write (textBytes, 0, size);
                             writer.Flush ();  
                         }
 
@@ -785,16 +785,16 @@ namespace GameRes.Silky
                     }
                     else
                     {
-                        size = realCryptSize;
-                        writer.Write (cryptBytes, 0, size);
+                        size = textLength;
+                        writer.Write (textBytes, 0, size);
                         writer.Flush ();
 
                         // Zero padding ends the string early when it is read back, instead of
                         // adding trailing spaces.
                         byte[] pad = new byte[result[i].maxlength - size];
-                        for (int key = 0; key < pad.Length; key++)
+                        for (int j = 0; j < pad.Length; j++)
                         {
-                            pad[key] = 0x00;
+                            pad[j] = 0x00;
                         }
                         writer.Write (pad, 0, pad.Length);
                         writer.Flush ();

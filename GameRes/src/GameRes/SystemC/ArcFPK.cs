@@ -37,27 +37,27 @@ namespace GameRes.SystemC
 
         public int strlen(BinaryReader reader)
         {
-            int num = 0;
-            bool flag = false;
+            int length = 0;
+            bool foundZero = false;
             long position = reader.BaseStream.Position;
             while (reader.BaseStream.Position != reader.BaseStream.Length)
             {
                 if (reader.ReadByte() == 0)
                 {
-                    flag = true;
+                    foundZero = true;
                     break;
                 }
             }
-            if (flag)
+            if (foundZero)
             {
-                num = (int)(reader.BaseStream.Position - position - (long)1);
+                length = (int)(reader.BaseStream.Position - position - 1);
             }
             else
             {
-                num = (int)(reader.BaseStream.Position - position);
+                length = (int)(reader.BaseStream.Position - position);
             }
             reader.BaseStream.Position = position;
-            return num;
+            return length;
         }
 
         private string GetCstring(byte[] buffer, int index, int length)
@@ -66,19 +66,19 @@ namespace GameRes.SystemC
             {
                 throw new Exception("不支持的文件格式!");
             }
-            var b = new byte[length];
+            var field = new byte[length];
 
-            Buffer.BlockCopy(buffer, index, b, 0, length);
-            int s_length = 0;
-            using (BinaryReader binaryReader = new BinaryReader(new MemoryStream(b)))
+            Buffer.BlockCopy(buffer, index, field, 0, length);
+            int nameLength = 0;
+            using (BinaryReader binaryReader = new BinaryReader(new MemoryStream(field)))
             {
-                s_length = strlen(binaryReader);
+                nameLength = strlen(binaryReader);
 
             }
-            return Encoding.GetEncoding(932).GetString(b, 0, s_length);
+            return Encoding.GetEncoding(932).GetString(field, 0, nameLength);
         }
 
-        private UInt32 GetUin32ByPos(byte[] buffer, int pos)
+        private UInt32 GetUInt32ByPos(byte[] buffer, int pos)
         {
             UInt32 ret = 0;
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
@@ -123,8 +123,8 @@ namespace GameRes.SystemC
                 {
                     Name = name,
                     hash = (short)LittleEndian.ToInt32(index, (index_offset + 8 + nameLen)),
-                    Offset = GetUin32ByPos(index, index_offset),
-                    Size = GetUin32ByPos(index, index_offset + 4)
+                    Offset = GetUInt32ByPos(index, index_offset),
+                    Size = GetUInt32ByPos(index, index_offset + 4)
                 };
                 if (entry.Offset + entry.Size > reader.BaseStream.Length)
                 {
@@ -132,7 +132,7 @@ namespace GameRes.SystemC
                 }
 
                 dir.Add(entry);
-                index_offset += 12 + nameLen;
+                index_offset += indexEntrySize;
             }
             return dir;
         }
@@ -143,16 +143,16 @@ namespace GameRes.SystemC
             dir = new List<Entry>();
             using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer)))
             {
-                var num = reader.ReadInt32();
-                if (num < 0)
+                var count = reader.ReadInt32();
+                if (count < 0)
                 {
-                    num &= int.MaxValue;
-                    if (num > 0x40000)
+                    count &= int.MaxValue;
+                    if (count > 0x40000)
                     {
                         throw new Exception("不支持的文件格式!"); //ERROR!
                     }
 
-                    ReadEncryptedIndex(reader, num);
+                    ReadEncryptedIndex(reader, count);
                 }
                 else
                 {
@@ -182,16 +182,16 @@ namespace GameRes.SystemC
 
         public Byte[] Export(Entry entry)
         {
-            var tmp0 = new Byte[entry.Size];
-            Buffer.BlockCopy(buffer, (int)entry.Offset, tmp0, 0, (int)entry.Size);
+            var stored = new Byte[entry.Size];
+            Buffer.BlockCopy(buffer, (int)entry.Offset, stored, 0, (int)entry.Size);
             if (entry.Size <= 8)
             {
-                return tmp0;
+                return stored;
             }
-            if (tmp0[0] == 90 && tmp0[1] == 76 && tmp0[2] == 67 && tmp0[3] == 50) //.ZLC2
+            if (stored[0] == 90 && stored[1] == 76 && stored[2] == 67 && stored[3] == 50) //.ZLC2
             {
                 byte[] data;
-                using (BinaryReader reader = new BinaryReader(new MemoryStream(tmp0)))
+                using (BinaryReader reader = new BinaryReader(new MemoryStream(stored)))
                 {
 
 
@@ -241,14 +241,14 @@ namespace GameRes.SystemC
             }
             else
             {
-                return tmp0;
+                return stored;
             }
         }
 
         public static Byte[] ZLC2_Compress(Byte[] buffer)
         {
             // Room for the 8-byte header and a control byte per 8 bytes, even for a tiny file.
-            Byte[] dst_buffer = new Byte[(int)(buffer.Length * 2) + 9];
+            Byte[] dst_buffer = new Byte[buffer.Length * 2 + 9];
             using (BinaryWriter writer = new BinaryWriter(new MemoryStream(dst_buffer)))
             {
                 int tag = 0x32434C5A; //ZLC2
@@ -261,7 +261,7 @@ namespace GameRes.SystemC
                         if (reader.BaseStream.Position + 8 < reader.BaseStream.Length)
                         {
                             byte[] source = reader.ReadBytes(8);
-                            byte control = (byte)0;
+                            byte control = 0;
                             writer.Write(control);
                             writer.Write(source);
                         }
@@ -269,7 +269,7 @@ namespace GameRes.SystemC
                         {
                             var left = (int)(reader.BaseStream.Length - reader.BaseStream.Position);//剩下的长度
                             byte[] source = reader.ReadBytes(left);
-                            byte control = (byte)0;
+                            byte control = 0;
                             writer.Write(control);
                             writer.Write(source);
                         }
@@ -286,15 +286,15 @@ namespace GameRes.SystemC
         {
             short hash = 0;
             //返回大写
-            string tmp = fileName.ToUpper();
-            Byte[] ebt = Encoding.GetEncoding(932).GetBytes(tmp);
-            if (ebt.Length > 24)
+            string upperName = fileName.ToUpper();
+            Byte[] nameBytes = Encoding.GetEncoding(932).GetBytes(upperName);
+            if (nameBytes.Length > 24)
             {
                 return hash;
             }
-            for (int i = 0; i < ebt.Length; i++)
+            for (int i = 0; i < nameBytes.Length; i++)
             {
-                hash += (short)((i + 1) * ebt[i]);
+                hash += (short)((i + 1) * nameBytes[i]);
             }
             return hash;
 
@@ -304,21 +304,21 @@ namespace GameRes.SystemC
         {
             List<Entry> output = new List<Entry>();
             //读取filelist.txt
-            string FileListPath = Path.Combine(packPath, "FileList.txt");
-            if (!File.Exists(FileListPath))
+            string fileListPath = Path.Combine(packPath, "FileList.txt");
+            if (!File.Exists(fileListPath))
             {
                 throw new Exception("未找到FileList.txt请用本工具解包后生成FileList.txt!");
             }
-            using (StreamReader FileListPathReader = new StreamReader(new FileStream(FileListPath, FileMode.Open)))
+            using (StreamReader fileListReader = new StreamReader(new FileStream(fileListPath, FileMode.Open)))
             {
-                while (!FileListPathReader.EndOfStream)
+                while (!fileListReader.EndOfStream)
                 {
-                    Entry en = new Entry();
+                    Entry entry = new Entry();
                     //读取文件名
-                    en.Name = FileListPathReader.ReadLine();
-                    en.hash = short.Parse(FileListPathReader.ReadLine());
+                    entry.Name = fileListReader.ReadLine();
+                    entry.hash = short.Parse(fileListReader.ReadLine());
 
-                    output.Add(en);
+                    output.Add(entry);
                 }
             }
 
@@ -336,10 +336,10 @@ namespace GameRes.SystemC
             //根据hash值排序
             output.Sort((Entry x, Entry y) => { return x.hash.CompareTo(y.hash); });
 
-            var OutFileName = Path.Combine(Path.GetDirectoryName(packPath), Path.GetFileNameWithoutExtension(packPath) + ".fpk");
+            var outFileName = Path.Combine(Path.GetDirectoryName(packPath), Path.GetFileNameWithoutExtension(packPath) + ".fpk");
 
             //fpk没有dat文件
-            using (BinaryWriter writer = new BinaryWriter(new FileStream(OutFileName, FileMode.Create)))
+            using (BinaryWriter writer = new BinaryWriter(new FileStream(outFileName, FileMode.Create)))
             {
                 int count = (int)((long)output.Count | 2147483648L);
                 writer.Write(count);
@@ -356,24 +356,23 @@ namespace GameRes.SystemC
                     int offset = 4 + indexSize;
                     foreach (Entry d in output)
                     {
-                        var get = offset;
+                        var entryOffset = offset;
                         offset += d.fileBuffer.Length;
-                        var c = d.fileBuffer.Length;
-                        index_writer.Write(get);
-                        index_writer.Write(c);
+                        var size = d.fileBuffer.Length;
+                        index_writer.Write(entryOffset);
+                        index_writer.Write(size);
 
-                        byte[] NameByte = new byte[nameLen];
-                        byte[] tmp = System.Text.Encoding.GetEncoding(932).GetBytes(d.Name);
-                        if (tmp.Length > nameLen)
+                        byte[] nameField = new byte[nameLen];
+                        byte[] nameBytes = System.Text.Encoding.GetEncoding(932).GetBytes(d.Name);
+                        if (nameBytes.Length > nameLen)
                         {
                             throw new Exception("文件名过长!");
                         }
-                        System.Buffer.BlockCopy(tmp, 0, NameByte, 0, tmp.Length);
-                        index_writer.Write(NameByte);
+                        System.Buffer.BlockCopy(nameBytes, 0, nameField, 0, nameBytes.Length);
+                        index_writer.Write(nameField);
                         index_writer.Flush();
 
-                        short hash2_v = d.hash;
-                        index_writer.Write((int)hash2_v);
+                        index_writer.Write((int)d.hash);
                         index_writer.Flush(); //index ends
                     }
                 }
@@ -394,11 +393,9 @@ namespace GameRes.SystemC
                 }
                 writer.Write(index_key);//写mask
                 writer.Flush();
-                int num = 4;
-                writer.Write(num);//写偏移
+                writer.Write(4);//写偏移
                 writer.Flush();
             }
-            return;
         }
     }
 }

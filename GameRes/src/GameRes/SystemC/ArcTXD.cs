@@ -57,7 +57,7 @@ namespace GameRes.SystemC
                         break;
                     }
 
-                    int zero = reader.ReadInt32();
+                    int messageID = reader.ReadInt32();
                     int position = reader.ReadInt32();        // テキスト位置
                     int maxlength = reader.ReadInt32();       // テキストバッファサイズ
                     if (position + maxlength > this.buffer.Length)
@@ -65,11 +65,11 @@ namespace GameRes.SystemC
                         throw new Exception("不支持的文件格式"); // 异常文件
                     }
 
-                    var Entry = new EntryInfo();
-                    Entry.messageID = zero;
-                    Entry.position = position;
-                    Entry.maxlength = maxlength;
-                    result.Add(Entry);
+                    var entry = new EntryInfo();
+                    entry.messageID = messageID;
+                    entry.position = position;
+                    entry.maxlength = maxlength;
+                    result.Add(entry);
                 }
             }
 

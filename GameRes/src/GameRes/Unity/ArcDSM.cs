@@ -36,9 +36,9 @@ namespace GameRes.Unity
 			rijndael.IV = iv;
 
 			byte[] strBytes = System.Convert.FromBase64String(sourceString);
-			var encryptor = rijndael.CreateDecryptor();
-			byte[] decryptBytes = encryptor.TransformFinalBlock(strBytes, 0, strBytes.Length);
-			encryptor.Dispose();
+			var decryptor = rijndael.CreateDecryptor();
+			byte[] decryptBytes = decryptor.TransformFinalBlock(strBytes, 0, strBytes.Length);
+			decryptor.Dispose();
 
 			return decryptBytes;
 		}

@@ -38,21 +38,21 @@ namespace GameRes.Unity
             rijndaelManaged.Key = key;
             rijndaelManaged.IV = iv;
             //把字符串传到一个byte数组中
-            byte[] sourceArrary = Convert.FromBase64String(sourceString); //看起来应该是先转Base64再解密
+            byte[] sourceArray = Convert.FromBase64String(sourceString); //看起来应该是先转Base64再解密
 
             //使用Rijndael解密数据流
             var cryptoTransform = rijndaelManaged.CreateDecryptor();
-            var decArrary = cryptoTransform.TransformFinalBlock(sourceArrary, 0, sourceArrary.Length);
+            var decrypted = cryptoTransform.TransformFinalBlock(sourceArray, 0, sourceArray.Length);
             cryptoTransform.Dispose();
 
             //返回解密后的字符串
-            return Encoding.UTF8.GetString(decArrary);
+            return Encoding.UTF8.GetString(decrypted);
         }
 
-        public static byte[] DecryptBin(byte[] sourceArrary)
+        public static byte[] DecryptBin(byte[] sourceArray)
         {
             byte[] retBinary;
-            using (var memoryStream = new System.IO.MemoryStream(sourceArrary))
+            using (var memoryStream = new System.IO.MemoryStream(sourceArray))
             using (var binaryReader = new BinaryReader(memoryStream))
             {
                 byte[] key;
@@ -70,7 +70,7 @@ namespace GameRes.Unity
                     rijndaelManaged.Key = key;
                     using (var cryptoTransform = rijndaelManaged.CreateDecryptor())
                     {
-                        retBinary = cryptoTransform.TransformFinalBlock(sourceArrary, 0, sourceArrary.Length);
+                        retBinary = cryptoTransform.TransformFinalBlock(sourceArray, 0, sourceArray.Length);
                     }
                 }
             }
@@ -79,11 +79,11 @@ namespace GameRes.Unity
             return retBinary;
         }
 
-        public static byte[] EncryptBin(byte[] sourceArrary)
+        public static byte[] EncryptBin(byte[] sourceArray)
         {
             byte[] retBinary;
 
-            using (var memoryStream = new System.IO.MemoryStream(sourceArrary))
+            using (var memoryStream = new System.IO.MemoryStream(sourceArray))
             using (var binaryReader = new BinaryReader(memoryStream))
             {
                 byte[] key;
@@ -101,7 +101,7 @@ namespace GameRes.Unity
                     rijndaelManaged.Key = key;
                     using (System.Security.Cryptography.ICryptoTransform cryptoTransform = rijndaelManaged.CreateEncryptor())
                     {
-                        retBinary = cryptoTransform.TransformFinalBlock(sourceArrary, 0, sourceArrary.Length);
+                        retBinary = cryptoTransform.TransformFinalBlock(sourceArray, 0, sourceArray.Length);
                     }
                 }
             }
@@ -119,17 +119,17 @@ namespace GameRes.Unity
             rijndaelManaged.Key = key;
             rijndaelManaged.IV = iv;
             //把字符串传到一个byte数组中
-            byte[] sourceArrary = Encoding.UTF8.GetBytes(sourceString);
+            byte[] sourceArray = Encoding.UTF8.GetBytes(sourceString);
 
             //使用Rijndael加密数据流
             RijndaelManagedTransform transform = rijndaelManaged.CreateEncryptor() as RijndaelManagedTransform;
 
             //输出加密的内容
-            var encArrary = transform.TransformFinalBlock(sourceArrary, 0, sourceArrary.Length); // バイナリを変換する
+            var encrypted = transform.TransformFinalBlock(sourceArray, 0, sourceArray.Length); // バイナリを変換する
             transform.Dispose();
 
             //返回加密后的字符串
-            return Convert.ToBase64String(encArrary);
+            return Convert.ToBase64String(encrypted);
         }
 
         private static void GenerateKeyFromPassword(string password, string salt, int keySize, out byte[] key, int blockSize, out byte[] iv)

@@ -31,9 +31,9 @@ namespace GameRes.Unity
         public List<EntryInfo> Export(Encoding code)
         {
             result.Clear();
-            string tmp = packer.Unpack<string>(buffer);
+            string text = packer.Unpack<string>(buffer);
 
-            scriptLine = tmp.Split('\n');
+            scriptLine = text.Split('\n');
             if (scriptLine.Length == 0)
             {
                 return result;
@@ -45,34 +45,34 @@ namespace GameRes.Unity
                 if (scriptLine[i].StartsWith("\\text"))
                 {
                     isText = true;
-                    var unti = new EntryInfo();
-                    unti.isText = false;
-                    unti.src = scriptLine[i];
-                    result.Add(unti);
+                    var entry = new EntryInfo();
+                    entry.isText = false;
+                    entry.src = scriptLine[i];
+                    result.Add(entry);
                 }
                 else if (scriptLine[i].StartsWith("\\endtext"))
                 {
                     isText = false;
-                    var unti = new EntryInfo();
-                    unti.isText = false;
-                    unti.src = scriptLine[i];
-                    result.Add(unti);
+                    var entry = new EntryInfo();
+                    entry.isText = false;
+                    entry.src = scriptLine[i];
+                    result.Add(entry);
                 }
                 else
                 {
                     if (isText)
                     {
-                        var unti = new EntryInfo();
-                        unti.isText = true;
-                        unti.src = scriptLine[i];
-                        result.Add(unti);
+                        var entry = new EntryInfo();
+                        entry.isText = true;
+                        entry.src = scriptLine[i];
+                        result.Add(entry);
                     }
                     else
                     {
-                        var unti = new EntryInfo();
-                        unti.isText = false;
-                        unti.src = scriptLine[i];
-                        result.Add(unti);
+                        var entry = new EntryInfo();
+                        entry.isText = false;
+                        entry.src = scriptLine[i];
+                        result.Add(entry);
                     }
                 }
             }
@@ -93,9 +93,8 @@ namespace GameRes.Unity
             // Export split the text at each '\n', so the last entry gets none.
             stringBuilder.Length--;
 
-            var tmp = stringBuilder.ToString();
-            var data = packer.Pack(tmp);
-            buffer = data;
+            var text = stringBuilder.ToString();
+            buffer = packer.Pack(text);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace GameRes.VAAndroid
     internal class ArcPSB
     {
         public byte[] buffer;
-        public int stringSectionOffeset;
+        public int stringSectionOffset;
         public List<EntryInfo> result = new List<EntryInfo>();
 
         //.psb 打包出来的文件名以及文件路径
@@ -26,31 +26,31 @@ namespace GameRes.VAAndroid
 
         private void VMParse(byte[] op, Encoding textCode)
         {
-            using (BinaryReader op_buffer = new BinaryReader(new MemoryStream(op)))
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(op)))
             {
                 // Header: a two-byte big-endian offset where the opcode stream starts, then ten
                 // bytes that are skipped.
-                int startOffset = op_buffer.ReadByte() << 8 | op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
-                op_buffer.ReadByte();
+                int startOffset = reader.ReadByte() << 8 | reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
+                reader.ReadByte();
 
-                op_buffer.BaseStream.Position = startOffset;
+                reader.BaseStream.Position = startOffset;
 
                 // Each opcode must consume exactly its own bytes, because one wrong length throws
                 // off every later read.
-                while (op_buffer.BaseStream.Position != op_buffer.BaseStream.Length)
+                while (reader.BaseStream.Position != reader.BaseStream.Length)
                 {
-                    OP key = (OP)op_buffer.ReadByte();
+                    OP key = (OP)reader.ReadByte();
                     int framelen;
-                    int num1;
+                    int paramLength;
                     switch (key)
                     {
                         // All opcodes listed here, and any unknown value, are taken to be a single
@@ -192,8 +192,8 @@ namespace GameRes.VAAndroid
                         case OP.PUSH:
                             // The frame length is big-endian and counts the type byte plus the
                             // payload, so an int push is 1 + 4 = 5.
-                            framelen = op_buffer.ReadByte() << 8 | op_buffer.ReadByte();
-                            PUSH push_type = (PUSH)op_buffer.ReadByte();
+                            framelen = reader.ReadByte() << 8 | reader.ReadByte();
+                            PUSH push_type = (PUSH)reader.ReadByte();
                             switch (push_type)
                             {
                                 case PUSH.INT:
@@ -205,7 +205,7 @@ namespace GameRes.VAAndroid
                                         else
                                         {
                                             // The payload itself is read little-endian.
-                                            int push_content = op_buffer.ReadInt32();
+                                            reader.ReadInt32();
                                         }
                                         break;
                                     }
@@ -213,18 +213,18 @@ namespace GameRes.VAAndroid
                                     {
                                         // A two-byte big-endian text length, with the text bytes
                                         // directly after it.
-                                        int strlen = ((op_buffer.ReadByte() & 255) << 8) | (op_buffer.ReadByte() & 255);
+                                        int strlen = ((reader.ReadByte() & 255) << 8) | (reader.ReadByte() & 255);
                                         EntryInfo info = new EntryInfo();
                                         info.maxlength = strlen;
                                         // The position is recorded after the length field, so
                                         // Import overwrites only the text bytes and never the
                                         // length.
-                                        info.position = (int)op_buffer.BaseStream.Position;
+                                        info.position = (int)reader.BaseStream.Position;
                                         // Zero-length strings are never collected, since there is
                                         // no room to write a translation.
                                         if (strlen != 0)
                                         {
-                                            byte[] text_bytes = op_buffer.ReadBytes(strlen);
+                                            byte[] text_bytes = reader.ReadBytes(strlen);
                                             string text = textCode.GetString(text_bytes);
                                             info.text = text;
                                             // Strings equal to "none" or starting with "v/" or
@@ -237,23 +237,23 @@ namespace GameRes.VAAndroid
                                         // Skips the rest of the frame. The 3 covers the type byte
                                         // and the two length bytes, so framelen 13 with strlen 10
                                         // leaves nothing to skip.
-                                        byte[] subsequent_bytes = op_buffer.ReadBytes(framelen - (strlen + 3));
+                                        reader.ReadBytes(framelen - (strlen + 3));
                                         break;
                                     }
                                 case PUSH.VARINT:
                                     {
                                         // The type byte has already been read, hence framelen - 1.
-                                        byte[] subsequent_bytes = op_buffer.ReadBytes((framelen - 1));
+                                        reader.ReadBytes(framelen - 1);
                                         break;
                                     }
                                 case PUSH.VARSTRING:
                                     {
-                                        byte[] subsequent_bytes = op_buffer.ReadBytes((framelen - 1));
+                                        reader.ReadBytes(framelen - 1);
                                         break;
                                     }
                                 case PUSH.GLOBALVAR:
                                     {
-                                        byte[] subsequent_bytes = op_buffer.ReadBytes((framelen - 1));
+                                        reader.ReadBytes(framelen - 1);
                                         break;
                                     }
                                 default:
@@ -265,8 +265,8 @@ namespace GameRes.VAAndroid
                         case OP.SPD:
                             // SPD carries its own big-endian length, followed by that many
                             // parameter bytes.
-                            num1 = (op_buffer.ReadByte() << 8 | op_buffer.ReadByte());
-                            byte[] otherpara = op_buffer.ReadBytes(num1);
+                            paramLength = (reader.ReadByte() << 8 | reader.ReadByte());
+                            reader.ReadBytes(paramLength);
                             break;
                         default:
                             break;
@@ -294,14 +294,14 @@ namespace GameRes.VAAndroid
         {
             // The MemoryStream wraps the existing array, so writes land in this.buffer directly
             // and can never grow it.
-            using (BinaryWriter buffer = new BinaryWriter(new MemoryStream(this.buffer)))
+            using (BinaryWriter writer = new BinaryWriter(new MemoryStream(this.buffer)))
             {
                 for (int i = 0; i < result.Count; i++)
                 {
-                    buffer.BaseStream.Position = result[i].position;
+                    writer.BaseStream.Position = result[i].position;
                     int writeLength = 0;
-                    byte[] enocdeBytes = Encoding.GetEncoding("gb2312").GetBytes(result[i].text);
-                    int translatedStringLength = enocdeBytes.Length;
+                    byte[] encodedBytes = Encoding.GetEncoding("gb2312").GetBytes(result[i].text);
+                    int translatedStringLength = encodedBytes.Length;
                     // Longer translations are cut to the original byte length, so later opcodes
                     // keep their offsets.
                     if (translatedStringLength >= result[i].maxlength)
@@ -313,8 +313,8 @@ namespace GameRes.VAAndroid
                     {
                         writeLength = translatedStringLength;
                     }
-                    buffer.Write(enocdeBytes, 0, writeLength);
-                    buffer.Flush();
+                    writer.Write(encodedBytes, 0, writeLength);
+                    writer.Flush();
                     // Shorter ones are padded with spaces (0x20). With maxlength 10 and 6 encoded
                     // bytes, 6 bytes are written plus 4 spaces.
                     if (writeLength < result[i].maxlength)
@@ -324,8 +324,8 @@ namespace GameRes.VAAndroid
                         {
                             emptyBytes[p] = 0x20;
                         }
-                        buffer.Write(emptyBytes, 0, emptyBytes.Length);
-                        buffer.Flush();
+                        writer.Write(emptyBytes, 0, emptyBytes.Length);
+                        writer.Flush();
                     }
                 }
             }

@@ -47,29 +47,29 @@ namespace GameRes.VALKYRIA
                 int count = (int)index_length/268;
                 if (index_length != count * 268 || count > 4000)
                     return dir;
-                uint Datastart = 4;
+                uint recordPos = 4;
                 // Stored offsets count from the end of the index, so the index size plus the
                 // 4-byte length word is added to each.
-                long baseOffset = Datastart + index_length;
+                long baseOffset = recordPos + index_length;
                 for (int i = 0; i < count; i++)
                 {
                     var entry = new Entry();
 
                     byte[] name = new byte[260];
 
-                    Buffer.BlockCopy(buffer, (int)Datastart, name, 0, 260);
+                    Buffer.BlockCopy(buffer, (int)recordPos, name, 0, 260);
                     // A name filling all 260 bytes with no NUL gives -1 here, and GetString then
                     // throws.
                     var nulpos = Array.IndexOf(name, (byte)0);  //如果在 name 中找不到 0 的值，则为 -1。
 
-                    string sjconvert = Encoding.GetEncoding(932).GetString(name, 0, nulpos);
+                    string entryName = Encoding.GetEncoding(932).GetString(name, 0, nulpos);
 
 
-                     Datastart  += 260;
+                     recordPos  += 260;
 
-                    entry.Name = sjconvert;
+                    entry.Name = entryName;
 
-                    reader.BaseStream.Position = Datastart;
+                    reader.BaseStream.Position = recordPos;
 
                     entry.Offset = reader.ReadUInt32() + baseOffset;
                     entry.Size = reader.ReadUInt32();
@@ -78,7 +78,7 @@ namespace GameRes.VALKYRIA
                     // Entries that reach past the end of the file are rejected.
                     if (entry.Offset + entry.Size > reader.BaseStream.Length)
                         throw new Exception("不支持的文件格式!");
-                     Datastart += 8;
+                     recordPos += 8;
 
                     dir.Add(entry);
                 }
@@ -90,11 +90,11 @@ namespace GameRes.VALKYRIA
         public byte[] Export(Entry entry)
         {
             byte[] extractBuffer;
-            using (var meseek = new BinaryReader(new MemoryStream(buffer)))
+            using (var reader = new BinaryReader(new MemoryStream(buffer)))
             {
-                meseek.BaseStream.Position = entry.Offset;
+                reader.BaseStream.Position = entry.Offset;
 
-                extractBuffer = meseek.ReadBytes((int)entry.Size);
+                extractBuffer = reader.ReadBytes((int)entry.Size);
             }
             return extractBuffer;
         }
@@ -102,46 +102,46 @@ namespace GameRes.VALKYRIA
         public void Pack(string packPath)
         {
             List<Entry> dirList=new List<Entry>();
-            var imgfiles = System.IO.Directory.GetFiles(packPath);
-            for (int i = 0; i < imgfiles.Length; i++)
+            var files = System.IO.Directory.GetFiles(packPath);
+            for (int i = 0; i < files.Length; i++)
             {
-                Entry entryma=new Entry();
-                byte[]  fileBuffer = File.ReadAllBytes(imgfiles[i]);
-                entryma.fileBuffer = fileBuffer;
-                entryma.Name =Path.GetFileName(imgfiles[i]);
-                dirList.Add(entryma);
+                Entry entry=new Entry();
+                byte[]  fileBuffer = File.ReadAllBytes(files[i]);
+                entry.fileBuffer = fileBuffer;
+                entry.Name =Path.GetFileName(files[i]);
+                dirList.Add(entry);
                 
             }
             string directoryPath = Path.GetDirectoryName(packPath);
-            string datpath;
-            datpath = Path.GetFileNameWithoutExtension(packPath);
-            using (BinaryWriter writer = new BinaryWriter(new FileStream(Path.Combine(directoryPath,datpath + ".dat"), FileMode.Create)))
+            string datName;
+            datName = Path.GetFileNameWithoutExtension(packPath);
+            using (BinaryWriter writer = new BinaryWriter(new FileStream(Path.Combine(directoryPath,datName + ".dat"), FileMode.Create)))
             {
                 uint headSize = (uint)(dirList.Count * 268);
                 //头部大小
                 writer.Write(headSize);
                 writer.Flush();
-                uint nameEnd = 0;
+                uint dataOffset = 0;
                 for (int i = 0; i < dirList.Count; i++)
                 {
-                    byte[] bytename =System.Text.Encoding.GetEncoding(932).GetBytes(dirList[i].Name);
+                    byte[] nameBytes =System.Text.Encoding.GetEncoding(932).GetBytes(dirList[i].Name);
 
                     // Names longer than 0x66 bytes in Shift-JIS are refused, even though the
                     // record holds 260.
-                    if (bytename.Length > 0x66)
+                    if (nameBytes.Length > 0x66)
                     {
                         throw new Exception("文件名过长!");
                     }
                     byte[] name = new byte[260];
-                    Buffer.BlockCopy(bytename, 0, name, 0, bytename.Length);
+                    Buffer.BlockCopy(nameBytes, 0, name, 0, nameBytes.Length);
                     writer.Write(name);
                     writer.Flush();
                     // Offsets written here are relative to the data area, starting at 0, matching
                     // how TryOpen reads them.
-                    writer.Write(nameEnd);
+                    writer.Write(dataOffset);
                     writer.Flush();
                     //名字结尾值，往后依次为 ：文件长度 、 上个文件的长度和
-                    nameEnd += (uint)dirList[i].fileBuffer.Length;
+                    dataOffset += (uint)dirList[i].fileBuffer.Length;
 
                     writer.Write(dirList[i].fileBuffer.Length);
                     writer.Flush();
@@ -214,13 +214,13 @@ namespace GameRes.VALKYRIA
         {
 
             this.result.Clear();
-            using (System.IO.BinaryReader mesSeek = new System.IO.BinaryReader(new System.IO.MemoryStream(this.buffer)))
+            using (System.IO.BinaryReader reader = new System.IO.BinaryReader(new System.IO.MemoryStream(this.buffer)))
             {
 
                 // At least 3 bytes must remain after the opcode, so the reads below stay in range.
-                while (mesSeek.BaseStream.Position < mesSeek.BaseStream.Length - 3)
+                while (reader.BaseStream.Position < reader.BaseStream.Length - 3)
                 {
-                    byte first = mesSeek.ReadByte();
+                    byte first = reader.ReadByte();
                     switch (first)
                     {
                         case 0x8F:
@@ -230,40 +230,40 @@ namespace GameRes.VALKYRIA
                             {
                                 // Opcodes are little-endian 16-bit values, with the first byte
                                 // low.
-                                MICO_OP op = (MICO_OP)((mesSeek.ReadByte() << 8) | first);
+                                MICO_OP op = (MICO_OP)((reader.ReadByte() << 8) | first);
                                 switch (op)
                                 {
                                     case MICO_OP.MacroPriority:
                                         {
                                           
 
-                                            if (mesSeek.ReadUInt16() == 0xF1FF)
+                                            if (reader.ReadUInt16() == 0xF1FF)
                                             {
 
                                                 // The text runs to the next NUL byte, and its length
                                                 // becomes the room available for a translation.
-                                                int maxlength = System.Array.IndexOf<byte>(this.buffer, 0, (int)mesSeek.BaseStream.Position) - (int)mesSeek.BaseStream.Position;
-                                                int position = (int)mesSeek.BaseStream.Position;
-                                                byte[] bytes = mesSeek.ReadBytes(maxlength);
+                                                int maxlength = System.Array.IndexOf<byte>(this.buffer, 0, (int)reader.BaseStream.Position) - (int)reader.BaseStream.Position;
+                                                int position = (int)reader.BaseStream.Position;
+                                                byte[] bytes = reader.ReadBytes(maxlength);
 
 
                                                 string text = textCode.GetString(bytes);
                                                 // Skips the NUL terminator.
-                                                mesSeek.ReadByte();
+                                                reader.ReadByte();
 
-                                                EntryInfo ex = new EntryInfo();
-                                                ex.position = position;
-                                                ex.text = text;
-                                                ex.maxlength = maxlength;
-                                                ex.type = MICO_OP.MSGWNDNAME;
-                                                this.result.Add(ex);
+                                                EntryInfo entry = new EntryInfo();
+                                                entry.position = position;
+                                                entry.text = text;
+                                                entry.maxlength = maxlength;
+                                                entry.type = MICO_OP.MSGWNDNAME;
+                                                this.result.Add(entry);
 
                                             }
                                             else
                                             {
                                                 // Not a text marker, so the stream steps back to
                                                 // rescan these bytes.
-                                                mesSeek.BaseStream.Position -= 2;
+                                                reader.BaseStream.Position -= 2;
                                             }
                                         }
                                         break;
@@ -271,29 +271,29 @@ namespace GameRes.VALKYRIA
                                         {
                                           
 
-                                            if (mesSeek.ReadUInt16() == 0xEEEE)
+                                            if (reader.ReadUInt16() == 0xEEEE)
                                             {
-                                                mesSeek.ReadUInt32();
-                                                int maxlength = System.Array.IndexOf<byte>(this.buffer, 0, (int)mesSeek.BaseStream.Position) - (int)mesSeek.BaseStream.Position;
+                                                reader.ReadUInt32();
+                                                int maxlength = System.Array.IndexOf<byte>(this.buffer, 0, (int)reader.BaseStream.Position) - (int)reader.BaseStream.Position;
 
-                                                int position = (int)mesSeek.BaseStream.Position;
-                                                byte[] bytes = mesSeek.ReadBytes(maxlength);
+                                                int position = (int)reader.BaseStream.Position;
+                                                byte[] bytes = reader.ReadBytes(maxlength);
 
 
                                                 string text = textCode.GetString(bytes);
 
-                                                mesSeek.ReadByte();
+                                                reader.ReadByte();
 
-                                                EntryInfo ex = new EntryInfo();
-                                                ex.position = position;
-                                                ex.text = text;
-                                                ex.maxlength = maxlength;
-                                                ex.type = MICO_OP.MSGWNDTEXT;
-                                                this.result.Add(ex);
+                                                EntryInfo entry = new EntryInfo();
+                                                entry.position = position;
+                                                entry.text = text;
+                                                entry.maxlength = maxlength;
+                                                entry.type = MICO_OP.MSGWNDTEXT;
+                                                this.result.Add(entry);
                                             }
                                             else
                                             {
-                                                mesSeek.BaseStream.Position -= 2;
+                                                reader.BaseStream.Position -= 2;
                                             }
                                         }
                                         break;
@@ -301,23 +301,23 @@ namespace GameRes.VALKYRIA
                                         {
                                             // A name entry has 0xFF 0xF1 at offsets 6 and 7 after
                                             // the opcode; the text starts 8 bytes in.
-                                            if (mesSeek.BaseStream.Position + 10 <= mesSeek.BaseStream.Length && buffer[mesSeek.BaseStream.Position + 6 ] == 0xFF && buffer[mesSeek.BaseStream.Position+7]==0xF1)
+                                            if (reader.BaseStream.Position + 10 <= reader.BaseStream.Length && buffer[reader.BaseStream.Position + 6 ] == 0xFF && buffer[reader.BaseStream.Position+7]==0xF1)
                                             {
-                                                mesSeek.BaseStream.Position += 8;
-                                                int maxlength = System.Array.IndexOf<byte>(this.buffer,(byte)0, (int)mesSeek.BaseStream.Position) - (int)mesSeek.BaseStream.Position;
+                                                reader.BaseStream.Position += 8;
+                                                int maxlength = System.Array.IndexOf<byte>(this.buffer,(byte)0, (int)reader.BaseStream.Position) - (int)reader.BaseStream.Position;
 
-                                                int position = (int)mesSeek.BaseStream.Position;
-                                                byte[] bytes = mesSeek.ReadBytes(maxlength);
+                                                int position = (int)reader.BaseStream.Position;
+                                                byte[] bytes = reader.ReadBytes(maxlength);
                                                 string text = textCode.GetString(bytes);
 
-                                                mesSeek.ReadByte();
+                                                reader.ReadByte();
 
-                                                EntryInfo ex = new EntryInfo();
-                                                ex.position = position;
-                                                ex.text=text;
-                                                ex.maxlength= maxlength;
-                                                ex.type = MICO_OP.MSGWNDNAME;
-                                                this.result.Add(ex);
+                                                EntryInfo entry = new EntryInfo();
+                                                entry.position = position;
+                                                entry.text=text;
+                                                entry.maxlength= maxlength;
+                                                entry.type = MICO_OP.MSGWNDNAME;
+                                                this.result.Add(entry);
                                             }
 
                                             
@@ -325,30 +325,30 @@ namespace GameRes.VALKYRIA
                                         break;
                                     case MICO_OP.SelEXSet:
                                         {
-                                            if (mesSeek.BaseStream.Position + 5 <= mesSeek.BaseStream.Length)
+                                            if (reader.BaseStream.Position + 5 <= reader.BaseStream.Length)
                                             {
 
-                                                if (mesSeek.ReadUInt32() == 0xFFFFFFFF)
+                                                if (reader.ReadUInt32() == 0xFFFFFFFF)
                                                 {
                                                     // Choices are listed one after another; a zero byte
                                                     // in place of the lead byte ends the list.
-                                                    while (mesSeek.ReadByte() != 0)
+                                                    while (reader.ReadByte() != 0)
                                                     {
 
-                                                        int maxlength = System.Array.IndexOf<byte>(this.buffer, 0, (int)mesSeek.BaseStream.Position) - (int)mesSeek.BaseStream.Position;
-                                                        int position = (int)mesSeek.BaseStream.Position;
-                                                        byte[] bytes = mesSeek.ReadBytes(maxlength);
+                                                        int maxlength = System.Array.IndexOf<byte>(this.buffer, 0, (int)reader.BaseStream.Position) - (int)reader.BaseStream.Position;
+                                                        int position = (int)reader.BaseStream.Position;
+                                                        byte[] bytes = reader.ReadBytes(maxlength);
 
 
                                                         string text = textCode.GetString(bytes);
-                                                        mesSeek.ReadByte();
+                                                        reader.ReadByte();
 
-                                                        EntryInfo ex = new EntryInfo();
-                                                        ex.position = position;
-                                                        ex.text = text;
-                                                        ex.maxlength = maxlength;
-                                                        ex.type = MICO_OP.SelEXSet;
-                                                        this.result.Add(ex);
+                                                        EntryInfo entry = new EntryInfo();
+                                                        entry.position = position;
+                                                        entry.text = text;
+                                                        entry.maxlength = maxlength;
+                                                        entry.type = MICO_OP.SelEXSet;
+                                                        this.result.Add(entry);
 
                                                     }
 
@@ -357,7 +357,7 @@ namespace GameRes.VALKYRIA
                                                 else
                                                 {
                                                 
-                                                    mesSeek.BaseStream.Position -= 4;
+                                                    reader.BaseStream.Position -= 4;
                                                 }
                                             }
 
@@ -382,11 +382,11 @@ namespace GameRes.VALKYRIA
         {
           
 
-            using (System.IO.BinaryWriter mesSeek = new System.IO.BinaryWriter(new System.IO.MemoryStream(this.buffer)))
+            using (System.IO.BinaryWriter writer = new System.IO.BinaryWriter(new System.IO.MemoryStream(this.buffer)))
             {
                 for (int i = 0; i < this.result.Count; i++)
                 {
-                    mesSeek.BaseStream.Position = this.result[i].position;
+                    writer.BaseStream.Position = this.result[i].position;
 
 
                     int wrote;
@@ -400,21 +400,21 @@ namespace GameRes.VALKYRIA
                     if (strLength >= this.result[i].maxlength)
                     {
                         wrote = this.result[i].maxlength;
-                        mesSeek.Write(bytes, 0, wrote);
-                        mesSeek.Flush();  
+                        writer.Write(bytes, 0, wrote);
+                        writer.Flush();  
                     }
                     else
                     {
                         //长度为正常的长度
                         wrote = strLength;
-                        mesSeek.Write(bytes, 0, wrote);
-                        mesSeek.Flush();
+                        writer.Write(bytes, 0, wrote);
+                        writer.Flush();
 
-                        byte[] nul = new byte[this.result[i].maxlength - wrote];
-                        for (int j = 0; j < nul.Length; j++)
-                            nul[j] = 0x20;
-                        mesSeek.Write(nul, 0, nul.Length);
-                        mesSeek.Flush();
+                        byte[] padding = new byte[this.result[i].maxlength - wrote];
+                        for (int j = 0; j < padding.Length; j++)
+                            padding[j] = 0x20;
+                        writer.Write(padding, 0, padding.Length);
+                        writer.Flush();
 
                     }
                    
