@@ -309,7 +309,7 @@ namespace GameRes.Tests
             Assert.Equal(data, ex.TryOpen(path));
             var parsed = ex.ex_read(ex.decompressBuffer);
             Assert.Equal("テーブル", parsed.blocks[0].name);
-            Assert.Equal(new[] { "台詞一", "台詞二", "葉の台詞" }, ex.cloumnString);
+            Assert.Equal(new[] { "台詞一", "台詞二", "葉の台詞" }, ex.columnString);
             Assert.Equal("ツリー", ex.extraInformation[2].MasterNode);
             var extra = ex.extraInformation[1];
             Assert.Equal("台詞二", Sjis.GetString(data, (int)extra.Address, extra.MaxLength));

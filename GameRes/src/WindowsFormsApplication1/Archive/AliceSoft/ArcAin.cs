@@ -15,14 +15,14 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
 		/// <returns></returns>
 		private static int LittleEndian_getDW(ref byte[] buffer, int i)
 		{
-			byte num = buffer[i];
-			int num2 = (int)buffer[i + 1];
-			int num3 = (int)buffer[i + 2];
-			int num4 = (int)buffer[i + 3];
+			byte b0 = buffer[i];
+			int b1 = buffer[i + 1];
+			int b2 = buffer[i + 2];
+			int b3 = buffer[i + 3];
 			// Bytes 78 56 34 12 give 0x12345678.
-			int num5 = (int)num + (num2 * 256);
-			int num6 = num3 + num4 * 256;
-			return num5 + num6 * 65536;
+			int low = b0 + (b1 * 256);
+			int high = b2 + b3 * 256;
+			return low + high * 65536;
 		}
 
 		/// <summary>
@@ -94,25 +94,22 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
 
 		public static byte[] TryOpen(string filePath)
 		{
-			byte[] array = File.ReadAllBytes(filePath);
-			Encoding.ASCII.GetString(array, 0, 4);
-			bool flag = Encoding.ASCII.GetString(array, 0, 4).Equals("AI2\0");
-			if (flag)
+			byte[] data = File.ReadAllBytes(filePath);
+			if (Encoding.ASCII.GetString(data, 0, 4).Equals("AI2\0"))
 			{
-				int num = LittleEndian_getDW(ref array, 8);
-				int num2 = LittleEndian_getDW(ref array, 12);
+				int unpackedSize = LittleEndian_getDW(ref data, 8);
+				int packedSize = LittleEndian_getDW(ref data, 12);
 				
 				// A value with the top bit set reads as negative and is rejected.
-				bool flag2 = num < 0 || num2 < 0;
-				if (flag2) { throw new Exception("不支持的文件格式"); }
-				byte[] array2;
+				if (unpackedSize < 0 || packedSize < 0) { throw new Exception("不支持的文件格式"); }
+				byte[] unpacked;
 				// The zlib data starts after the 16-byte header; byte 8 holds the expected
 				// decompressed size.
-				using (ZLibStream zlibStream = new ZLibStream(new MemoryStream(array, 16, array.Length - 16), CompressionMode.Decompress, true))
+				using (ZLibStream zlibStream = new ZLibStream(new MemoryStream(data, 16, data.Length - 16), CompressionMode.Decompress, true))
 				using (MemoryStream output = new MemoryStream())
 				{
 					byte[] chunk = new byte[81920];
-					int remaining = num;
+					int remaining = unpackedSize;
 					int read;
 					// Reading stops at the expected size, so trailing compressed data beyond it is
 					// ignored.
@@ -122,11 +119,10 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
 						remaining -= read;
 					}
 					// Fewer bytes than expected means the stream ended early.
-					bool flag4 = remaining != 0;
-					if (flag4) { throw new Exception("解压缩出错 "); }
-					array2 = output.ToArray();
+					if (remaining != 0) { throw new Exception("解压缩出错 "); }
+					unpacked = output.ToArray();
 				}
-				return array2;
+				return unpacked;
 			}
 			else
 			{

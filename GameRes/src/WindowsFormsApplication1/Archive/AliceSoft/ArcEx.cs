@@ -40,19 +40,19 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
         /// Index of the field being read in ex_read_fields; ex_read_field records it in
         /// IDListIndexTable when a string field's name marks it as non-display text.
         /// </summary>
-        public uint currenIdFieldIndex = 0;
+        public uint currentIdFieldIndex = 0;
 
         /// <summary>
-        /// Column of the table value being read; ex_read_value_sring skips a string when this
+        /// Column of the table value being read; ex_read_value_string skips a string when this
         /// column is listed in IDListIndexTable.
         /// </summary>
-        public uint currentFiledColumns=0;
+        public uint currentFieldColumn=0;
 
 
         /// <summary>
         /// 文字对照表
         /// </summary>
-        public List<string> cloumnString = new List<string>();
+        public List<string> columnString = new List<string>();
 
         /// <summary>
         /// 额外信息
@@ -136,31 +136,31 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
  */
         public void ex_read_fields(ref BinaryReader reader, ref EX_TABLE table)
         {
-            table.nr_fileds = reader.ReadUInt32();
+            table.nr_fields = reader.ReadUInt32();
             // Every field takes at least its 4-byte type, so a count larger than the remaining
             // bytes / 4 cannot be valid.
-            ex_check_count(reader, table.nr_fileds, 4);
-            table.fields = new EX_FILED[table.nr_fileds];
+            ex_check_count(reader, table.nr_fields, 4);
+            table.fields = new EX_FIELD[table.nr_fields];
             // The skip list applies to one field set only; it is cleared here so a previous
             // table's columns do not carry over.
             IDListIndexTable.Clear();
-            for (uint i = 0; i < table.nr_fileds; i++)
+            for (uint i = 0; i < table.nr_fields; i++)
             {
-                currenIdFieldIndex = i;
+                currentIdFieldIndex = i;
                 this.ex_read_field(ref reader, ref table.fields[i]);
             }
         }
 
 
         /* Reads and checks EX_VALUEs */
-        public void ex_read_value(ref BinaryReader reader, ref EX_VALUE value, ref EX_FILED[] fields, uint nr_fields)
+        public void ex_read_value(ref BinaryReader reader, ref EX_VALUE value, ref EX_FIELD[] fields, uint nr_fields)
         {
             value.type = (EX_VALUE_TYPE)reader.ReadUInt32();
             this._ex_read_value(ref reader, ref value, ref fields, nr_fields);
         }
 
         /* Reads and checks tables */
-        public void ex_read_table(ref BinaryReader reader, ref EX_TABLE table, ref EX_FILED[] fields, uint nr_fields)
+        public void ex_read_table(ref BinaryReader reader, ref EX_TABLE table, ref EX_FIELD[] fields, uint nr_fields)
         {
             // table_layout is static, so a layout detected in one table applies to every later
             // table and every later ArcEx instance.
@@ -205,7 +205,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                 table.rows.Add(row);
                 for (uint j = 0; j < table.nr_columns; j++)
                 {
-                    currentFiledColumns = j;
+                    currentFieldColumn = j;
                     // Nested table cells take their layout from the column's subfields instead of
                     // an inline field list.
                     this.ex_read_value(ref reader, ref table.rows[i][j], ref fields[j].subfields, fields[j].nr_subfields);
@@ -229,7 +229,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
             {
                 list.items[i].value.type = (EX_VALUE_TYPE)reader.ReadInt32();
                 list.items[i].size = reader.ReadUInt32();
-                EX_FILED[] temp_fields = new EX_FILED[1];
+                EX_FIELD[] temp_fields = new EX_FIELD[1];
                 long pos = reader.BaseStream.Position;
                 // An empty field array together with nr_fields 0 makes a nested table read its own
                 // field list.
@@ -237,7 +237,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                 
                 // The declared item size must equal the bytes actually consumed, which checks the
                 // parse.
-                if (reader.BaseStream.Position - pos != (long)list.items[i].size)
+                if (reader.BaseStream.Position - pos != list.items[i].size)
                 {
                     throw new Exception("不正确的LIST ITEM大小");
                 }
@@ -246,7 +246,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
 
 
 
-        public string ex_read_value_sring(ref BinaryReader reader)
+        public string ex_read_value_string(ref BinaryReader reader)
         {
             int nameSize = reader.ReadInt32();
             // A length that is negative or past the end of the stream is rejected before any bytes
@@ -257,11 +257,11 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
             }
             // The offset of the string bytes after the length prefix; it is stored as Address so
             // text can be rewritten in place.
-            long seek = reader.BaseStream.Position;
-            byte[] context=reader.ReadBytes(nameSize);
+            long address = reader.BaseStream.Position;
+            byte[] stringBytes=reader.ReadBytes(nameSize);
 
             // Strings are decoded as Shift-JIS (code page 932).
-            string sjconvert = Encoding.GetEncoding(932).GetString(context);
+            string text = Encoding.GetEncoding(932).GetString(stringBytes);
             switch (this.masterValueType)
             {
                 case EX_VALUE_TYPE.EX_TABLE:
@@ -274,23 +274,23 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                        && !masterString.Contains("ＵＲイベントヒント情報")
                        && !masterString.Contains("敵データ")
                        && !masterString.Contains("プレイヤーデータ")
-                       && !sjconvert.Contains("★")
-                       && !sjconvert.Contains("☆"))
+                       && !text.Contains("★")
+                       && !text.Contains("☆"))
                         {  
                             
-                            bool flags=false;
+                            bool skip=false;
 
                             //如果已经存在这个位置就跳过                      
                             for (int i = 0; i < IDListIndexTable.Count; i++) 
                             {
-                                if (IDListIndexTable[i]==this.currentFiledColumns)
+                                if (IDListIndexTable[i]==this.currentFieldColumn)
                                 {
-                                    flags = true;
+                                    skip = true;
                                     break;
                                 }
                                 
                             }
-                            if (flags==true)
+                            if (skip==true)
                             {
                                 // This break leaves the switch, so a skipped column adds neither
                                 // an extra entry nor a string, which keeps the two lists the same
@@ -299,20 +299,20 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                             }
 
                             AliceSoftExExtra extra  = new AliceSoftExExtra();
-                            extra.Address = seek;
+                            extra.Address = address;
                             // MaxLength is the original byte length; a replacement has to fit
                             // inside it.
                             extra.MaxLength = nameSize;
                             extra.MasterNode = masterString;
                             extraInformation.Add(extra);
  
-                            if (sjconvert.Contains("\0"))
+                            if (text.Contains("\0"))
                             {
                                 // Embedded NULs are removed only from the displayed string;
                                 // Address and MaxLength still cover the original bytes.
-                                sjconvert=sjconvert.Replace("\0","");
+                                text=text.Replace("\0","");
                             }
-                            cloumnString.Add(sjconvert);
+                            columnString.Add(text);
                         }
                       }
                     #endregion
@@ -322,26 +322,26 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                       if (nameSize != 0 && isMatchTreeString == true)
                         {       
                        AliceSoftExExtra extra = new AliceSoftExExtra();
-                            extra.Address = seek;
+                            extra.Address = address;
                             extra.MaxLength = nameSize;
                             extra.MasterNode = masterString;
                             extraInformation.Add(extra);
 
-                            if (sjconvert.Contains("\0"))
+                            if (text.Contains("\0"))
                             {
-                                sjconvert = sjconvert.Replace("\0", "");
+                                text = text.Replace("\0", "");
                 }
-                            cloumnString.Add(sjconvert);
+                            columnString.Add(text);
                         }
                     break;
             }
 
           
-            return sjconvert;
+            return text;
         }
 
         /* Reads a specific type of value */
-        public void _ex_read_value(ref BinaryReader reader, ref EX_VALUE value, ref EX_FILED[] fields, uint nr_fields)
+        public void _ex_read_value(ref BinaryReader reader, ref EX_VALUE value, ref EX_FIELD[] fields, uint nr_fields)
         {
             switch (value.type)
             {
@@ -359,7 +359,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                     {
                         // masterValueType, set by the enclosing block, decides whether this string
                         // is collected.
-                        value.s=ex_read_value_sring(ref reader); 
+                        value.s=ex_read_value_string(ref reader); 
                         return;
                     }
                 case EX_VALUE_TYPE.EX_TABLE:
@@ -373,7 +373,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                             // The enclosing table's skip list comes back once this table is read.
                             var outerIndexTable = new List<uint>(IDListIndexTable);
                             ex_read_fields(ref reader, ref value.t);
-                            ex_read_table(ref reader, ref value.t, ref value.t.fields, value.t.nr_fileds);
+                            ex_read_table(ref reader, ref value.t, ref value.t.fields, value.t.nr_fields);
                             IDListIndexTable = outerIndexTable;
                         }
                         else
@@ -399,7 +399,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
        /*
         * Reads and checks individual table fields
        */
-        public void ex_read_field(ref BinaryReader reader, ref EX_FILED field)
+        public void ex_read_field(ref BinaryReader reader, ref EX_FIELD field)
         {
             field.type = (EX_VALUE_TYPE)(reader.ReadInt32());
             // Fields can only be INT through TABLE; lists and trees are refused here.
@@ -411,47 +411,47 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
             // Every check below uses substring matching, so for example "typeName" matches "type"
             // and "name"; a field can be added more than once.
             if (field.name.Contains("id") && field.type == EX_VALUE_TYPE.EX_STRING) {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("fileName") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("scene") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("type") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("image") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("event") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("command") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("target") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("ボタン名") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("ビティファイル名") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
             if (field.name.Contains("name") && field.type == EX_VALUE_TYPE.EX_STRING)
             {
-                IDListIndexTable.Add(this.currenIdFieldIndex);
+                IDListIndexTable.Add(this.currentIdFieldIndex);
             }
            
             field.has_value = reader.ReadInt32();
@@ -461,7 +461,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
             if (field.has_value != 0)
             {
                 field.value.type = field.type;
-                EX_FILED[] fields = new EX_FILED[0];
+                EX_FIELD[] fields = new EX_FIELD[0];
                 this._ex_read_value(ref reader, ref field.value, ref fields, 0);
             }
             if (field.has_value != 0 && field.has_value != 1)
@@ -481,7 +481,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                 {
                     throw new Exception("子属性过多");
                 }
-                field.subfields = new EX_FILED[field.nr_subfields];
+                field.subfields = new EX_FIELD[field.nr_subfields];
                 for (uint i = 0; i < field.nr_subfields; i++)
                 {
                     this.ex_read_field(ref reader, ref field.subfields[i]);
@@ -499,9 +499,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
             }
             byte[] bytes = reader.ReadBytes(length);
 
-            string sjconvert = Encoding.GetEncoding(932).GetString(bytes);
-
-            return sjconvert;
+            return Encoding.GetEncoding(932).GetString(bytes);
         }
 
         /* Reads a string */
@@ -555,11 +553,11 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                 // Only leaves with these names mark their string for collection; the flag stays
                 // set until the next leaf.
                 isMatchTreeString = isMatchTreeLeafName(tree.leaf.name);
-                EX_FILED[] temp_fields = new EX_FILED[1];
+                EX_FIELD[] temp_fields = new EX_FIELD[1];
                 
                 this._ex_read_value(ref reader, ref tree.leaf.value, ref temp_fields, 0);
                 
-                if (reader.BaseStream.Position - start_position != (long)tree.leaf.size)
+                if (reader.BaseStream.Position - start_position != tree.leaf.size)
                 {
                     throw new Exception("Incorrect size for leaf nod");
                 }
@@ -618,19 +616,18 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                         masterString = block.name;  //顶级节点
                         if (masterString.Contains("\0"))
                         {
-                            string sd= masterString.Replace("\0","");
-                            masterString = sd;
+                            masterString = masterString.Replace("\0","");
                         }
-                        masterValueType = (EX_VALUE_TYPE)block.val.type;
+                        masterValueType = block.val.type;
                         block.val.t = new EX_TABLE();
                         this.ex_read_fields(ref reader, ref block.val.t);
-                        this.ex_read_table(ref reader, ref block.val.t, ref block.val.t.fields, block.val.t.nr_fileds);
+                        this.ex_read_table(ref reader, ref block.val.t, ref block.val.t.fields, block.val.t.nr_fields);
                         
                         break;
                     }
                 case EX_VALUE_TYPE.EX_LIST:
                     {
-                        masterValueType = (EX_VALUE_TYPE)block.val.type;
+                        masterValueType = block.val.type;
                         block.val.list = new ex_list();
                         this.ex_read_list(ref reader, ref block.val.list);
                         break;
@@ -640,10 +637,9 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
                         masterString = block.name;  //顶级节点
                         if (masterString.Contains("\0"))
                         {
-                            string sd = masterString.Replace("\0", "");
-                            masterString = sd;
+                            masterString = masterString.Replace("\0", "");
                         }
-                        masterValueType = (EX_VALUE_TYPE)block.val.type;
+                        masterValueType = block.val.type;
                         block.val.tree = new ex_tree[1];
                         this.ex_read_tree(ref reader, ref block.val.tree[0]);
                      
@@ -652,7 +648,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
             }
             // The block's size counts from just after the size word, including the name; any
             // difference means the parse drifted.
-            if (reader.BaseStream.Position - start_position != (long)block.size)
+            if (reader.BaseStream.Position - start_position != block.size)
             {
                 throw new Exception("Incorrect block size");
             }
@@ -687,8 +683,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
         {
 
             byte[] buffer = File.ReadAllBytes(filePath);
-            BinaryReader reader = null;
-            reader=new BinaryReader(new MemoryStream(buffer));
+            BinaryReader reader = new BinaryReader(new MemoryStream(buffer));
 
             // The header is "HEAD", size, "EXTF", timestamp, block count, "DATA", compressed size,
             // raw size: 32 bytes in all.
@@ -723,11 +718,11 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
             }
 
             /*Decode*/
-            for (int i = 0; i < (int)this.compressSize; i++)
+            for (int i = 0; i < this.compressSize; i++)
             {
                 // The compressed payload is decoded in place through the substitution table,
                 // starting at offset 32.
-                buffer[reader.BaseStream.Position+(int)i] = (byte)this.ex_decode_table[buffer[reader.BaseStream.Position + (int)i]];
+                buffer[reader.BaseStream.Position+i] = this.ex_decode_table[buffer[reader.BaseStream.Position + i]];
             }
 
             byte[] decompressBuffer;
@@ -769,7 +764,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
         public static Table_layout table_layout;
 
 
-        public struct EX_FILED
+        public struct EX_FIELD
         {
             public EX_VALUE_TYPE type;
             public string name;
@@ -777,7 +772,7 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
             public EX_VALUE value;
             public int is_index;
             public uint nr_subfields;
-            public EX_FILED[] subfields;
+            public EX_FIELD[] subfields;
         }
 
         public enum EX_VALUE_TYPE
@@ -799,8 +794,8 @@ namespace WindowsFormsApplication1.Archive.AliceSoft
 
         public struct EX_TABLE
         {
-            public uint nr_fileds;
-            public EX_FILED[] fields;
+            public uint nr_fields;
+            public EX_FIELD[] fields;
             public uint nr_columns;
             public uint nr_rows;
             public  List<EX_VALUE []> rows;

@@ -6,7 +6,7 @@ namespace WindowsFormsApplication1.Archive.RealLive
 	internal struct SectionInformation
 		{
 		// Variables
-		public uint sectionOffeset;
+		public uint sectionOffset;
 
 		public uint sectionSize;
 		}

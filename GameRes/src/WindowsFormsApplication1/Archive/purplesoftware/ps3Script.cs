@@ -33,25 +33,25 @@ namespace WindowsFormsApplication1.Archive.purplesoftware
 			{
 				byte[] data = new Byte[br.BaseStream.Length];
 				br.Read(data, 0, (int)br.BaseStream.Length);
-				// Decrypt1 must run before the write below, since the write reads
+				// Decrypt must run before the write below, since the write reads
 				// ScriptStartPointer.
-				byte[] script = this.Decrypt1(ref data);
+				byte[] script = this.Decrypt(ref data);
 				Encoding sjis = Encoding.GetEncoding("Shift-JIS");
 
-				using (BinaryWriter tempwr = new BinaryWriter(new FileStream("tempPs3SCript.txt", FileMode.Create), sjis))
+				using (BinaryWriter writer = new BinaryWriter(new FileStream("tempPs3SCript.txt", FileMode.Create), sjis))
 				{
 					// Only the bytes from ScriptStartPointer to the end are written, with no text
 					// conversion.
-					tempwr.Write(script, (int)this.ScriptStartPointer, script.Length - (int)this.ScriptStartPointer);
-					tempwr.Flush();
+					writer.Write(script, (int)this.ScriptStartPointer, script.Length - (int)this.ScriptStartPointer);
+					writer.Flush();
 				}
 
-				uint[] ScrData = new uint[script.Length / 4];
+				uint[] scriptWords = new uint[script.Length / 4];
 				// Any trailing bytes past the last full 4-byte word are not copied.
-				Buffer.BlockCopy(script, 0, ScrData, 0, ScrData.Length * 4);
+				Buffer.BlockCopy(script, 0, scriptWords, 0, scriptWords.Length * 4);
 				// Fourth header word times 4, plus the second word, e.g. 0x40 + 4 * 3 = 0x4C.
-				uint CommandPointer = (uint)((int)ScrData[1] + 4 * (int)ScrData[4]);
-				uint textStartPointer = ScrData[5];
+				uint CommandPointer = (uint)((int)scriptWords[1] + 4 * (int)scriptWords[4]);
+				uint textStartPointer = scriptWords[5];
 			}
 			return "";
 		}

@@ -9,7 +9,7 @@ namespace WindowsFormsApplication1.Archive.purplesoftware
 		/// 0x0C, packed size at 0x24, unpacked size at 0x28) is followed by the coded, LZSS-packed
 		/// body. Returns the header followed by the unpacked body.
 		/// </summary>
-		private byte[] Decrypt1(ref byte[] data)
+		private byte[] Decrypt(ref byte[] data)
 		{
 			structSize = BitConverter.ToUInt32(data, 4);
 			uint key = BitConverter.ToUInt32(data, 0x0C);
