@@ -1,5 +1,5 @@
 // Stand-in for the program that hooks a game's text and sends each translation to the overlay
-// (002_WPFTranslatorWindow), which is not in this repository. It serves the named pipe "testpipe",
+// (WPFTranslatorWindow), which is not in this repository. It serves the named pipe "testpipe",
 // waits for the overlay to connect, and sends each line typed on standard input as it is:
 // "<digit><text>", where 1, 2 and 3 set the three texts, 4 hides the window, 5 shows it and 6
 // closes it. End of input closes the pipe, and the overlay exits with it.
