@@ -20,7 +20,7 @@ namespace NamePipe {
     {
         public NamedPipeClientStream pipeClient;
         public StreamReader reader;
-        public bool conneted = false;
+        public bool connected = false;
         private updateTextEventHandler textHandle;
         TextArgs tempArgs = new TextArgs();
 
@@ -30,7 +30,7 @@ namespace NamePipe {
         }
 
         /// <summary>
-        /// Waits up to 5000 ms for "testpipe" on the local machine. On any failure conneted is
+        /// Waits up to 5000 ms for "testpipe" on the local machine. On any failure connected is
         /// false and reader stays unset.
         /// </summary>
         public void NamePipeClientConnect()
@@ -42,11 +42,11 @@ namespace NamePipe {
                 
                 pipeClient.Connect(5000);
                 reader = new StreamReader(pipeClient);
-                conneted = true;
+                connected = true;
             }
             catch (Exception )
             {
-                conneted = false;
+                connected = false;
             }
         }  
 
@@ -64,9 +64,9 @@ namespace NamePipe {
                         // A line is one digit of index followed by the text, so "2hello" gives
                         // index 2 and text "hello". A non-digit first character makes int.Parse
                         // throw.
-                        string temp = text.Substring(0, 1);
+                        string indexText = text.Substring(0, 1);
                         string changeText = text.Substring(1, text.Length-1);
-                        int index = int.Parse(temp);
+                        int index = int.Parse(indexText);
                         tempArgs.index = index;
                         tempArgs.translateText = changeText;
 

@@ -70,7 +70,7 @@ namespace WPFTranslatorWindow
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e){
             client.NamePipeClientConnect();
-            if (client.conneted) {
+            if (client.connected) {
                 client.textEventHandle += OnUpdateTextEventHandler;
                 client.startClient();
             } else {
@@ -105,7 +105,7 @@ namespace WPFTranslatorWindow
         /// The Label, its wrapper Label and the inner TextBlock are all set, because the FontSize
         /// given to each in XAML would otherwise keep its old value.
         /// </summary>
-        private void FonrtSizeNormal_Click(object sender, RoutedEventArgs e)
+        private void FontSizeNormal_Click(object sender, RoutedEventArgs e)
         {
             baidu.FontSize = 15.0;
             baiduTranslate.FontSize = 15.0;
@@ -120,7 +120,7 @@ namespace WPFTranslatorWindow
             tencentTranslateBlock.FontSize = 15.0;
         }
 
-        private void FonrtSizeLarge_Click(object sender, RoutedEventArgs e)
+        private void FontSizeLarge_Click(object sender, RoutedEventArgs e)
         {
             baidu.FontSize = 20.0;
             baiduTranslate.FontSize = 20.0;
@@ -135,7 +135,7 @@ namespace WPFTranslatorWindow
             tencentTranslateBlock.FontSize = 20.0;
         }
 
-        private void FonrtSizeMax_Click(object sender, RoutedEventArgs e)
+        private void FontSizeMax_Click(object sender, RoutedEventArgs e)
         {
             baidu.FontSize = 23.0;
             baiduTranslate.FontSize = 23.0;
@@ -175,22 +175,22 @@ namespace WPFTranslatorWindow
         /// Every element gets its colour directly, since the Foreground set on each in XAML would
         /// not follow a parent's value.
         /// </summary>
-        private void ChangeTextColor(Color cor)
+        private void ChangeTextColor(Color color)
         {
-            baidu.Foreground = new SolidColorBrush(cor);
-            baiduTag.Foreground = new SolidColorBrush(cor);
-            baiduTranslate.Foreground = new SolidColorBrush(cor);
-            baiduTranslateBlock.Foreground = new SolidColorBrush(cor);
+            baidu.Foreground = new SolidColorBrush(color);
+            baiduTag.Foreground = new SolidColorBrush(color);
+            baiduTranslate.Foreground = new SolidColorBrush(color);
+            baiduTranslateBlock.Foreground = new SolidColorBrush(color);
 
-            youdao.Foreground = new SolidColorBrush(cor);
-            youdaoTag.Foreground = new SolidColorBrush(cor);
-            youdaoTranslate.Foreground = new SolidColorBrush(cor);
-            youdaoTranslateBlock.Foreground = new SolidColorBrush(cor);
+            youdao.Foreground = new SolidColorBrush(color);
+            youdaoTag.Foreground = new SolidColorBrush(color);
+            youdaoTranslate.Foreground = new SolidColorBrush(color);
+            youdaoTranslateBlock.Foreground = new SolidColorBrush(color);
 
-            tencent.Foreground = new SolidColorBrush(cor);
-            tencentTag.Foreground = new SolidColorBrush(cor);
-            tencentTranslate.Foreground = new SolidColorBrush(cor);
-            tencentTranslateBlock.Foreground = new SolidColorBrush(cor);
+            tencent.Foreground = new SolidColorBrush(color);
+            tencentTag.Foreground = new SolidColorBrush(color);
+            tencentTranslate.Foreground = new SolidColorBrush(color);
+            tencentTranslateBlock.Foreground = new SolidColorBrush(color);
         }
         private void ShowBaiDuTranslate(Visibility show) {
             baidu.Visibility = show;
@@ -213,16 +213,16 @@ namespace WPFTranslatorWindow
             tencentTranslateBlock.Visibility = show;
         }
 
-        private void FonrtColorPink_Click(object sender, RoutedEventArgs e)
+        private void FontColorPink_Click(object sender, RoutedEventArgs e)
         {
             ChangeTextColor(Colors.HotPink);
         }
 
-        private void FonrtColorBlue_Click(object sender, RoutedEventArgs e){
+        private void FontColorBlue_Click(object sender, RoutedEventArgs e){
             ChangeTextColor(Colors.Blue);
         }
 
-        private void FonrtColorYellow_Click(object sender, RoutedEventArgs e){
+        private void FontColorYellow_Click(object sender, RoutedEventArgs e){
             ChangeTextColor(Colors.Yellow);
         }
 
